@@ -1,0 +1,6 @@
+namespace MELMELIN.Events;
+
+/// <summary>
+/// DeviceModuleStateChanged event handler.
+/// </summary>
+public delegate void DeviceModuleStateEventHandler(object sender);

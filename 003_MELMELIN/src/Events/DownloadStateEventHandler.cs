@@ -1,0 +1,7 @@
+namespace MELMELIN.Events;
+using MELMELIN;
+
+/// <summary>
+/// Called when the Download State changes.
+/// </summary>
+public delegate void DownloadStateEventHandler(object sender, DownloadStateEventArgs e);
