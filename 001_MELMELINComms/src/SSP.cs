@@ -14,6 +14,11 @@ namespace MELMELIN.Comms
 
 		private const byte SSP_CMD_SYNC = 0x11;
 
+		// Generic response codes (first byte of ResponseData)
+		public const byte SSP_RESPONSE_OK = 0xF0;
+		public const byte SSP_RESPONSE_PARAMETER_OUT_OF_RANGE = 0xF4;
+		public const byte SSP_RESPONSE_COMMAND_NOT_PROCESSED = 0xF5;
+
 		private const byte SSP_CMD_SET_GENERATOR = 0x4A;
 		private const byte SSP_CMD_SET_MODULUS = 0x4B;
 		private const byte SSP_CMD_REQUEST_KEY_EXCHANGE = 0x4C;

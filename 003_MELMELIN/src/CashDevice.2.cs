@@ -8,14 +8,6 @@ namespace MELMELIN
 {
     public partial class CashDevice
     {
-        enum EnableState
-        {
-            DISABLED = 0,
-            DISABLE_REQUESTED = 1,
-            ENABLED = 3,
-            ENABLE_REQUESTED = 4,
-        };
-
         #region SETTERS- Host can call while device is running
         /// <summary>
         /// Set route of a denomination
@@ -261,7 +253,7 @@ namespace MELMELIN
 
                 // The response code is checked only after the send succeeded. Either a send
                 // failure or a non-OK reply yields false, so the caller cannot tell the two apart.
-                if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                     return false;
                 }
             }
@@ -282,17 +274,17 @@ namespace MELMELIN
                         if(!SSPCmd.Enable(sspDev)) {
                             return false;
                         }
-                        if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                        if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                             return false;
                         }
                         break;
-                    case DeviceModel.SMART_HOPPER: // SMART Hopper XT, NV10usb - all models
+                    case DeviceModel.SMART_HOPPER_3: // SMART Hopper XT, NV10usb - all models
                     case DeviceModel.ST3000:
                         // enable device + coin mech (just to be on the safe side)
                         if (!SSPCmd.Enable(sspDev)) {
                             return false;
                         }
-                        if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                        if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                             return false;
                         }
                         // A failure to enable the coin mech fails the whole call, even though the
@@ -305,7 +297,7 @@ namespace MELMELIN
                         if(!SSPCmd.EnablePayoutDevice(sspDev)) {
                             return false;
                         }
-                        if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                        if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                             return false;
                         }
                         break;
@@ -325,13 +317,13 @@ namespace MELMELIN
             {
                 // this command is only valid for the SH range
                 switch (deviceModel) {
-                    case DeviceModel.SMART_HOPPER: // SMART Hopper XT, NV10usb - all models
+                    case DeviceModel.SMART_HOPPER_3: // SMART Hopper XT, NV10usb - all models
                     case DeviceModel.ST3000:
                         if (enabled) {
                             if (!SSPCmd.EnableCoinMechOrFeeder(sspDev)) {
                                 return false;
                             }
-                            if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                            if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                                 return false;
                             }
                         }
@@ -339,7 +331,7 @@ namespace MELMELIN
                             if (!SSPCmd.DisableCoinMechorFeeder(sspDev)) {
                                 return false;
                             }
-                            if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                            if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                                 return false;
                             }
                         }
@@ -360,7 +352,7 @@ namespace MELMELIN
                 if(!SSPCmd.DisablePayoutDevice(sspDev)) {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                     return false;
                 }
             }
@@ -378,7 +370,7 @@ namespace MELMELIN
                 if (!SSPCmd.HaltPayout(sspDev)) {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                     return false;
                 }
             }
@@ -396,7 +388,7 @@ namespace MELMELIN
                 if (!SSPCmd.ResetDevice(sspDev)) {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != CMD_RESP_OK) {
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
                     return false;
                 }
             }
@@ -553,23 +545,6 @@ namespace MELMELIN
         #endregion
 
         #region System Thread
-        enum SystemSMstate
-        {
-            SYNC,
-            SET_INHIBITS,
-            HOST_PROTOCOL_VERSION,
-            GET_INFO,
-            GOT_INFO,
-            GET_LEVELS,
-            CASHBOX_PAYOUT_OPERATION_DATA,
-            ENABLE_PAYOUT,
-            POLL,
-            COMMS_LOST,
-            UNSUPPORTED_DEVICE,
-            OTHER_ERROR,
-            COMMAND_FAILED,
-            STARTUP_ERROR,
-        };
 
         /// <summary>
         /// Main System thread
@@ -739,7 +714,7 @@ namespace MELMELIN
                                     // Any response status other than COMMAND_NOT_PROCESSED is
                                     // treated as a comms-level failure and sent to COMMAND_FAILED,
                                     // which re-syncs.
-                                    if (this.sspDev.ResponseStatus != SendCommandResult.COMMAND_NOT_PROCESSED) {
+                                    if (this.sspDev.ResponseStatus != SendCommandResult.REPLY_OK) {
                                         // comms state changed so we must have failed others
                                         this.commandFailedDetailsString = "Get Levels failed";
                                         state = SystemSMstate.COMMAND_FAILED;
@@ -826,14 +801,14 @@ namespace MELMELIN
                             }
                             else {
                                 // as per thread state get levels
-                                if (!this.doNotSendCashboxPayoutOperationData && this.sspDev.ResponseStatus != SendCommandResult.COMMAND_NOT_PROCESSED) {
+                                if (!this.doNotSendCashboxPayoutOperationData && this.sspDev.ResponseStatus != SendCommandResult.REPLY_OK) {
                                     // comms state changed so we must have failed others
                                     this.commandFailedDetailsString = "Get cashbox operation data failed";
                                     state = SystemSMstate.COMMAND_FAILED;
                                 }
                                 // if we are base and we have not seen 0xf5 then we must have seen a NOT EMPTY message or a LOW PAYOUT message which means we cant
                                 // send operation data because the path is not clear
-                                else if (this.doNotSendCashboxPayoutOperationData || this.sspDev.ResponseData[0] == CMD_RESP_PARM_OUT_OF_RANGE)  {
+                                else if (this.doNotSendCashboxPayoutOperationData || this.sspDev.ResponseData[0] == SSP.SSP_RESPONSE_PARAMETER_OUT_OF_RANGE)  {
 
                                     // just to be sure we will reset before we exit so as not to screw anything up
                                     this.doNotSendCashboxPayoutOperationData = false;
@@ -859,7 +834,7 @@ namespace MELMELIN
                                                 Array.Clear(this.dispenserTransactionData.denominationsToCashbox, 0, this.dispenserTransactionData.denominationsToCashbox.Length);
                                                 Array.Clear(this.dispenserTransactionData.denominationsReplenished, 0, this.dispenserTransactionData.denominationsReplenished.Length);
                                             } 
-                                            else if (this.dispenserTransactionData.TransactionType == DispenserTransactionType.DISPENSE)
+                                            else if (this.dispenserTransactionData.TransactionType == DispenserTransactionType.PAYOUT)
                                             {
                                                 // A dispense reports only the requested value, with
                                                 // breakdownByDenominations false.
@@ -927,7 +902,7 @@ namespace MELMELIN
                             }
                             else {
                                 // as per thread state get levels
-                                if (this.sspDev.ResponseStatus != SendCommandResult.COMMAND_NOT_PROCESSED)
+                                if (this.sspDev.ResponseStatus != SendCommandResult.REPLY_OK)
                                 {
                                     // comms state changed so we must have failed others
                                     this.commandFailedDetailsString = "Enable Payout Device failed";

@@ -134,7 +134,7 @@ namespace MELMELIN
                             {
                                 // at this point we KNOW which device we are using
                                 // if none of the above match the device will NOT work
-                                if (deviceModel == DeviceModel.DEVICE_UNKNOWN)
+                                if (deviceModel == DeviceModel.UNKNOWN)
                                 {
                                     // An unknown model cannot be set up, so it goes to a state
                                     // that reports UNSUPPORTED_DEVICE and stops.
@@ -214,7 +214,7 @@ namespace MELMELIN
                                 // is reported as COMMAND_FAILED. An OK status with a false result
                                 // means the device answered but refused, which is handled
                                 // separately below.
-                                if (sspDev!.ResponseStatus != SendCommandResult.SSP_RESULT_OK)
+                                if (sspDev!.ResponseStatus != SendCommandResult.REPLY_OK)
                                 {
                                     commandFailedDetailsString = "Get modules info failed";
                                     newSystemSMstate = SystemSMstate.COMMAND_FAILED;
@@ -253,7 +253,7 @@ namespace MELMELIN
                             }
                             else
                             {
-                                if (sspDev!.ResponseStatus != SendCommandResult.SSP_RESULT_OK)
+                                if (sspDev!.ResponseStatus != SendCommandResult.REPLY_OK)
                                 {
                                     commandFailedDetailsString = "Set routes failed";
                                     newSystemSMstate = SystemSMstate.COMMAND_FAILED;
@@ -289,7 +289,7 @@ namespace MELMELIN
                         {
                             if (!GetAllLevels())
                             { // even if successful will have terminated thread was all done, can then set to connected
-                                if (sspDev!.ResponseStatus != SendCommandResult.SSP_RESULT_OK)
+                                if (sspDev!.ResponseStatus != SendCommandResult.REPLY_OK)
                                 {
                                     commandFailedDetailsString = "Get levels failed";
                                     newSystemSMstate = SystemSMstate.COMMAND_FAILED;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
+using MELMELIN.Comms;
 using MELMELIN.Commands;
 
 namespace MELMELIN
@@ -79,11 +80,11 @@ namespace MELMELIN
 
                     // A route change counts as failed either when the command could not be sent or
                     // when the unit answered anything other than OK.
-                    if (SSPCmd.SetDenominationRoute(sspDev, hostSetRouteRequestRoute, hostSetRouteRequestIndex, currAssign) == false || sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                    if (SSPCmd.SetDenominationRoute(sspDev, hostSetRouteRequestRoute, hostSetRouteRequestIndex, currAssign) == false || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                     {
                         // A transport failure is the only case that aborts the cycle with
                         // COMMAND_FAILED.
-                        if (sspDev.ResponseStatus != Comms.SendCommandResult.OK)
+                        if (sspDev.ResponseStatus != Comms.SendCommandResult.REPLY_OK)
                         {
                             send_Error_Reponse_To_Host = true;
                         }
@@ -201,7 +202,7 @@ namespace MELMELIN
 
                         // If the unit answers "cannot be processed", the poll delay is skipped and
                         // the next cycle comes at once.
-                        if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_CMD_CANNOT_BE_PROCESSED)
+                        if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_COMMAND_NOT_PROCESSED)
                         {
                             // The event is reset before the wait, so only a signal raised after
                             // this point can cut the delay short.
@@ -359,7 +360,7 @@ namespace MELMELIN
                                                 // reported as escrow value 10.
                                                 countryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)parameterCounter + 1, 3);
                                                 denominationValue = BitConverter.ToUInt32(sspDev.ResponseData, (int)parameterCounter + 4);
-                                                SendCashEvent(CashEvent.ESCROW, denominationValue, countryCode);
+                                                SendCashEvent(MELMELIN.CashEvent.ESCROW, denominationValue, countryCode);
 
                                                 //Skip 7 bytes of note credit
                                                 parameterCounter += 7;
@@ -380,7 +381,7 @@ namespace MELMELIN
                                                 {
                                                     int denominationZeroIndex = sspDev.ResponseData[parameterCounter + 1] - 1;
                                                     noteInEscrow = true;
-                                                    SendCashEvent(CashEvent.ESCROW, currAssign[denominationZeroIndex].Value,
+                                                    SendCashEvent(MELMELIN.CashEvent.ESCROW, currAssign[denominationZeroIndex].Value,
                                                                   currAssign[denominationZeroIndex].CountryCode);
                                                 }
                                             }
@@ -455,7 +456,7 @@ namespace MELMELIN
                                                     {
                                                         fraud_Attempt_Value_CountryCode.Fraud_Attempt_Value = eventValue;
                                                         denominationValue = Convert.ToUInt32(eventValue);
-                                                        SendCashEvent(CashEvent.FRAUD_ATTEMPT, denominationValue, countryCode);
+                                                        SendCashEvent(MELMELIN.CashEvent.FRAUD_ATTEMPT, denominationValue, countryCode);
                                                     }
                                                 }
                                                 catch (Exception e)
@@ -523,11 +524,11 @@ namespace MELMELIN
 
                                             if (fraudAttempt == false)
                                             {
-                                                SendCashEvent(CashEvent.STACKED, 0, ""); // unknown denomination
+                                                SendCashEvent(MELMELIN.CashEvent.STACKED, 0, ""); // unknown denomination
                                             }
                                             else
                                             {
-                                                SendCashEvent(CashEvent.STACKED_FRAUD_ATTEMPT, 0, ""); // unknown denomination
+                                                SendCashEvent(MELMELIN.CashEvent.STACKED_FRAUD_ATTEMPT, 0, ""); // unknown denomination
                                             }
                                         }
                                         else
@@ -539,13 +540,13 @@ namespace MELMELIN
                                             // variant of the stacked event.
                                             if (fraudAttempt == false)
                                             {
-                                                SendCashEvent(CashEvent.STACKED,
+                                                SendCashEvent(MELMELIN.CashEvent.STACKED,
                                                           currAssign[currentDenominationIndexStacking].Value,
                                                           currAssign[currentDenominationIndexStacking].CountryCode);
                                             }
                                             else
                                             {
-                                                SendCashEvent(CashEvent.STACKED_FRAUD_ATTEMPT,
+                                                SendCashEvent(MELMELIN.CashEvent.STACKED_FRAUD_ATTEMPT,
                                                           currAssign[currentDenominationIndexStacking].Value,
                                                           currAssign[currentDenominationIndexStacking].CountryCode);
                                             }
@@ -571,13 +572,13 @@ namespace MELMELIN
 
                                         if (fraudAttempt == false)
                                         {
-                                            SendCashEvent(CashEvent.STORED,
+                                            SendCashEvent(MELMELIN.CashEvent.STORED,
                                                           currAssign[currentDenominationIndexStacking].Value,
                                                           currAssign[currentDenominationIndexStacking].CountryCode);
                                         }
                                         else
                                         {
-                                            SendCashEvent(CashEvent.STORED_FRAUD_ATTEMPT,
+                                            SendCashEvent(MELMELIN.CashEvent.STORED_FRAUD_ATTEMPT,
                                                           currAssign[currentDenominationIndexStacking].Value,
                                                           currAssign[currentDenominationIndexStacking].CountryCode);
                                         }
@@ -653,7 +654,7 @@ namespace MELMELIN
                                         break;
 
                                     case (byte)sspPoll.SSP_POLL_REPLENISH_CASSETTE_FULL:
-                                        SendReplenishEvent(ReplenishEvent.REPLENISH_CASSETTE_FULL, 0);
+                                        SendReplenishEvent(MELMELIN.ReplenishEvent.REPLENISH_CASSETTE_FULL, 0);
                                         setDeviceStatusToIdle = true;
                                         sendOnlyDeviceStatusAndReturn = false;
                                         break;
@@ -665,14 +666,14 @@ namespace MELMELIN
                                         if (replenishCassetteRemoved == false)
                                         {
                                             replenishCassetteRemoved = true;
-                                            SendReplenishEvent(ReplenishEvent.REPLENISH_CASSETTE_REMOVED, 0);
+                                            SendReplenishEvent(MELMELIN.ReplenishEvent.REPLENISH_CASSETTE_REMOVED, 0);
                                             setDeviceStatusToIdle = false;
                                             sendOnlyDeviceStatusAndReturn = true;
                                         }
                                         break;
 
                                     case (byte)sspPoll.SSP_POLL_REPLENISH_CASSETTE_REPLACED:
-                                        SendReplenishEvent(ReplenishEvent.REPLENISH_CASSETTE_REPLACED, 0);
+                                        SendReplenishEvent(MELMELIN.ReplenishEvent.REPLENISH_CASSETTE_REPLACED, 0);
                                         setDeviceStatusToIdle = true;
                                         sendOnlyDeviceStatusAndReturn = false;
                                         replenishCassetteRemoved = false;
@@ -690,12 +691,12 @@ namespace MELMELIN
                                         ssp.LogWrite($"REPLENISH STORED : Channel {channel}");
                                         parameterCounter++;
 
-                                        SendReplenishEvent(ReplenishEvent.REPLENISH_STORED, channel);
+                                        SendReplenishEvent(MELMELIN.ReplenishEvent.REPLENISH_STORED, channel);
 
                                         break;
 
                                     case (byte)sspPoll.SSP_POLL_REPLENISH_STORED_IN_RC_TRAY:
-                                        SendReplenishEvent(ReplenishEvent.REPLENISH_SENT_TO_RC_TRAY, 0);
+                                        SendReplenishEvent(MELMELIN.ReplenishEvent.REPLENISH_SENT_TO_RC_TRAY, 0);
                                         break;
 
                                     // Replenish completion ends the dispenser transaction. It
@@ -730,7 +731,7 @@ namespace MELMELIN
                                             {
                                                 dispensedValue.Value = dispensingValue;
                                                 dispensedValue.CountryCode = dispensingCountryCode;
-                                                SendCashEvent(CashEvent.DISPENSING, dispensedValue.Value, dispensedValue.CountryCode);
+                                                SendCashEvent(MELMELIN.CashEvent.DISPENSING, dispensedValue.Value, dispensedValue.CountryCode);
                                                 // A new dispensing value allows the next bezel-hold
                                                 // event to be reported again.
                                                 note_bezel_already_displayed = false;
@@ -771,13 +772,13 @@ namespace MELMELIN
                                             // note_bezel_already_displayed.
                                             if (note_bezel_already_displayed_first_time == false)
                                             {
-                                                SendCashEvent(CashEvent.NOTE_IN_BEZEL_HOLD, dispensedNoteValue.Value, dispensedNoteValue.CountryCode);
+                                                SendCashEvent(MELMELIN.CashEvent.NOTE_IN_BEZEL_HOLD, dispensedNoteValue.Value, dispensedNoteValue.CountryCode);
                                                 note_bezel_already_displayed = true;
                                                 note_bezel_already_displayed_first_time = true;
                                             }
                                             else if (note_bezel_already_displayed == false)
                                             {
-                                                SendCashEvent(CashEvent.NOTE_IN_BEZEL_HOLD, dispensedNoteValue.Value, dispensedNoteValue.CountryCode);
+                                                SendCashEvent(MELMELIN.CashEvent.NOTE_IN_BEZEL_HOLD, dispensedNoteValue.Value, dispensedNoteValue.CountryCode);
                                                 note_bezel_already_displayed = true;
                                             }
 
@@ -822,7 +823,7 @@ namespace MELMELIN
                                         // the host. All items are still skipped below.
                                         dispensedNoteValue.Value = BitConverter.ToUInt32(sspDev.ResponseData, (int)parameterCounter + 2);
                                         dispensedNoteValue.CountryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)parameterCounter + 6, 3);
-                                        SendCashEvent(CashEvent.DISPENSED, dispensedNoteValue.Value, dispensedNoteValue.CountryCode);
+                                        SendCashEvent(MELMELIN.CashEvent.DISPENSED, dispensedNoteValue.Value, dispensedNoteValue.CountryCode);
 
                                         dispenseState = DispenserTransactionState.COMPLETED;
                                         eventAck = true;
@@ -906,7 +907,7 @@ namespace MELMELIN
                                                 {
                                                     countryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 6, 3);
                                                     denominationValue = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 2);
-                                                    SendCashEvent(CashEvent.ERROR_DURING_PAYOUT, denominationValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.ERROR_DURING_PAYOUT, denominationValue, countryCode);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -954,7 +955,7 @@ namespace MELMELIN
                                                     {
                                                         jammedCurrency = countryCode;
                                                         jammedValue = denominationValue;
-                                                        SendCashEvent(CashEvent.JAMMED, denominationValue, countryCode);
+                                                        SendCashEvent(MELMELIN.CashEvent.JAMMED, denominationValue, countryCode);
                                                     }
                                                 }
                                                 catch (Exception e)
@@ -994,7 +995,7 @@ namespace MELMELIN
                                                 {
                                                     countryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 6, 3);
                                                     denominationValue = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 2);
-                                                    SendCashEvent(CashEvent.HALTED, denominationValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.HALTED, denominationValue, countryCode);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1050,7 +1051,7 @@ namespace MELMELIN
                                             currAssign[denominationIndex].StoredInCashbox++;
                                         }
 
-                                        SendCashEvent(CashEvent.MOVED_TO_CASHBOX, reportedValue, countryCode);
+                                        SendCashEvent(MELMELIN.CashEvent.MOVED_TO_CASHBOX, reportedValue, countryCode);
 
                                         // Skip 7 bytes of data
                                         parameterCounter += 7;
@@ -1073,7 +1074,7 @@ namespace MELMELIN
                                                 // from the front or into the cashbox.
                                                 if (sspDev.ResponseData[parameterCounter] == (byte)sspPoll.SSP_POLL_NOTE_CLEARED_FROM_FRONT)
                                                 {
-                                                    SendCashEvent(CashEvent.NOTE_CLEARED_FROM_FRONT, clearedValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.NOTE_CLEARED_FROM_FRONT, clearedValue, countryCode);
                                                 }
                                                 else
                                                 {
@@ -1088,7 +1089,7 @@ namespace MELMELIN
                                                         currAssign[denominationIndex].StoredInCashbox++;
                                                     }
 
-                                                    SendCashEvent(CashEvent.NOTE_CLEARED_TO_CASHBOX, clearedValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.NOTE_CLEARED_TO_CASHBOX, clearedValue, countryCode);
                                                 }
 
                                                 // Skip 7 bytes of data
@@ -1109,7 +1110,7 @@ namespace MELMELIN
 
                                                 if (sspDev.ResponseData[parameterCounter] == (byte)sspPoll.SSP_POLL_NOTE_CLEARED_FROM_FRONT)
                                                 {
-                                                    SendCashEvent(CashEvent.NOTE_CLEARED_FROM_FRONT, clearedValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.NOTE_CLEARED_FROM_FRONT, clearedValue, countryCode);
                                                 }
                                                 else
                                                 {
@@ -1124,7 +1125,7 @@ namespace MELMELIN
                                                         currAssign[denominationIndex].StoredInCashbox++;
                                                     }
 
-                                                    SendCashEvent(CashEvent.NOTE_CLEARED_TO_CASHBOX, clearedValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.NOTE_CLEARED_TO_CASHBOX, clearedValue, countryCode);
                                                 }
 
                                                 // Skip 1 byte of data
@@ -1170,7 +1171,7 @@ namespace MELMELIN
                                             currAssign[denominationIndex].StoredInCashbox++;
                                         }
 
-                                        SendCashEvent(CashEvent.MOVED_TO_CASHBOX, reportedValue, countryCode);
+                                        SendCashEvent(MELMELIN.CashEvent.MOVED_TO_CASHBOX, reportedValue, countryCode);
 
                                         // Skip 7 bytes of data
                                         parameterCounter += 7;
@@ -1201,7 +1202,7 @@ namespace MELMELIN
                                                 valueDispensed = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 2);
                                                 valueRequested = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 6);
 
-                                                SendCashEvent(CashEvent.INCOMPLETE_PAYOUT, valueDispensed, valueRequested, countryCode);
+                                                SendCashEvent(MELMELIN.CashEvent.INCOMPLETE_PAYOUT, valueDispensed, valueRequested, countryCode);
                                             }
                                             catch (Exception e)
                                             {
@@ -1242,7 +1243,7 @@ namespace MELMELIN
                                                 valueDispensed = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 2);
                                                 valueRequested = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 6);
 
-                                                SendCashEvent(CashEvent.INCOMPLETE_FLOAT, valueDispensed, valueRequested, countryCode);
+                                                SendCashEvent(MELMELIN.CashEvent.INCOMPLETE_FLOAT, valueDispensed, valueRequested, countryCode);
                                             }
                                             catch (Exception e)
                                             {
@@ -1274,7 +1275,7 @@ namespace MELMELIN
                                                     countryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 6, 3);
                                                     denominationValue = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 2);
 
-                                                    SendCashEvent(CashEvent.TIME_OUT, denominationValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.TIME_OUT, denominationValue, countryCode);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1315,7 +1316,7 @@ namespace MELMELIN
                                                     countryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 6, 3);
                                                     denominationValue = BitConverter.ToUInt32(sspDev.ResponseData, (int)stackerItemDataLoopCounter + 2);
 
-                                                    SendCashEvent(CashEvent.VALUE_ADDED, denominationValue, countryCode);
+                                                    SendCashEvent(MELMELIN.CashEvent.VALUE_ADDED, denominationValue, countryCode);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1338,7 +1339,7 @@ namespace MELMELIN
                                             countryCode = Encoding.UTF8.GetString(sspDev.ResponseData, (int)parameterCounter + 5, 3);
                                             denominationValue = BitConverter.ToUInt32(sspDev.ResponseData, (int)parameterCounter + 1);
 
-                                            SendCashEvent(CashEvent.COIN_CREDIT, denominationValue, countryCode);
+                                            SendCashEvent(MELMELIN.CashEvent.COIN_CREDIT, denominationValue, countryCode);
 
                                             GetAllLevels();
 
@@ -1367,7 +1368,7 @@ namespace MELMELIN
                                             {
                                                 calibration_Failed_Value_CountryCode.Calibration_Failed_Value = eventValue;
                                                 eventValue = sspDev.ResponseData[parameterCounter + 1];
-                                                SendCashEvent(CashEvent.CALIBRATION_FAILED, denominationValue, "");
+                                                SendCashEvent(MELMELIN.CashEvent.CALIBRATION_FAILED, denominationValue, "");
                                             }
                                         }
                                         else
@@ -1391,7 +1392,7 @@ namespace MELMELIN
                                                     {
                                                         calibration_Failed_Value_CountryCode.Calibration_Failed_Value = eventValue;
                                                         denominationValue = Convert.ToUInt32(eventValue);
-                                                        SendCashEvent(CashEvent.CALIBRATION_FAILED, denominationValue, countryCode);
+                                                        SendCashEvent(MELMELIN.CashEvent.CALIBRATION_FAILED, denominationValue, countryCode);
                                                     }
                                                 }
                                                 catch (Exception e)
@@ -1634,7 +1635,7 @@ namespace MELMELIN
 
                                         deviceState = DeviceState.BAR_CODE_TICKET_VALIDATED;
                                         noteInEscrow = true;
-                                        SendCashEvent(CashEvent.ESCROW, 0, "");
+                                        SendCashEvent(MELMELIN.CashEvent.ESCROW, 0, "");
                                         setDeviceStatusToIdle = false;
                                         sendOnlyDeviceStatusAndReturn = true;
                                         break;
@@ -1663,8 +1664,8 @@ namespace MELMELIN
                                         // generic event state.
                                         switch (deviceModel)
                                         {
-                                            case DeviceModel.SMART_PAYOUT:
-                                            case DeviceModel.SMART_HOPPER:
+                                            case DeviceModel.SPECTRAL_DEVICE:
+                                            case DeviceModel.SMART_HOPPER_3:
                                             case DeviceModel.SMART_COIN_SYSTEM:
                                                 deviceState = DeviceState.STIRRING;
                                                 break;
@@ -1680,8 +1681,8 @@ namespace MELMELIN
 
                                         switch (deviceModel)
                                         {
-                                            case DeviceModel.SMART_PAYOUT:
-                                            case DeviceModel.SMART_HOPPER:
+                                            case DeviceModel.SPECTRAL_DEVICE:
+                                            case DeviceModel.SMART_HOPPER_3:
                                             case DeviceModel.SMART_COIN_SYSTEM:
                                                 deviceState = DeviceState.STIRRED;
 
@@ -1916,7 +1917,7 @@ namespace MELMELIN
                             {
                                 // On the hopper models an outstanding enable request is sent to
                                 // the coin mech or feeder, not to the validator.
-                                if ((deviceModel == DeviceModel.SMART_HOPPER) || (deviceModel == DeviceModel.SMART_COIN_SYSTEM))
+                                if ((deviceModel == DeviceModel.SMART_HOPPER_3) || (deviceModel == DeviceModel.SMART_COIN_SYSTEM))
                                 {
                                     if (enableState == EnableState.ENABLE_REQUESTED)
                                     {
@@ -1957,7 +1958,7 @@ namespace MELMELIN
                         {
                             if (enableCommand == true)
                             {
-                                if ((deviceModel == DeviceModel.SMART_HOPPER) || (deviceModel == DeviceModel.SMART_COIN_SYSTEM))
+                                if ((deviceModel == DeviceModel.SMART_HOPPER_3) || (deviceModel == DeviceModel.SMART_COIN_SYSTEM))
                                 {
                                     // On hopper models a DISABLED event re-enables the validator.
                                     // An explicit enable request goes to the coin mech or feeder
@@ -1997,7 +1998,7 @@ namespace MELMELIN
 
                             if (disableCommand == true)
                             {
-                                if ((deviceModel == DeviceModel.SMART_HOPPER) || (deviceModel == DeviceModel.SMART_COIN_SYSTEM))
+                                if ((deviceModel == DeviceModel.SMART_HOPPER_3) || (deviceModel == DeviceModel.SMART_COIN_SYSTEM))
                                 {
                                     if (EnableCoinMechOrFeeder(false) == false)
                                     {
@@ -2076,7 +2077,7 @@ namespace MELMELIN
                                             dispenseState = DispenserTransactionState.ERROR;
                                             SendDispenserTransactionEvent(dispenseState);
                                         }
-                                        else if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                                        else if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                                         {
                                             Set_Error_DispenseState_And_Reason();
                                         }
@@ -2126,7 +2127,7 @@ namespace MELMELIN
                                                 dispenseState = DispenserTransactionState.ERROR;
                                                 SendDispenserTransactionEvent(dispenseState);
                                             }
-                                            else if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                                            else if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                                             {
                                                 Set_Error_DispenseState_And_Reason();
                                             }
@@ -2157,14 +2158,14 @@ namespace MELMELIN
                                                 dispenseState = DispenserTransactionState.ERROR;
                                                 SendDispenserTransactionEvent(dispenseState);
                                             }
-                                            else if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                                            else if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                                             {
                                                 dispenserTransactionData.ErrorReason = DispenserTransactionErrorReason.UNKNOWN;
 
                                                 // A "cannot be processed" reply carries a reason
                                                 // byte after the status. Codes 1 to 4 are mapped to
                                                 // specific reasons and other codes stay UNKNOWN.
-                                                if (sspDev.ResponseData[0] == ResponseStatus.SSP_RESPONSE_CMD_CANNOT_BE_PROCESSED)
+                                                if (sspDev.ResponseData[0] == SSP.SSP_RESPONSE_COMMAND_NOT_PROCESSED)
                                                 {
                                                     switch (sspDev.ResponseData[1])
                                                     {
@@ -2205,7 +2206,7 @@ namespace MELMELIN
                                             dispenseState = DispenserTransactionState.ERROR;
                                             SendDispenserTransactionEvent(dispenseState);
                                         }
-                                        else if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                                        else if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                                         {
                                             Set_Error_DispenseState_And_Reason();
                                         }
@@ -2229,11 +2230,11 @@ namespace MELMELIN
                                                 dispenseState = DispenserTransactionState.ERROR;
                                                 SendDispenserTransactionEvent(dispenseState);
                                             }
-                                            else if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                                            else if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                                             {
                                                 dispenserTransactionData.ErrorReason = DispenserTransactionErrorReason.UNKNOWN;
 
-                                                if (sspDev.ResponseData[0] == ResponseStatus.SSP_RESPONSE_CMD_CANNOT_BE_PROCESSED)
+                                                if (sspDev.ResponseData[0] == SSP.SSP_RESPONSE_COMMAND_NOT_PROCESSED)
                                                 {
                                                     switch (sspDev.ResponseData[1])
                                                     {
@@ -2265,13 +2266,13 @@ namespace MELMELIN
                                                 dispenseState = DispenserTransactionState.ERROR;
                                                 SendDispenserTransactionEvent(dispenseState);
                                             }
-                                            else if (sspDev.ResponseData[0] != ResponseStatus.SSP_RESPONSE_OK)
+                                            else if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                                             {
                                                 dispenserTransactionData.ErrorReason = DispenserTransactionErrorReason.UNKNOWN;
 
                                                 switch (sspDev.ResponseData[0])
                                                 {
-                                                    case ResponseStatus.SSP_RESPONSE_CMD_CANNOT_BE_PROCESSED:
+                                                    case SSP.SSP_RESPONSE_COMMAND_NOT_PROCESSED:
 
                                                         switch (sspDev.ResponseData[1])
                                                         {

@@ -201,7 +201,7 @@ namespace MELMELIN
                 var v = SSPCmd.GetFirmwareVersion(sspDev);
                 // Each reply must be read before the next command, because every command reuses
                 // ResponseData. Byte 0 is the status and the payload follows it.
-                if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     firmware = Encoding.UTF8.GetString(sspDev.ResponseData, 1, sspDev.ResponseDataLength - 1);
                     ssp.LogWrite("Firmware: " + firmware);
@@ -212,7 +212,7 @@ namespace MELMELIN
                 }
 
                 v = SSPCmd.GetDatasetVersion(sspDev);
-                if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     dataset = Encoding.UTF8.GetString(sspDev.ResponseData, 1, sspDev.ResponseDataLength - 1);
                     ssp.LogWrite("Dataset: " + dataset);
@@ -226,12 +226,12 @@ namespace MELMELIN
                 // Protocol version 7 is requested before GetSetup. A refusal aborts the whole
                 // read.
                 v = SSPCmd.HostProtocolVersion(sspDev, 7);
-                if (!v || sspDev.ResponseData[0] != SSPDevice.DevicePayload.ResponseStatus.OK)
+                if (!v || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 }
                 v = SSPCmd.GetSetup(sspDev);
-                if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     // Types are reset first so that a failed or unknown setup does not leave an
                     // earlier model in place.
@@ -286,7 +286,7 @@ namespace MELMELIN
                 getChannelInfo();
 
                 v = SSPCmd.GetSerialNumber(sspDev, 0);
-                if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     mainSerialNumber = ParseSerialNumber();
                     ssp.LogWrite("Main Serial number: " + mainSerialNumber);
@@ -300,7 +300,7 @@ namespace MELMELIN
                 {
                     case DeviceModel.NV4000:
                         v = SSPCmd.GetSerialNumber(sspDev, 0x11);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler1SerialNumber = ParseSerialNumber();
                             recycler1SerialNumberValid = true;
@@ -317,7 +317,7 @@ namespace MELMELIN
                         }
 
                         v = SSPCmd.GetSerialNumber(sspDev, 0x12);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler2SerialNumber = ParseSerialNumber();
                             recycler2SerialNumberValid = true;
@@ -331,7 +331,7 @@ namespace MELMELIN
                             
                         }
                         v = SSPCmd.GetSerialNumber(sspDev, 0x13);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler3SerialNumber = ParseSerialNumber();
                             recycler3SerialNumberValid = true;
@@ -345,7 +345,7 @@ namespace MELMELIN
                             
                         }
                         v = SSPCmd.GetSerialNumber(sspDev, 0x14);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler4SerialNumber = ParseSerialNumber();
                             recycler4SerialNumberValid = true;
@@ -359,7 +359,7 @@ namespace MELMELIN
                             
                         }
                         v = SSPCmd.GetSerialNumber(sspDev, 0x15);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             interfaceSerialNumber = ParseSerialNumber();
                             interfaceSerialNumberValid = true;
@@ -373,7 +373,7 @@ namespace MELMELIN
                             
                         }
                         v = SSPCmd.GetSerialNumber(sspDev, 0x16);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             dockSerialNumber = ParseSerialNumber();
                             dockSerialNumberValid = true;
@@ -387,7 +387,7 @@ namespace MELMELIN
                             
                         }
                         v = SSPCmd.GetSerialNumber(sspDev, 0x17);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             replenishmentCassetteSerialNumber = ParseSerialNumber();
                             replenishmentCassetteSerialNumberValid = true;
@@ -401,7 +401,7 @@ namespace MELMELIN
                             
                         }
                         v = SSPCmd.GetSerialNumber(sspDev, 0x10);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             conveyorSerialNumber = ParseSerialNumber();
                             conveyorSerialNumberValid = true;
@@ -418,7 +418,7 @@ namespace MELMELIN
                     case DeviceModel.SMART_COIN_SYSTEM:
                     case DeviceModel.TWIN_SMART_COIN_SYSTEM:
                         v = SSPCmd.GetSerialNumber(sspDev, 1);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             coinFeederSerialNumber = ParseSerialNumber();
                             coinFeederSerialNumberValid = true;
@@ -434,7 +434,7 @@ namespace MELMELIN
                         if (deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM)
                         {
                             v = SSPCmd.GetSerialNumber(sspDev, 2);
-                            if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                            if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                             {
                                 secondaryHopperSerialNumber = ParseSerialNumber();
                                 secondaryHopperSerialNumberValid = true;
@@ -456,7 +456,7 @@ namespace MELMELIN
                             Get_Lifter_Status();
 
                             v = SSPCmd.GetSerialNumber(sspDev, 3);
-                            if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                            if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                             {
                                 coinLifterSerialNumber = ParseSerialNumber();
                                 coinLifterSerialNumberValid = true;
@@ -477,7 +477,7 @@ namespace MELMELIN
                         {
                             Get_Lifter_Status();
                             v = SSPCmd.GetSerialNumber(sspDev, 3);
-                            if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                            if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                             {
                                 coinLifterSerialNumber = ParseSerialNumber();
                                 coinLifterSerialNumberValid = true;
@@ -494,7 +494,7 @@ namespace MELMELIN
                         break;
                     case DeviceModel.SPECTRAL_DEVICE:
                         v = SSPCmd.GetSerialNumber(sspDev, 1);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             payoutModuleSerialNumber = ParseSerialNumber();
                             payoutModuleSerialNumberValid = true;
@@ -509,7 +509,7 @@ namespace MELMELIN
                         }
 
                         v = SSPCmd.GetHeaderCode(sspDev);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             // Only the first header byte is compared. A failed query counts as
                             // false.
@@ -530,7 +530,7 @@ namespace MELMELIN
                         break;
                     case DeviceModel.NOTE_VALIDATOR:
                         v = SSPCmd.GetHeaderCode(sspDev);
-                        if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             if (sspDev.ResponseData[1] == 40 || sspDev.ResponseData[1] == 60)
                             {
@@ -713,7 +713,7 @@ namespace MELMELIN
                         {
                             case DeviceModel.SMART_HOPPER_4:
                                 if (SSPCmd.GetBuildRevision(sspDev, 0x00)
-                                            && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                            && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                 {
                                     mainBuildRevisionString = ParseBuilRevision();
                                 }
@@ -728,7 +728,7 @@ namespace MELMELIN
                                 if (lifterConnected)
                                 {
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x03)
-                                                    && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                                    && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
                                         coinLifterBuildRevisionString = ParseBuilRevision();
                                         ssp.LogWrite("Lifter Revision: " + coinLifterBuildRevisionString);
@@ -743,7 +743,7 @@ namespace MELMELIN
                                 break;
                             default:
                                 if (SSPCmd.GetBuildRevision(sspDev, 0x00)
-                                            && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                            && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                 {
                                     mainBuildRevisionString = ParseBuilRevision();
                                 }
@@ -754,7 +754,7 @@ namespace MELMELIN
                                 }
 
                                 if (SSPCmd.GetBuildRevision(sspDev, 0x01)
-                                            && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                            && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                 {
                                     coinFeederBuildRevisionString = ParseBuilRevision();
                                     ssp.LogWrite("Coin Feeder Build Revision: " + coinFeederBuildRevisionString);
@@ -768,7 +768,7 @@ namespace MELMELIN
                                 if (deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM)
                                 {
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x02)
-                                                    && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                                    && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
                                         seondaryHopperBuildRevisionString = ParseBuilRevision();
                                         ssp.LogWrite("Secondary Hopper Build Revision: " + seondaryHopperBuildRevisionString);
@@ -783,7 +783,7 @@ namespace MELMELIN
                                 if (lifterConnected)
                                 {
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x03)
-                                                    && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                                    && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
                                         coinLifterBuildRevisionString = ParseBuilRevision();
                                         ssp.LogWrite("Lifter Revision: " + coinLifterBuildRevisionString);
@@ -801,7 +801,7 @@ namespace MELMELIN
                     else
                     {
                         if (SSPCmd.GetBuildRevision(sspDev)
-                                        && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                                        && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             // Each entry is three bytes, a module id followed by a little-endian
                             // 16-bit revision, so index advances by 3. Example: bytes 06 2C 01
@@ -894,7 +894,7 @@ namespace MELMELIN
                 try
                 {
                     v = SSPCmd.GetAsciiType(sspDev);
-                    if (v && sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.OK)
+                    if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                     {
                         primaryHopperAsciiTypeString = Encoding.UTF8.GetString(sspDev.ResponseData, 1, 1);
                         // The coin feeder type is read only when the reply has a second type byte.
@@ -915,7 +915,7 @@ namespace MELMELIN
             // The length check guards the read of byte 1. A busy reply is COMMAND_NOT_PROCESSED
             // with reason byte 3.
             if (sspDev.ResponseDataLength > 1 &&
-                sspDev.ResponseData[0] == SSPDevice.DevicePayload.ResponseStatus.COMMAND_NOT_PROCESSED &&
+                sspDev.ResponseData[0] == SSP.SSP_RESPONSE_COMMAND_NOT_PROCESSED &&
                 sspDev.ResponseData[1] == 3)
             {
                 return true;
@@ -936,7 +936,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != SSPDevice.DevicePayload.ResponseStatus.OK)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 }
@@ -1000,7 +1000,7 @@ namespace MELMELIN
                         {
                             return false;
                         }
-                        if (sspDev.ResponseData[0] != SSPDevice.DevicePayload.ResponseStatus.OK)
+                        if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                         {
                             return false;
                         }
@@ -1121,7 +1121,7 @@ namespace MELMELIN
                     {
                         return false;
                     }
-                    if (sspDev.ResponseData[0] != SSPDevice.DevicePayload.ResponseStatus.OK)
+                    if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                     {
                         return false;
                     }

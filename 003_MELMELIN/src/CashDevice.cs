@@ -239,31 +239,12 @@ namespace MELMELIN
         // state of machine
         // Inhibits/Enables
         private UInt32 inhibits;
-        /// <summary>
-        /// Enabling and disabling are two-step transitions (ENABLING and DISABLING) rather than a
-        /// direct OFF/ON switch.
-        /// </summary>
-        enum EnableState { OFF, ENABLING, ON, DISABLING };
         private EnableState enableState;
         private EnableState refillState;
         //######################
         // device state
         public DispenserTransactionState dispenseState { get; private set; }
 
-        // state payoutprivate dispense state variable
-        enum DispenseStatePrivate
-        {
-            IDLE,
-            REQUESTED,
-            WAIT_STATE,
-            HALTED,
-            PAYOUT_IN_PROGRESS,
-            EMPTYING_IN_PROGRESS,
-            ERROR_DURING_PAYOUT,
-            CALIBRATION_FAILED,
-            JAM_RECOVERY,
-            PROTOCOL_2_RECOVERY
-        };
 
         //values to describe response states
         private string otherErrorString;
@@ -289,8 +270,8 @@ namespace MELMELIN
         public event ReplenishEventHandler ReplenishEvent;
         public event DispenserTransactionEventHandler DispenserTransactionEvent;
 
-        public event DownloadStateEventHandler DownloadStateEvent;
-        public event DownloadBlockEventHandler DownloadBlockEvent;
+        public event MELMELIN.Events.DownloadStateEventHandler DownloadStateEvent;
+        public event MELMELIN.Events.DownloadBlockEventHandler DownloadBlockEvent;
 
         public event SetDenominationRouteFinishedEventHandler SetDenominationRouteFinishedEvent;
         public event SmartCurrencyStatusEventHandler SmartCurrencyStatusEvent;

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using MELMELINComms;
-using SSP_SMART;
+using MELMELIN.Comms;
 using System.IO.Ports;
 using System.Net.Sockets;
 using MELMELIN.Events;
@@ -99,7 +98,7 @@ namespace MELMELIN
             uint _ReplenishedValue = ReplenishedValue;
             uint _numReplenishRejectNotes = numReplenishRejectNotes;
 
-            if (ErrorReason != DispenserTransactionErrorReason.None)
+            if (ErrorReason != DispenserTransactionErrorReason.NONE)
             {
                 dataString += "Did not complete : " + ErrorReason.ToString() + " ";
             }
@@ -235,7 +234,7 @@ namespace MELMELIN
             uint _ReplenishedValue = ReplenishedValue;
             uint _numReplenishRejectNotes = numReplenishRejectNotes;
 
-            if (ErrorReason != DispenserTransactionErrorReason.None)
+            if (ErrorReason != DispenserTransactionErrorReason.NONE)
             {
                 dataString += "Did not complete : " + ErrorReason.ToString() + " ";
             }
@@ -458,7 +457,7 @@ namespace MELMELIN
             dispensedValueCountryCodes = DispensedValueCountryCodes;
             ValueCountryCode[] CashboxValueCountryCodes = this.CashboxValueCountryCodes;
             ValueCountryCode[] ReplenishedValueCountryCodes = this.ReplenishedValueCountryCodes;
-            if (ErrorReason != DispenserTransactionErrorReason.None)
+            if (ErrorReason != DispenserTransactionErrorReason.NONE)
             {
                 dataString += "Did not Complete : " + ErrorReason.ToString() + " ";
             }

@@ -1,6 +1,5 @@
 using System;
-using MELMELINComms;
-using SSP_SMART;
+using MELMELIN.Comms;
 using System.IO.Ports;
 using System.Net.Sockets;
 using MELMELIN.Events;

@@ -55,4 +55,6 @@ public enum DeviceError
     /// There may be a problem starting the device. Power cycle or reset device.
     /// </summary>
     STARTUP_ERROR,
+    HOPPER_PAYOUT_TIMEOUT,
+    HOPPER_PAYOUT_MOTOR_NOT_DETECTED,
 }

@@ -21,4 +21,6 @@ public enum DeviceModel
     /// </summary>
     TWIN_SMART_COIN_SYSTEM,
     SMART_CURRENCY_SYSTEM,
+    ST3000,
+    NOTE_FLOAT,
 }

@@ -117,4 +117,6 @@ public enum DeviceState
     PROCESS_EVENT,
     PROCESS_EVENT_END,
     JAMMED,
+    COIN_MECH_ERROR,
+    TUBE_JAM,
 }

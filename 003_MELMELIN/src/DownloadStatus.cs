@@ -1,5 +1,4 @@
-using MELMELINComms;
-using SSP_SMART;
+using MELMELIN.Comms;
 using System.IO.Ports;
 using System.Net.Sockets;
 using MELMELIN.Events;

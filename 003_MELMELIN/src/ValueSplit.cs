@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using MELMELINComms;
-using SSP_SMART;
+using MELMELIN.Comms;
 using System.IO.Ports;
 using System.Net.Sockets;
 using MELMELIN.Events;

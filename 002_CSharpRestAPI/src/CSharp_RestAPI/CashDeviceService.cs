@@ -139,7 +139,7 @@ namespace CSharp_RestAPI
             _statusQueue.Enqueue(deviceId, response);
 
             // Check for cashbox event and auto-accept flag
-            if (e.EventType == CashEvent.CASHBOX && GetAutoAccept(deviceId))
+            if (e.EventType == CashEvent.ESCROW && GetAutoAccept(deviceId))
             {
                 // Retrieve the device and call AcceptFromEscrow
                 var cashDevice = GetCashDevice(deviceId);

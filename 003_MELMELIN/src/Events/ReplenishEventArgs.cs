@@ -29,7 +29,7 @@ namespace MELMELIN.Events
         public override string ToString()
         {
             string output = $"Replenish Event : {EventType}";
-            if (EventType == ReplenishEvent.STORED)
+            if (EventType == ReplenishEvent.REPLENISH_STORED)
             {
                 output += $", Channel : {StoredChannel}";
             }

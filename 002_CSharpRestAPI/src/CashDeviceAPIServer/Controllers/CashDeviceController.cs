@@ -610,7 +610,7 @@ namespace CashDeviceAPIServer.Controllers
                 var initialQueueLength = statusQueue.GetAllItems(deviceID).OfType<DispenserTransactionEventResponse>().Count();
                 var result = payoutOperation();
 
-                if (result != DispenseTransactionRequestResult.SUCCESS)
+                if (result != DispenseTransactionRequestResult.OK)
                 {
                     LogHttpResponse(400, $"Failed to initiate {dispenseType} operation: {result}");
                     return BadRequest(new { Error = "ERROR", Reason = result.ToString() });
@@ -618,12 +618,12 @@ namespace CashDeviceAPIServer.Controllers
 
                 var transactionResult = WaitForNewDispenserTransaction(deviceID, initialQueueLength, TimeSpan.FromSeconds(120));
 
-                if (transactionResult.transactionFinalState == DispenserTransactionState.TRANSACTION_FINISHED_SUCCESSFULLY)
+                if (transactionResult.transactionFinalState == DispenserTransactionState.COMPLETED)
                 {
                     LogHttpResponse(200, $"{dispenseType}" + " completed successfully.");
                     return Ok(new { Status = "COMPLETED" });
                 }
-                else if (transactionResult.transactionFinalState == DispenserTransactionState.TRANSACTION_FINISHED_WITH_ERRORS)
+                else if (transactionResult.transactionFinalState == DispenserTransactionState.ERROR)
                 {
                     LogHttpResponse(400, $"Failed to dispense - {transactionResult.transactionData?.ErrorReason}.");
                     return BadRequest(new { Error = "ERROR", Reason = transactionResult.transactionData?.ErrorReason.ToString() });
@@ -661,15 +661,15 @@ namespace CashDeviceAPIServer.Controllers
                     var newItem = currentQueue.Last();
                     transactionData = newItem.Data;
 
-                    if (newItem.State == DispenserTransactionState.TRANSACTION_FINISHED_SUCCESSFULLY ||
-                        newItem.State == DispenserTransactionState.TRANSACTION_FINISHED_WITH_ERRORS)
+                    if (newItem.State == DispenserTransactionState.COMPLETED ||
+                        newItem.State == DispenserTransactionState.ERROR)
                     {
                         return (newItem.State, transactionData);
                     }
                 }
             }
 
-            return (DispenserTransactionState.NO_TRANSACTION_COMMANDS_RECEIVED_FROM_HOST, transactionData);
+            return (DispenserTransactionState.IN_PROGRESS, transactionData);
         }
 
 
@@ -699,7 +699,7 @@ namespace CashDeviceAPIServer.Controllers
             {
                 // Open the device with the provided parameters.
                 var openStatus = cashDevice.Open(request.ComPort, request.SspAddress, DeviceModel.SPECTRAL_DEVICE, request.EncKey, request.LogFilePath, false);
-                if (openStatus != CashSystemOpenResult.NO_ERRORS_DETECTED)
+                if (openStatus != CashSystemOpenResult.OK)
                 {
                     string errorMessage = "Failed to open device.";
                     LogHttpResponse(400, errorMessage);
@@ -811,7 +811,7 @@ namespace CashDeviceAPIServer.Controllers
         // Method to parse device information for .SPECTRAL_DEVICE, .SMART_PAYOUT models
         private static void ParseDeviceInfoSpectralPayout(CashDevice cashDevice, OpenConnectionResult response)
         {
-            if (cashDevice.deviceModel == DeviceModel.SMART_PAYOUT)
+            if (cashDevice.deviceModel == DeviceModel.SPECTRAL_DEVICE)
             {
                 response.ValidatorSerialNumber = cashDevice.mainSerialNumber.ToString();
                 response.PayoutModuleSerialNumber = cashDevice.payoutModuleSerialNumber.ToString();
@@ -976,7 +976,7 @@ namespace CashDeviceAPIServer.Controllers
                     var deviceRoute = (DenominationRoute)routeInfo.Route;
                     var routeResult = cashDevice.SetDenominationRoute(valueCountryCode, deviceRoute);
 
-                    if (routeResult != SetDenominationRouteRequestResult.PARAMETERS_LOADED_SUCCESSFULLY)
+                    if (routeResult != SetDenominationRouteRequestResult.OK)
                     {
                         routesResult.AppendLine($"FAILED: Set route for {valueCountryCode.Value} {valueCountryCode.CountryCode} to {deviceRoute}.");
                     }
@@ -1018,10 +1018,10 @@ namespace CashDeviceAPIServer.Controllers
         private static bool IsCoinDevice(DeviceModel deviceModel)
         {
             // If you need to check multiple device models is coin device or not.
-            return deviceModel == DeviceModel.SMART_HOPPER ||
+            return deviceModel == DeviceModel.SMART_HOPPER_4 ||
                    deviceModel == DeviceModel.NOTE_FLOAT ||
                    deviceModel == DeviceModel.SMART_COIN_SYSTEM ||
-                   deviceModel == DeviceModel.DUAL_COIN;
+                   deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM;
         }
 
         // Method to perform coin-specific operations
@@ -1029,7 +1029,7 @@ namespace CashDeviceAPIServer.Controllers
         {
             // Check for specific device models that include hoppers and coin feeders
             if (cashDevice.deviceModel == DeviceModel.SMART_COIN_SYSTEM ||
-                cashDevice.deviceModel == DeviceModel.DUAL_COIN)
+                cashDevice.deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM)
             {
                 response.PrimaryHopperSerialNumber = cashDevice.mainSerialNumber.ToString();
                 response.CoinFeederSerialNumber = cashDevice.coinFeederSerialNumber.ToString();
@@ -1039,7 +1039,7 @@ namespace CashDeviceAPIServer.Controllers
             }
 
             // Devices with secondary hoppers
-            if (cashDevice.deviceModel == DeviceModel.DUAL_COIN)
+            if (cashDevice.deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM)
             {
                 response.SecondaryHopperBuildRevision = cashDevice.seondaryHopperBuildRevisionString;
                 response.SecondaryHopperSerialNumber = cashDevice.secondaryHopperSerialNumber.ToString();
@@ -1137,7 +1137,7 @@ namespace CashDeviceAPIServer.Controllers
                 var setCashBoxPayoutLimitResultBuilder = new StringBuilder();
                 setCashBoxPayoutLimitResultBuilder.AppendLine("Cashbox Payout Limit: ");
                 var cashBoxPayoutLimitResult = cashDevice.SetCashboxPayoutLimit(request.SetCashBoxPayoutLimit);
-                if (cashBoxPayoutLimitResult == DispenseTransactionRequestResult.SUCCESS)
+                if (cashBoxPayoutLimitResult == DispenseTransactionRequestResult.OK)
                 {
                     var currencyAssignments = cashDevice.currencyAssignment;
                     for (int i = 0; i < currencyAssignments.Length; i++)
@@ -1228,7 +1228,7 @@ namespace CashDeviceAPIServer.Controllers
             // Delay 500ms to give device chance to respond
             await Task.Delay(500);
 
-            return commandResponse == SetSorterRouteRequestResult.PARAMETERS_LOADED_SUCCESSFULLY
+            return commandResponse == SetSorterRouteRequestResult.OK
                 ? $"SUCCESS: Set feeder route for {denomination.Denomination} to {routeToString}."
                 : $"FAILED: Set feeder route for {denomination.Denomination} to {routeToString}.";
         }
@@ -1614,19 +1614,19 @@ namespace CashDeviceAPIServer.Controllers
                 var result = device.SetCashboxPayoutLimit(noteCounts);
                 switch (result)
                 {
-                    case DispenseTransactionRequestResult.SUCCESS:
+                    case DispenseTransactionRequestResult.OK:
                         LogHttpResponse(200, "Cashbox payout limit set successfully.");
                         return Ok($"{deviceID}: Cashbox payout limit set successfully.");
 
-                    case DispenseTransactionRequestResult.REJECTED_CANT_DISPENSE_IN_CURRENT_MODE:
+                    case DispenseTransactionRequestResult.NOT_SUPPORTED:
                         LogHttpResponse(400, "Setting cashbox payout limit is not supported on this device model.");
                         return BadRequest("Setting cashbox payout limit is not supported on this device model.");
 
-                    case DispenseTransactionRequestResult.REJECTED_NON_ZERO_PAYOUT_AMOUNT:
+                    case DispenseTransactionRequestResult.BUSY:
                         LogHttpResponse(409, "Device is busy.");
                         return Conflict("Device is busy.");
 
-                    case DispenseTransactionRequestResult.REJECTED_OTHER_ERROR:
+                    case DispenseTransactionRequestResult.INVALID_INPUT:
                         LogHttpResponse(400, "Invalid input for setting cashbox payout limit.");
                         return BadRequest("Invalid input for setting cashbox payout limit.");
 
@@ -2426,7 +2426,7 @@ namespace CashDeviceAPIServer.Controllers
             {
                 // Execute the Replenish command
                 var result = device.Replenish(NumberToReplenish);
-                if (result == DispenseTransactionRequestResult.SUCCESS)
+                if (result == DispenseTransactionRequestResult.OK)
                 {
                     LogHttpResponse(200, "Replenishment completed successfully.");
                     return Ok("Replenishment completed successfully.");
@@ -3405,7 +3405,7 @@ namespace CashDeviceAPIServer.Controllers
             {
 
                 var result = device.SetDenominationRouteSingleCurrency(request.Value, request.Route);
-                if (result != SetDenominationRouteRequestResult.PARAMETERS_LOADED_SUCCESSFULLY)
+                if (result != SetDenominationRouteRequestResult.OK)
                 {
                     LogHttpResponse(400, $"Failed to set single currency denomination route. Reason: {result}");
                     return BadRequest($"Failed to set single currency denomination route. Reason: {result}");
@@ -3528,7 +3528,7 @@ namespace CashDeviceAPIServer.Controllers
             {
                 var valueCountryCode = new ValueCountryCode { Value = request.Value, CountryCode = request.CountryCode };
                 var result = device.SetSorterRoute(valueCountryCode, request.SorterRoute);
-                if (result != SetSorterRouteRequestResult.PARAMETERS_LOADED_SUCCESSFULLY)
+                if (result != SetSorterRouteRequestResult.OK)
                 {
                     LogHttpResponse(400, $"Failed to set sorter route: {result}");
                     return BadRequest($"Failed to set sorter route: {result}");
@@ -4083,7 +4083,7 @@ namespace CashDeviceAPIServer.Controllers
             {
                 var denomination = new ValueCountryCode { Value = request.Value, CountryCode = request.CountryCode };
                 var result = device.SetDenominationRoute(denomination, request.Route);
-                if (result != SetDenominationRouteRequestResult.PARAMETERS_LOADED_SUCCESSFULLY)
+                if (result != SetDenominationRouteRequestResult.OK)
                 {
                     LogHttpResponse(400, $"Failed to set {denomination} route to {request.Route}.");
                     return BadRequest($"Failed to set {denomination} route to {request.Route}.");

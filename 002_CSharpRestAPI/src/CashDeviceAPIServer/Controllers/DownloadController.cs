@@ -147,7 +147,7 @@ namespace CashDeviceAPIServer.Controllers
                 State = state.ToString(),
                 CurrentDownloadBlock = currentDownloadBlock,
                 TotalDownloadBlock = totalDownloadBlocks,
-                Success = state == DownloadState.Complete
+                Success = state == DownloadState.COMPLETE
             };
 
             return progress;

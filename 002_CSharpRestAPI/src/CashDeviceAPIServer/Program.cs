@@ -1,0 +1,42 @@
+using System.Text;
+using CSharp_RestAPI;
+using CashDeviceAPIServer.Controllers;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
+
+var builder = WebApplication.CreateBuilder(args);
+
+// The request models mark their optional members without '?', so they are not implicitly required
+builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
+
+// Open devices, their event queues and the download status outlive a request
+builder.Services.AddSingleton<IUserService, UserService>();
+builder.Services.AddSingleton<IDeviceStatusQueueService, DeviceStatusQueueService>();
+builder.Services.AddSingleton<ICashDeviceService, CashDeviceService>();
+builder.Services.AddSingleton<DownloadService>();
+builder.Services.AddSingleton<DownloadStatusManager>();
+
+// Validates the tokens that UsersController.Authenticate writes
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+    .AddJwtBearer(options =>
+    {
+        options.TokenValidationParameters = new TokenValidationParameters
+        {
+            ValidateIssuer = true,
+            ValidateAudience = true,
+            ValidateLifetime = true,
+            ValidateIssuerSigningKey = true,
+            ValidIssuer = builder.Configuration["Jwt:Issuer"],
+            ValidAudience = builder.Configuration["Jwt:Issuer"],
+            IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(builder.Configuration["Jwt:Key"]!))
+        };
+    });
+builder.Services.AddAuthorization();
+
+var app = builder.Build();
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+
+app.Run();
