@@ -1950,7 +1950,7 @@ namespace MELMELIN.Comms
 			string str = "";
 
 			string packetLog = "\n" + log.GetTimeStamp(timeStamp);
-			packetLog += " Port:" + comPort.PortName + " ";
+			packetLog += " Port:" + comPort?.PortName + " ";
 			packetLog += $"Address:{ssp_data.SSPAddress} ";
 			packetLog += dirTx ? "=> " : "<= ";
 
@@ -1995,7 +1995,7 @@ namespace MELMELIN.Comms
 			// encrypted
 			string packetLog = "\n" + aDateTimeStr;
 
-			packetLog += " Port:" + comPort.PortName + " ";
+			packetLog += " Port:" + comPort?.PortName + " ";
 			packetLog += $"Address:{ssp_data.SSPAddress} ";
 			string dir = dirTx ? "=> " : "<= ";
 			packetLog += dir;
@@ -2019,7 +2019,7 @@ namespace MELMELIN.Comms
 			// unencrypted
 			packetLog += aDateTimeStr;
 
-			packetLog += " Port:" + comPort.PortName + " ";
+			packetLog += " Port:" + comPort?.PortName + " ";
 			packetLog += $"Address:{ssp_data.SSPAddress} {dir}";
 
 			packetLog += BitConverter.ToString(unencryptedRawData, 0, unencryptedRawDataLength);
@@ -2154,7 +2154,7 @@ namespace MELMELIN.Comms
 
 		private bool WritePort()
 		{
-			if (comPort.IsOpen)
+			if (comPort != null && comPort.IsOpen)
 			{
 				try
 				{

@@ -110,6 +110,7 @@ namespace CashDeviceTests
             string port = TempPath("ssp");
             using var ssp = new SSP(TempPath("ssp-log"));
             SSPDevice dev = ssp.AddDevice();
+            Assert.Equal(SendCommandResult.PORT_ERROR, Send(dev, 0x11));
 
             // Open fails where nothing is linked, as CashDevice.Open meets it
             Assert.False(ssp.OpenComPort(port, 9600));
