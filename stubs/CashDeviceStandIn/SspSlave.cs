@@ -280,7 +280,7 @@ namespace CashDeviceStandIn
         }
 
         // CRC-16, seed 0xFFFF, polynomial 0x8005
-        private static ushort Crc16(byte[] data, int offset, int length)
+        internal static ushort Crc16(byte[] data, int offset, int length)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < length; i++)

@@ -17,6 +17,7 @@ namespace CashDeviceStandIn
 
         public Device Device { get; private set; } = null!;
         public SspSlave Link { get; private set; } = null!;
+        public FirmwareDownload Download { get; private set; } = null!;
 
         // Opens a pseudo-terminal, links its slave at portPath (replacing what is there) and
         // answers the host on it until Stop
@@ -24,7 +25,8 @@ namespace CashDeviceStandIn
         {
             Device = new Device(unitType);
             pty = new Pty();
-            Link = new SspSlave(address, fixedKey, Device.Handle, pty.Write);
+            Download = new FirmwareDownload(Device.Handle, pty.Write);
+            Link = new SspSlave(address, fixedKey, Download.Handle, pty.Write);
             File.Delete(portPath);
             File.CreateSymbolicLink(portPath, pty.SlavePath);
             this.portPath = portPath;
@@ -60,7 +62,15 @@ namespace CashDeviceStandIn
                 int n = pty!.Read(buffer, 100);
                 for (int i = 0; i < n; i++)
                 {
-                    Link.Receive(buffer[i]);
+                    // The legacy firmware download sends raw bytes after its header
+                    if (Download.Raw)
+                    {
+                        Download.Receive(buffer[i]);
+                    }
+                    else
+                    {
+                        Link.Receive(buffer[i]);
+                    }
                 }
             }
         }

@@ -54,7 +54,7 @@ namespace CashDeviceAPIServer.Controllers
                 var result = downloadService.Ssp.DownloadFirmware(request.ComPort, downloadService.SspDev,
                     request.DownloadFileName, request.IgnoreFileChecksum, request.PacketDownload, request.BaudRate,
                     (sender, e) => {
-                        statusManager.UpdateStatus(e.State);
+                        statusManager.UpdateStatus(e.State, downloadService.SspDev.DownloadStatus.CurrentDownloadBlock);
                     },
                     (sender, e) =>
                     {
@@ -69,6 +69,9 @@ namespace CashDeviceAPIServer.Controllers
                     Trace.WriteLine($"<------ {DateTime.Now} Status Code: 500 Response: Failed to initiate download.");
                     return StatusCode(500, "Failed to initiate download.");
                 }
+
+                // The status shows this download from now on, not the end of the one before
+                statusManager.UpdateStatus(downloadService.SspDev.DownloadStatus.State, 0, downloadService.SspDev.DownloadStatus.TotalDownloadBlocks);
 
                 // Still initiating, check progress with status endpoint
                 Trace.WriteLine($"<------ {DateTime.Now} Status Code: 200 Response: Download initiated. Check progress with /GetDownloadStatus.");
