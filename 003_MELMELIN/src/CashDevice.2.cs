@@ -319,6 +319,7 @@ namespace MELMELIN
                 switch (deviceModel) {
                     case DeviceModel.SMART_HOPPER_3: // SMART Hopper XT, NV10usb - all models
                     case DeviceModel.ST3000:
+                    case DeviceModel.SMART_COIN_SYSTEM:
                         if (enabled) {
                             if (!SSPCmd.EnableCoinMechOrFeeder(sspDev)) {
                                 return false;

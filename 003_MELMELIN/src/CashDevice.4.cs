@@ -986,6 +986,7 @@ namespace MELMELIN
                                     case (byte)sspPoll.SSP_POLL_HALTED:
                                         {
                                             dispenserTransactionData.ErrorReason = DispenserTransactionErrorReason.HALTED;
+                                            dispenseState = DispenserTransactionState.ERROR;
                                             numberOfDispensedItems = sspDev.ResponseData[parameterCounter + 1];
                                             stackerItemDataLoopCounter = parameterCounter;
 

@@ -19,6 +19,9 @@ namespace CashDeviceStandIn
         // Coin mech or feeder enabled (49)
         public bool CoinMechEnabled { get; set; } = true;
 
+        // Channel numbers of the coins the coin mech inhibits (40), apart from the inhibit mask
+        public HashSet<int> CoinMechInhibits { get; } = new();
+
         // Twin coin system mode (2A): 0 normal, 1 twin, 2 twin single, 3 balanced
         public byte TwinMode { get; set; }
 
@@ -166,8 +169,7 @@ namespace CashDeviceStandIn
             return Ok();
         }
 
-        // 40 en value(2) country(3): the coin mech accepts (en 1) or inhibits (en 0) that coin,
-        // which sets or clears its channel's bit in the inhibit mask
+        // 40 en value(2) country(3): the coin mech accepts (en 1) or inhibits (en 0) that coin
         private byte[] SetCoinMechInhibit(byte[] c)
         {
             if (!IsCoinType)
@@ -183,8 +185,14 @@ namespace CashDeviceStandIn
             {
                 return new[] { RESPONSE_PARAMETER_OUT_OF_RANGE };
             }
-            uint bit = 1u << (coin.Number - 1);
-            InhibitMask = c[1] == 1 ? InhibitMask | bit : InhibitMask & ~bit;
+            if (c[1] == 1)
+            {
+                CoinMechInhibits.Remove(coin.Number);
+            }
+            else
+            {
+                CoinMechInhibits.Add(coin.Number);
+            }
             return Ok();
         }
 
@@ -229,7 +237,11 @@ namespace CashDeviceStandIn
             {
                 return new[] { RESPONSE_COMMAND_NOT_KNOWN };
             }
-            Channel? coin = c.Length == 8 ? ReadItem(c, 1) : null;
+            if (c.Length != 8)
+            {
+                return new[] { RESPONSE_WRONG_NO_PARAMETERS };
+            }
+            Channel? coin = ReadItem(c, 1);
             if (coin == null)
             {
                 return new[] { RESPONSE_PARAMETER_OUT_OF_RANGE };
@@ -244,7 +256,11 @@ namespace CashDeviceStandIn
             {
                 return new[] { RESPONSE_COMMAND_NOT_KNOWN };
             }
-            Channel? coin = c.Length == 9 ? ReadItem(c, 1) : null;
+            if (c.Length != 9)
+            {
+                return new[] { RESPONSE_WRONG_NO_PARAMETERS };
+            }
+            Channel? coin = ReadItem(c, 1);
             if (coin == null || c[8] > 1)
             {
                 return new[] { RESPONSE_PARAMETER_OUT_OF_RANGE };

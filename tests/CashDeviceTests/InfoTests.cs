@@ -33,7 +33,13 @@ namespace CashDeviceTests
         [Fact]
         public async Task DeviceInformationComesFromTheUnit()
         {
-            using var device = await Device.Open(6, new { EnableAcceptor = true, EnableAutoAcceptEscrow = true });
+            using var device = await Device.Open(6, new
+            {
+                EnableAcceptor = true,
+                EnableAutoAcceptEscrow = true,
+                EnablePayout = true,
+                SetRoutes = new[] { new { Denomination = "1000 EUR", Route = 1 } },
+            });
             var unit = device.StandIn.Device;
             lock (unit.Sync)
             {
@@ -48,9 +54,16 @@ namespace CashDeviceTests
             Assert.Contains("ExtendedDataset = EUR00042.", (await device.Get("ExtendedGetDatasetVersion")).Body);
             Assert.Contains("Reg0 = 07, Reg1 = 02", (await device.Get("GetGlobalErrorCode")).Body);
 
-            // One note taken, one handed back
+            // One note stacked, one stored and paid out, one handed back
+            for (int i = 0; i < 50 && !RoutedToStore(unit, 1); i++)
+            {
+                await Task.Delay(100);
+            }
+            unit.InsertNote(1);
+            await device.WaitForStatus("STACKED", "500");
             unit.InsertNote(2);
-            await device.WaitForStatus("STACKED", "2000");
+            await device.WaitForStatus("STORED", "1000");
+            Assert.Equal(200, (await device.Post("DispenseValue", new { Value = 1000, CountryCode = "EUR" })).Status);
             Assert.Equal(200, (await device.Post("SetAutoAccept", false)).Status);
             unit.InsertNote(1);
             await device.WaitForStatus("ESCROW", "500");
@@ -58,7 +71,7 @@ namespace CashDeviceTests
             await device.WaitForStatus("REJECTED");
 
             string counters = (await device.Get("GetCounters")).Body;
-            Assert.Contains("Stacked: 1\n", counters);
+            Assert.Contains("Stacked: 1\nStored: 1\nDispensed: 1\n", counters);
             Assert.Contains("Rejected: 1\n", counters);
             Assert.Contains("Host Reject", (await device.Get("GetLastRejectCode")).Body);
         }
@@ -150,6 +163,14 @@ namespace CashDeviceTests
             Assert.Equal(200, (await device.Post("SetRealTimeClock", new { Byte1 = 3, Byte2 = 7, Byte3 = 24, Byte4 = 9, Byte5 = 15, Byte6 = 30 })).Status);
             Assert.Equal(400, (await device.Post("SetRealTimeClock", new { Byte1 = 31, Byte2 = 2, Byte3 = 24, Byte4 = 9, Byte5 = 15, Byte6 = 30 })).Status);
             Assert.Contains("3 July 2024", (await device.Get("GetRealTimeClock")).Body);
+        }
+
+        private static bool RoutedToStore(CashDeviceStandIn.Device unit, int channel)
+        {
+            lock (unit.Sync)
+            {
+                return unit.Channels[channel].RoutedToStore;
+            }
         }
 
         private static string ReadShared(string path)
