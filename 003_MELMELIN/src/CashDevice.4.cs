@@ -224,6 +224,9 @@ namespace MELMELIN
             {
                 // PollWithAck returns the status byte followed by zero or more events. Each event
                 // is a one-byte code followed by data of a fixed or counted length.
+                // lockHost is taken before the poll and kept until its reply is parsed below, so
+                // a host call cannot overwrite the command or the reply in between.
+                Monitor.Enter(lockHost);
                 if (SSPCmd.PollWithAck(sspDev) == true)
                 {
                     // By default the cycle waits a full poll period at the end. A command that
@@ -274,6 +277,9 @@ namespace MELMELIN
 
                     lock (lockHost)
                     {
+                        // This lock now holds lockHost, so the hold taken before the poll is let go.
+                        Monitor.Exit(lockHost);
+
                         // The host's accept decision applies to one escrow hold only, so it is
                         // cleared on every normal poll.
                         acceptFromEscrow = false;
@@ -2455,6 +2461,7 @@ namespace MELMELIN
                 {
                     // A failed poll is treated as loss of communication, and none of the state
                     // above is changed.
+                    Monitor.Exit(lockHost);
                     retState = SystemSMstate.COMMS_LOST;
                 }
             }

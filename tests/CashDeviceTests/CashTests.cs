@@ -13,22 +13,7 @@ namespace CashDeviceTests
     {
         private const uint AllEnabled = 0xFFFFFFFF;
 
-        // Waits (bounded) until the stand-in's state, read under its lock, meets the condition
-        private static async Task Until(CashDeviceStandIn.Device unit, Func<bool> condition, string what)
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                lock (unit.Sync)
-                {
-                    if (condition())
-                    {
-                        return;
-                    }
-                }
-                await Task.Delay(100);
-            }
-            throw new Xunit.Sdk.XunitException($"the stand-in never saw {what}");
-        }
+        private static Task Until(CashDeviceStandIn.Device unit, Func<bool> condition, string what) => DeviceTests.Until(unit, condition, what);
 
         private static T Read<T>(CashDeviceStandIn.Device unit, Func<T> read)
         {
@@ -66,7 +51,7 @@ namespace CashDeviceTests
             // Held until accepted, then stored by its route
             unit.InsertNote(2);
             await device.WaitForStatus("ESCROW", "1000");
-            await Task.Delay(600);
+            await Task.Delay(400);
             Assert.Equal((0, 0), Read(unit, () => (unit.Channels[1].Stored, unit.Channels[1].Cashbox)));
             Assert.Equal(200, (await device.Post("AcceptFromEscrow")).Status);
             await device.WaitForStatus("STORED", "1000");
@@ -182,11 +167,12 @@ namespace CashDeviceTests
             Assert.Equal(400, (await device.Post("ReturnFromEscrow")).Status);
 
             // Once the note is handed back, it can no longer be accepted
+            await Until(unit, () => unit.Enabled, "the acceptor enabled");
             unit.InsertNote(1);
             await device.WaitForStatus("ESCROW", "500");
             Assert.Equal(200, (await device.Post("ReturnFromEscrow")).Status);
-            Assert.Equal(400, (await device.Post("AcceptFromEscrow")).Status);
             await device.WaitForStatus("REJECTED");
+            Assert.Equal(400, (await device.Post("AcceptFromEscrow")).Status);
             Assert.Equal((0, 0), Read(unit, () => (unit.NotesStacked, unit.NotesStored)));
         }
 

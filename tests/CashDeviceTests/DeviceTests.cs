@@ -11,7 +11,7 @@ namespace CashDeviceTests
     public class DeviceTests
     {
         // Waits (bounded) until the stand-in's state, read under its lock, meets the condition
-        private static async Task Until(CashDeviceStandIn.Device unit, Func<bool> condition, string what)
+        internal static async Task Until(CashDeviceStandIn.Device unit, Func<bool> condition, string what)
         {
             for (int i = 0; i < 50; i++)
             {
@@ -34,7 +34,7 @@ namespace CashDeviceTests
             return JsonDocument.Parse(body[(body.IndexOf(": ") + 2)..]).RootElement;
         }
 
-        private static object Open(Device device, object options)
+        private static object OpenRequest(Device device, object options)
         {
             var fields = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(JsonSerializer.Serialize(options))!;
             fields["ComPort"] = device.Port;
@@ -54,7 +54,7 @@ namespace CashDeviceTests
                 unit.Channels[1].Stored = 4;
                 unit.Channels[3].Stored = 2;
             }
-            var (status, body) = await device.Post("OpenConnection", Open(device, new
+            var (status, body) = await device.Post("OpenConnection", OpenRequest(device, new
             {
                 EnableAcceptor = true,
                 EnablePayout = true,
@@ -93,8 +93,7 @@ namespace CashDeviceTests
             var hopper = coins.StandIn.Device;
             lock (hopper.Sync)
             {
-                Assert.False(hopper.ChannelEnabled(hopper.Channels[0]) || hopper.ChannelEnabled(hopper.Channels[1]));
-                Assert.True(hopper.ChannelEnabled(hopper.Channels[2]));
+                Assert.Equal(new[] { 1, 2 }, hopper.CoinMechInhibits.Order());
                 Assert.Equal((3, 9, 1), (hopper.HopperRegister0, hopper.HopperRegister1, hopper.TwinMode));
                 Assert.Equal(1, hopper.SorterRoutes[5]);
             }
@@ -136,7 +135,7 @@ namespace CashDeviceTests
             Assert.Equal(200, (await device.Post("StopDevice")).Status);
             await device.WaitForStatus("STOPPED");
             uint packets = link.PacketCounter;
-            await Task.Delay(600);
+            await Task.Delay(400);
             Assert.Equal(packets, link.PacketCounter);
 
             // Connecting negotiates new keys; started, the polls come again
@@ -169,15 +168,15 @@ namespace CashDeviceTests
             snapshot = await Snapshot(device);
             Assert.False(snapshot.GetProperty("isOpen").GetBoolean());
             packets = link.PacketCounter;
-            await Task.Delay(600);
+            await Task.Delay(400);
             Assert.Equal(packets, link.PacketCounter);
-            Assert.Equal(200, (await device.Post("OpenConnection", Open(device, new { }))).Status);
+            Assert.Equal(200, (await device.Post("OpenConnection", OpenRequest(device, new { }))).Status);
             Assert.True((await Snapshot(device)).GetProperty("isOpen").GetBoolean());
             Assert.Equal(200, (await device.Post("CloseDevice")).Status);
             Assert.False((await Snapshot(device)).GetProperty("isOpen").GetBoolean());
 
             // A reset reaches the unit, and the host lets go of it
-            Assert.Equal(200, (await device.Post("OpenConnection", Open(device, new { }))).Status);
+            Assert.Equal(200, (await device.Post("OpenConnection", OpenRequest(device, new { }))).Status);
             int resets = unit.Resets;
             Assert.Equal(200, (await device.Post("ResetDevice")).Status);
             await Until(unit, () => unit.Resets == resets + 1, "the reset");

@@ -667,6 +667,9 @@ namespace CashDeviceAPIServer.Controllers
                         return (newItem.State, transactionData);
                     }
                 }
+
+                // Waits a little between looks, so the wait does not take a core from the device thread
+                System.Threading.Thread.Sleep(20);
             }
 
             return (DispenserTransactionState.IN_PROGRESS, transactionData);
