@@ -74,6 +74,17 @@ namespace CashDeviceTests
             return ((int)reply.StatusCode, await reply.Content.ReadAsStringAsync());
         }
 
+        // A GET whose arguments go in the body, as some endpoints take them
+        public async Task<(int Status, string Body)> GetWithBody(string endpoint, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, $"/api/CashDevice/{endpoint}?deviceID={Uri.EscapeDataString(DeviceID)}")
+            {
+                Content = JsonContent.Create(body),
+            };
+            var reply = await Server.Client.SendAsync(request);
+            return ((int)reply.StatusCode, await reply.Content.ReadAsStringAsync());
+        }
+
         public async Task<(int Status, string Body)> Post(string endpoint, object? body = null, string query = "")
         {
             var reply = await Server.Client.PostAsJsonAsync($"/api/CashDevice/{endpoint}?deviceID={Uri.EscapeDataString(DeviceID)}{query}", body ?? new { });

@@ -23,16 +23,6 @@ namespace CashDeviceTests
             }
         }
 
-        // GetStoredValue is a GET that takes its country in the body
-        private static async Task<(int Status, string Body)> GetWithBody(Device device, string endpoint, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"/api/CashDevice/{endpoint}?deviceID={Uri.EscapeDataString(device.DeviceID)}")
-            {
-                Content = JsonContent.Create(body),
-            };
-            var reply = await Server.Client.SendAsync(request);
-            return ((int)reply.StatusCode, await reply.Content.ReadAsStringAsync());
-        }
 
         private static async Task<int[]> Stored(Device device)
         {
@@ -120,8 +110,8 @@ namespace CashDeviceTests
             }
 
             Assert.Equal(new[] { 3, 0, 2, 0 }, await Stored(device));
-            Assert.Equal("{\"countryCode\":\"EUR\",\"storedValue\":5500}", (await GetWithBody(device, "GetStoredValue", "EUR")).Body);
-            Assert.Equal("{\"countryCode\":\"GBP\",\"storedValue\":0}", (await GetWithBody(device, "GetStoredValue", "GBP")).Body);
+            Assert.Equal("{\"countryCode\":\"EUR\",\"storedValue\":5500}", (await device.GetWithBody("GetStoredValue", "EUR")).Body);
+            Assert.Equal("{\"countryCode\":\"GBP\",\"storedValue\":0}", (await device.GetWithBody("GetStoredValue", "GBP")).Body);
 
             var channels = JsonDocument.Parse((await device.Get("GetCurrencyAssignment")).Body).RootElement.EnumerateArray().ToList();
             Assert.Equal(unit.Channels.Select(c => (c.Number, c.Value, c.Country)),

@@ -10,16 +10,6 @@ namespace CashDeviceTests
     // Jobs 14 and 15: coin handling and barcode tickets
     public class CoinAndBarcodeTests
     {
-        // GetCoinAcceptance is a GET that takes its device byte in the body
-        private static async Task<(int Status, string Body)> GetWithBody(Device device, string endpoint, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"/api/CashDevice/{endpoint}?deviceID={Uri.EscapeDataString(device.DeviceID)}")
-            {
-                Content = JsonContent.Create(body),
-            };
-            var reply = await Server.Client.SendAsync(request);
-            return ((int)reply.StatusCode, await reply.Content.ReadAsStringAsync());
-        }
 
         // Waits (bounded) until the stand-in's state holds
         private static void Until(Func<bool> condition)
@@ -56,7 +46,7 @@ namespace CashDeviceTests
             Assert.Equal(200, (await device.Post("CoinStirWithMode", new { Seconds = 1, ModeByte = 3 })).Status);
             Assert.Contains("STIRRING", await device.WaitForStatus("STIRRED"));
 
-            Assert.Contains("CoinAcceptanceDevice0 = 01 00 00 00 00 00 00 00 64", (await GetWithBody(device, "GetCoinAcceptance", 0)).Body);
+            Assert.Contains("CoinAcceptanceDevice0 = 01 00 00 00 00 00 00 00 64", (await device.GetWithBody("GetCoinAcceptance", 0)).Body);
 
             lock (unit.Sync)
             {

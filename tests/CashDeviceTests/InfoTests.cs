@@ -11,16 +11,6 @@ namespace CashDeviceTests
     // key options
     public class InfoTests
     {
-        // The service information endpoints are GETs that take their arguments in the body
-        private static async Task<(int Status, string Body)> GetWithBody(Device device, string endpoint, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"/api/CashDevice/{endpoint}?deviceID={Uri.EscapeDataString(device.DeviceID)}")
-            {
-                Content = JsonContent.Create(body),
-            };
-            var reply = await Server.Client.SendAsync(request);
-            return ((int)reply.StatusCode, await reply.Content.ReadAsStringAsync());
-        }
 
         private static object MaintenanceReset(string weekAndYear) => new
         {
@@ -86,15 +76,15 @@ namespace CashDeviceTests
                 unit.NotesStacked = 3;
             }
 
-            Assert.Contains("Notes Since Maintenance Reset: 3\n", (await GetWithBody(device, "GetServiceInformation", 1)).Body);
-            Assert.Contains("Total cycles: 3\r\n", (await GetWithBody(device, "GetServiceInformationForModule", new { Module = 5, SubCommand = 0 })).Body);
-            Assert.Contains("Service Level 1 is required. : 49997\r\n", (await GetWithBody(device, "GetServiceInformationForModule", new { Module = 0, SubCommand = 1 })).Body);
+            Assert.Contains("Notes Since Maintenance Reset: 3\n", (await device.GetWithBody("GetServiceInformation", 1)).Body);
+            Assert.Contains("Total cycles: 3\r\n", (await device.GetWithBody("GetServiceInformationForModule", new { Module = 5, SubCommand = 0 })).Body);
+            Assert.Contains("Service Level 1 is required. : 49997\r\n", (await device.GetWithBody("GetServiceInformationForModule", new { Module = 0, SubCommand = 1 })).Body);
 
             Assert.Equal(200, (await device.Post("SetServiceInformationMaintenanceReset", MaintenanceReset("2625"))).Status);
-            string notes = (await GetWithBody(device, "GetServiceInformation", 1)).Body;
+            string notes = (await device.GetWithBody("GetServiceInformation", 1)).Body;
             Assert.Contains("Notes Since Maintenance Reset: 0\n", notes);
             Assert.Contains("Notes Since Power On: 3\n", notes);
-            Assert.Contains("32 36 32 35", (await GetWithBody(device, "GetServiceInformation", 0)).Body);
+            Assert.Contains("32 36 32 35", (await device.GetWithBody("GetServiceInformation", 0)).Body);
         }
 
         [Fact]
@@ -156,8 +146,8 @@ namespace CashDeviceTests
             // Week 99 and a non-digit are refused; the date stays as it was
             Assert.Equal(400, (await device.Post("SetServiceInformationMaintenanceReset", MaintenanceReset("9925"))).Status);
             Assert.Equal(400, (await device.Post("SetServiceInformationMaintenanceReset", MaintenanceReset("1A25"))).Status);
-            Assert.Contains("30 30 30 30", (await GetWithBody(device, "GetServiceInformation", 0)).Body);
-            Assert.Equal(400, (await GetWithBody(device, "GetServiceInformation", 9)).Status);
+            Assert.Contains("30 30 30 30", (await device.GetWithBody("GetServiceInformation", 0)).Body);
+            Assert.Equal(400, (await device.GetWithBody("GetServiceInformation", 9)).Status);
 
             // 31 February does not exist
             Assert.Equal(200, (await device.Post("SetRealTimeClock", new { Byte1 = 3, Byte2 = 7, Byte3 = 24, Byte4 = 9, Byte5 = 15, Byte6 = 30 })).Status);
