@@ -19,9 +19,6 @@ namespace CashDeviceStandIn
         private const byte PROG_RAM = 0x03;
         private const byte PROG_RAM_PACKET = 0x07;
 
-        private const byte OK = 0xF0;
-        private const byte WRONG_NO_PARAMETERS = 0xF3;
-        private const byte PARAMETER_OUT_OF_RANGE = 0xF4;
         private const byte CHECKSUM_ERROR = 0xF7;
         private const byte FAIL = 0xF8;
         private const byte HEADER_FAIL = 0xF9;
@@ -87,7 +84,7 @@ namespace CashDeviceStandIn
                 }
                 SetHeader(command);
                 step = Step.RawRam;
-                return new[] { OK };
+                return new[] { Device.RESPONSE_OK };
             }
             switch (command[0])
             {
@@ -179,7 +176,7 @@ namespace CashDeviceStandIn
         {
             if (c.Length != 2)
             {
-                return new[] { WRONG_NO_PARAMETERS };
+                return new[] { Device.RESPONSE_WRONG_NO_PARAMETERS };
             }
             received.Clear();
             raw.Clear();
@@ -188,13 +185,13 @@ namespace CashDeviceStandIn
             {
                 case PROG_RAM_PACKET:
                     step = Step.PacketHeader;
-                    return new[] { OK };
+                    return new[] { Device.RESPONSE_OK };
                 case PROG_RAM:
                     step = Step.LegacyHeader;
-                    return new[] { OK, (byte)(BlockSize & 0xFF), (byte)(BlockSize >> 8) };
+                    return new[] { Device.RESPONSE_OK, (byte)(BlockSize & 0xFF), (byte)(BlockSize >> 8) };
                 default:
                     step = Step.None;
-                    return new[] { PARAMETER_OUT_OF_RANGE };
+                    return new[] { Device.RESPONSE_PARAMETER_OUT_OF_RANGE };
             }
         }
 
@@ -204,7 +201,7 @@ namespace CashDeviceStandIn
         {
             if (c.Length < 7)
             {
-                return Fail(WRONG_NO_PARAMETERS);
+                return Fail(Device.RESPONSE_WRONG_NO_PARAMETERS);
             }
             uint block = (uint)((c[1] << 24) | (c[2] << 16) | (c[3] << 8) | c[4]);
             byte line = c[5];
@@ -230,7 +227,7 @@ namespace CashDeviceStandIn
                 {
                     return Fail(HEADER_FAIL);
                 }
-                return new[] { OK };
+                return new[] { Device.RESPONSE_OK };
             }
 
             // RAM lines are counted straight through (block = count >> 8, line = count & FF);
@@ -255,7 +252,7 @@ namespace CashDeviceStandIn
             }
             if (block != expectedBlock || line != expectedLine || data.Length != Math.Min(LINE_LENGTH, end - received.Count))
             {
-                return Fail(PARAMETER_OUT_OF_RANGE);
+                return Fail(Device.RESPONSE_PARAMETER_OUT_OF_RANGE);
             }
             received.AddRange(data);
             lines++;
@@ -264,7 +261,7 @@ namespace CashDeviceStandIn
                 lines = 0;
                 step = step == Step.PacketRam ? Step.PacketHeaderAgain : Step.PacketDone;
             }
-            return new[] { OK };
+            return new[] { Device.RESPONSE_OK };
         }
 
         // Lengths from the header (most significant byte first): RAM file at 7, firmware at 17

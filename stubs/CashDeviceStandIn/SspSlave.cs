@@ -20,9 +20,6 @@ namespace CashDeviceStandIn
         private const byte CMD_SET_MODULUS = 0x4B;
         private const byte CMD_REQUEST_KEY_EXCHANGE = 0x4C;
 
-        private const byte OK = 0xF0;
-        private const byte WRONG_NO_PARAMETERS = 0xF3;
-        private const byte CANNOT_BE_PROCESSED = 0xF5;
 
         private readonly byte address;
         private readonly ulong fixedKey;
@@ -163,36 +160,36 @@ namespace CashDeviceStandIn
             switch (command[0])
             {
                 case CMD_SYNC:
-                    return new[] { OK };
+                    return new[] { Device.RESPONSE_OK };
                 case CMD_SET_GENERATOR:
                     if (command.Length != 9)
                     {
-                        return new[] { WRONG_NO_PARAMETERS };
+                        return new[] { Device.RESPONSE_WRONG_NO_PARAMETERS };
                     }
                     generator = BitConverter.ToUInt64(command, 1);
-                    return new[] { OK };
+                    return new[] { Device.RESPONSE_OK };
                 case CMD_SET_MODULUS:
                     if (command.Length != 9)
                     {
-                        return new[] { WRONG_NO_PARAMETERS };
+                        return new[] { Device.RESPONSE_WRONG_NO_PARAMETERS };
                     }
                     modulus = BitConverter.ToUInt64(command, 1);
-                    return new[] { OK };
+                    return new[] { Device.RESPONSE_OK };
                 case CMD_REQUEST_KEY_EXCHANGE:
                     if (command.Length != 9)
                     {
-                        return new[] { WRONG_NO_PARAMETERS };
+                        return new[] { Device.RESPONSE_WRONG_NO_PARAMETERS };
                     }
                     if (generator == 0 || modulus == 0)
                     {
-                        return new[] { CANNOT_BE_PROCESSED };
+                        return new[] { Device.RESPONSE_COMMAND_CANNOT_BE_PROCESSED };
                     }
                     ulong hostInter = BitConverter.ToUInt64(command, 1);
                     ulong slaveRandom = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8));
                     ulong slaveInter = PowMod(generator, slaveRandom, modulus);
                     pendingKey = PowMod(hostInter, slaveRandom, modulus);
                     byte[] reply = new byte[9];
-                    reply[0] = OK;
+                    reply[0] = Device.RESPONSE_OK;
                     BitConverter.GetBytes(slaveInter).CopyTo(reply, 1);
                     return reply;
                 default:
