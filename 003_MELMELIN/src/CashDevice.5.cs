@@ -574,8 +574,8 @@ namespace MELMELIN
                 dispenserTransactionData.IsMultiCurrency = isMultiCurrency;
 
                 
-                // This model returns before the null check and the per-channel counters are
-                // allocated, and it is always marked multi-currency.
+                // This model's channel table and per-channel counters are made from its datasets
+                // in UpdateChannelInfo_SmartCurrencySystem; it is always marked multi-currency.
                 if(deviceModel == DeviceModel.SMART_CURRENCY_SYSTEM)
                 {
                     unit_info_retrieved = true;

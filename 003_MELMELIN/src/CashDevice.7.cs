@@ -1036,6 +1036,11 @@ namespace MELMELIN
                     // When no channel is found, currAssign is not replaced and keeps its earlier
                     // contents.
                     currAssign = new Denomination[number_of_channels];
+                    // The transaction data shares the new table, with one counter per channel
+                    dispenserTransactionData.currencyAssignment = currAssign;
+                    dispenserTransactionData.denominationsPaidOut = new uint[currAssign.Length];
+                    dispenserTransactionData.denominationsToCashbox = new uint[currAssign.Length];
+                    dispenserTransactionData.denominationsReplenished = new uint[currAssign.Length];
                     enabledDatasetResult = 1;
                 }
 

@@ -135,6 +135,16 @@ namespace CashDeviceTests
             Assert.Equal(new[] { 0, 0, 4 - (int)(paid / 2000), 0 }, await Stored(device));
         }
 
+        // The smart currency system builds its channel table from its datasets after start-up
+        [Fact]
+        public async Task SmartCurrencySystemPaysOut()
+        {
+            using var device = await Device.Open(12, new { EnableAcceptor = true, EnablePayout = true });
+            await Fill(device, (500, 3), (1000, 2));
+            Completed(await Pay(device, "DispenseValue", new { Value = 1500, CountryCode = "EUR" }));
+            Assert.Equal(new[] { 2, 1, 0, 0 }, await Stored(device));
+        }
+
         [Fact]
         public async Task EmptyingAndRefillingMoveTheStoredCash()
         {
