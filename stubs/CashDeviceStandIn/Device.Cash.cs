@@ -86,13 +86,14 @@ namespace CashDeviceStandIn
         }
 
         // A coin of that channel (1-based) arrives: credited and stored (or sent to the cashbox
-        // by its route), or returned (false) while the unit is disabled or the channel inhibited
+        // by its route), or returned (false) while the unit or its coin mech is disabled, or the
+        // channel or the coin mech inhibits the coin
         public bool InsertCoin(int channel)
         {
             lock (Sync)
             {
                 Channel coin = ChannelOrThrow(channel);
-                if (!Enabled || !ChannelEnabled(coin))
+                if (!Enabled || !CoinMechEnabled || !ChannelEnabled(coin) || CoinMechInhibits.Contains(coin.Number))
                 {
                     return false;
                 }

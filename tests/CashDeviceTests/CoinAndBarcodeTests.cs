@@ -35,7 +35,7 @@ namespace CashDeviceTests
             Assert.Equal("Successfully set coin mech inhibits.", device.Opened.GetProperty("coinMechInhibits").GetString());
             Assert.Equal(0xA1, unit.HopperRegister0);
             Until(() => unit.Enabled);
-            Assert.Equal(new[] { 1 }, unit.CoinMechInhibits);
+            Assert.False(unit.InsertCoin(1));
             Assert.True(unit.InsertCoin(2));
 
             Assert.Equal(200, (await device.Post("SetHopperOptions", new { Reg0 = 0x12, Reg1 = 0x34 })).Status);
@@ -58,9 +58,9 @@ namespace CashDeviceTests
             Assert.Contains("LifterConnected = True, LifterOptoClear = True, LifterJammed = True", (await device.Get("GetLifterStatus")).Body);
 
             Assert.Equal(200, (await device.Post("EnableCoinMechOrFeeder", false)).Status);
-            Assert.False(unit.CoinMechEnabled);
+            Assert.False(unit.InsertCoin(2));
             Assert.Equal(200, (await device.Post("EnableCoinMechOrFeeder", true)).Status);
-            Assert.True(unit.CoinMechEnabled);
+            Assert.True(unit.InsertCoin(2));
 
             Assert.Contains("NoPayinCount = 7", (await device.Post("SetNoPayinCount", 7)).Body);
             Assert.Equal(7, unit.NoPayinCount);
