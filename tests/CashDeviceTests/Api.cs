@@ -15,19 +15,6 @@ using Xunit;
 
 namespace CashDeviceTests
 {
-    public static class TestProcess
-    {
-        // The test runner keeps two pool threads blocked for its own use, which on two cores is
-        // the whole pool's minimum; the host's serial port replies arrive on pool threads, so
-        // they would wait for the pool to grow past the transport's timeout
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void GrowThreadPool()
-        {
-            ThreadPool.GetMinThreads(out int workers, out int ports);
-            ThreadPool.SetMinThreads(workers + 8, ports);
-        }
-    }
-
     // The real Program, started once for all tests, and a client signed in as the seeded admin
     public static class Server
     {

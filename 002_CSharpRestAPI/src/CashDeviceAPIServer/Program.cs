@@ -4,6 +4,12 @@ using CashDeviceAPIServer.Controllers;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 
+// The serial port's replies arrive on pool threads while requests hold pool threads waiting for
+// the device; on two cores the minimum is two, and a reply would wait for the pool to grow past
+// the transport's timeout
+ThreadPool.GetMinThreads(out int workers, out int ports);
+ThreadPool.SetMinThreads(workers + 8, ports);
+
 var builder = WebApplication.CreateBuilder(args);
 
 // The request models mark their optional members without '?', so they are not implicitly required
