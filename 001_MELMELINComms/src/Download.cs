@@ -796,9 +796,11 @@ namespace MELMELIN.Comms
 			// Any WMI failure counts as not direct USB, so the port is closed and reopened as
 			// normal.
 			try {
-				ManagementObjectSearcher moSearch = new ManagementObjectSearcher("root\\CIMV2", "Select * from Win32_PnPEntity");
+				using ManagementObjectSearcher moSearch = new ManagementObjectSearcher("root\\CIMV2", "Select * from Win32_PnPEntity");
+				using ManagementObjectCollection results = moSearch.Get();
 		
-				foreach (ManagementObject mo in moSearch.Get()) {		
+				foreach (ManagementObject mo in results) {		
+					using (mo)
 					if (mo.Properties["Name"].Value != null) {
 						// Port names are matched in the form "(COMx)" inside the device name,
 						// which avoids COM1 matching COM10.

@@ -180,6 +180,7 @@ namespace MELMELIN.Comms
                     catch (System.Exception)
                     {
                     }
+                    isLogFileOpen = false;
                 }
             } // end of lock
         }

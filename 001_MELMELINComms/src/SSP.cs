@@ -170,10 +170,15 @@ namespace MELMELIN.Comms
 		#region Public Methods
 
 		/// <summary>
-		/// Flushes and closes the log.
+		/// Closes the port if it is still open, then flushes and closes the log.
 		/// </summary>
 		public void Dispose()
 		{
+			// A port still open is closed, which also ends its read loop
+			if (IsOpen)
+			{
+				CloseComPort(false);
+			}
 			IdenticalPacketsLogLast();
 			log.Flush();
 			log.Close();
@@ -1523,13 +1528,13 @@ namespace MELMELIN.Comms
 							for (c = 0; c < noOfDevices; c++)
 							{
 								j++;
-								int value = packetData[startLoop + j + c];
+								int value = packetData[startLoop + j];
 
-								value += packetData[startLoop + j + 1 + c] << 8;
-								value += packetData[startLoop + j + 2 + c] << 16;
-								value += packetData[startLoop + j + 3 + c] << 24;
+								value += packetData[startLoop + j + 1] << 8;
+								value += packetData[startLoop + j + 2] << 16;
+								value += packetData[startLoop + j + 3] << 24;
 
-								currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 4 + c), 3);
+								currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 4), 3);
 
 								stringBuilder.Append(" " + value.ToString() + " " + currency);
 								j += 6;
@@ -1620,13 +1625,13 @@ namespace MELMELIN.Comms
 							for (c = 0; c < noOfDevices; c++)
 							{
 								j++;
-								int value = packetData[startLoop + j + c];
+								int value = packetData[startLoop + j];
 
-								value += packetData[startLoop + j + 1 + c] << 8;
-								value += packetData[startLoop + j + 2 + c] << 16;
-								value += packetData[startLoop + j + 3 + c] << 24;
+								value += packetData[startLoop + j + 1] << 8;
+								value += packetData[startLoop + j + 2] << 16;
+								value += packetData[startLoop + j + 3] << 24;
 
-								currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 4 + c), 3);
+								currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 4), 3);
 
 								stringBuilder.Append(" " + value.ToString() + " " + currency);
 								j += 6;
@@ -1739,13 +1744,13 @@ namespace MELMELIN.Comms
 								for (c = 0; c < noOfDevices; c++)
 								{
 									j++;
-									int channel = packetData[startLoop + j + c];
+									int channel = packetData[startLoop + j];
 
-									channel += packetData[startLoop + j + 1 + c] << 8;
-									channel += packetData[startLoop + j + 2 + c] << 16;
-									channel += packetData[startLoop + j + 3 + c] << 24;
+									channel += packetData[startLoop + j + 1] << 8;
+									channel += packetData[startLoop + j + 2] << 16;
+									channel += packetData[startLoop + j + 3] << 24;
 
-									currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 4 + c), 3);
+									currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 4), 3);
 
 									stringBuilder.Append(" " + channel.ToString() + " " + currency);
 									j += 6;
@@ -1807,19 +1812,19 @@ namespace MELMELIN.Comms
 							for (; c < noOfDevices; c++)
 							{
 								j++;
-								int actual_value = packetData[startLoop + j + c];
+								int actual_value = packetData[startLoop + j];
 
-								actual_value += packetData[startLoop + j + 1 + c] << 8;
-								actual_value += packetData[startLoop + j + 2 + c] << 16;
-								actual_value += packetData[startLoop + j + 3 + c] << 24;
+								actual_value += packetData[startLoop + j + 1] << 8;
+								actual_value += packetData[startLoop + j + 2] << 16;
+								actual_value += packetData[startLoop + j + 3] << 24;
 
-								int requested_value = packetData[startLoop + j + 4 + c];
+								int requested_value = packetData[startLoop + j + 4];
 
-								requested_value += packetData[startLoop + j + 5 + c] << 8;
-								requested_value += packetData[startLoop + j + 6 + c] << 16;
-								requested_value += packetData[startLoop + j + 7 + c] << 24;
+								requested_value += packetData[startLoop + j + 5] << 8;
+								requested_value += packetData[startLoop + j + 6] << 16;
+								requested_value += packetData[startLoop + j + 7] << 24;
 
-								currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 8 + c), 3);
+								currency = Encoding.UTF8.GetString(packetData, (startLoop + j + 8), 3);
 
 								stringBuilder.Append($" {payinPayout} {actual_value} {currency} {type} {requested_value} {currency}");
 								j += 10;
@@ -2246,10 +2251,16 @@ namespace MELMELIN.Comms
 				}
 				catch(Exception e)
 				{
-					ComPortReadAsync();
 					IdenticalPacketsLogLast();
 					AddToLogFile($"ComPort read Failed (BeginRead) - {e.Message.Replace("\n","").Replace("\r","")}");
+					// Retried once: a BeginRead that fails again leaves reading stopped, with
+					// comPortReadError set, until the port is opened again
+					bool retry = !comPortReadError;
 					comPortReadError = true;
+					if (retry)
+					{
+						ComPortReadAsync();
+					}
 				}
 			}	
 		}
