@@ -171,22 +171,22 @@ namespace MELMELIN
                     statusString += "Not supported ";
                     retVal = SetDenominationRouteRequestResult.NOT_SUPPORTED;
                 }
-            }
 
-            // broken out into two statements for clarity
-            // second statement deals with SetDenominationRouteRequestResult.OK so we can tell if and why the request failed later
-            this.ssp.LogWrite("Host - set route request " +
-                (retVal == SetDenominationRouteRequestResult.OK ? currAssign[index].ToString() : statusString) +
-                " - to " + route.ToString() + " - " + retVal.ToString());
+                // broken out into two statements for clarity
+                // second statement deals with SetDenominationRouteRequestResult.OK so we can tell if and why the request failed later
+                this.ssp.LogWrite("Host - set route request " +
+                    (retVal == SetDenominationRouteRequestResult.OK ? currAssign[index].ToString() : statusString) +
+                    " - to " + route.ToString() + " - " + retVal.ToString());
 
-            // The three request fields and the flag are written here without holding lockHost,
-            // unlike in the ValueCountryCode overload.
-            if (retVal == SetDenominationRouteRequestResult.OK)
-            {
-                this.hostSetDenominationRouteRequest = true;
-                this.hostSetRouteRequestIndex = index;
-                this.hostSetRouteRequestRoute = route;
-                this.sendCommandToDevice_Event.Set();
+                // The three request fields and the flag are written under lockHost, as in the
+                // ValueCountryCode overload, so a second call sees the flag and returns BUSY.
+                if (retVal == SetDenominationRouteRequestResult.OK)
+                {
+                    this.hostSetDenominationRouteRequest = true;
+                    this.hostSetRouteRequestIndex = index;
+                    this.hostSetRouteRequestRoute = route;
+                    this.sendCommandToDevice_Event.Set();
+                }
             }
 
             return retVal;
@@ -528,20 +528,23 @@ namespace MELMELIN
         /// <returns>true when complete</returns>
         public Boolean KeyExchangelimit32bit()
         {
+            Boolean retVal = false;
+
             lock (this.lockHost)
             {
-                // The Sync result is ignored and true is always returned. EncryptionStatus becomes
-                // true only when key negotiation succeeds.
+                // The Sync result is ignored; true is returned only when key negotiation
+                // succeeds, which is also when EncryptionStatus becomes true.
                 SSPCmd.Sync(sspDev);
 
                 this.sspDev.SetKeyExchangeLimit32bit(true);
                 if (this.sspDev.NegotiateKeys())
                 {
                     this.sspDev.EncryptionStatus = true;
+                    retVal = true;
                 }
             }
 
-            return true;
+            return retVal;
         }
         #endregion
 

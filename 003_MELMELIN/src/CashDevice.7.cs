@@ -170,6 +170,12 @@ namespace MELMELIN
                         return SetSorterRouteRequestResult.INVALID_INPUT;
                     }
 
+                    if (sorterRoute > 1)
+                    {
+                        ssp.LogWrite($"Invalid sorter route: {sorterRoute} ");
+                        return SetSorterRouteRequestResult.INVALID_INPUT;
+                    }
+
                     //refresh sorter route
                     if (!SSPCmd.SetSorterRoute(sspDev,
                                                currAssign[index].ValueCountryCode.Value,
@@ -181,9 +187,7 @@ namespace MELMELIN
                         return SetSorterRouteRequestResult.FAILED;
                     }
 
-                    // The route is sent to the device before this switch runs. A value other than
-                    // 0 or 1 has already been sent when INVALID_INPUT is returned, and only the
-                    // local record stays unchanged.
+                    // A value other than 0 or 1 was refused above, before it reached the device.
                     switch (sorterRoute)
                     {
                         case 0:

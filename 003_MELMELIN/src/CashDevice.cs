@@ -421,6 +421,7 @@ namespace MELMELIN
                 if (!this.ssp.OpenComPort(comPort, 9600))
                 {
                     this.ssp.LogWrite("CashSystem.Open - failed - com port error");
+                    this.ssp.Dispose();
                     return CashSystemOpenResult.PORT_ERROR;
                 }
 
@@ -854,8 +855,8 @@ namespace MELMELIN
                     return DispenseTransactionRequestResult.CANNOT_PAY_EXACT_AMOUNT;
                 }
 
-                // The caller's object is kept by reference.
-                dispenseRequestValue = valueCountryCode;
+                // A copy is kept, so a later request never writes into the caller's object.
+                dispenseRequestValue = (ValueCountryCode)valueCountryCode.Clone();
 
                 dispensedValue.CountryCode = valueCountryCode.CountryCode;
 

@@ -57,15 +57,14 @@ namespace MELMELIN
             else
             {
                 CashDeviceModule cdm = (CashDeviceModule)obj;
-                // When ValueCountryCode is null, the module is never equal to anything, including
-                // a module that is otherwise identical.
+                // object.Equals treats two modules with no denomination as equal.
                 return (moduleType == cdm.moduleType) &&
                         (Attached == cdm.Attached) &&
                         (OutOfService == cdm.OutOfService) &&
                         (IncompatibleCurrency == cdm.IncompatibleCurrency) &&
                         (RequiresEmptying == cdm.RequiresEmptying) &&
                         (Full == cdm.Full) &&
-                        (ValueCountryCode != null) && ValueCountryCode.Equals(cdm.ValueCountryCode) &&
+                        object.Equals(ValueCountryCode, cdm.ValueCountryCode) &&
                         (Stored == cdm.Stored);
             }
         }
@@ -77,12 +76,12 @@ namespace MELMELIN
         public override int GetHashCode()
         {
             // IncompatibleCurrency is left out, which still keeps equal objects hashing equally.
-            // The call throws when ValueCountryCode is null.
+            // A module with no denomination hashes it as 0.
             return ((((((unchecked(17 * 23) + this.moduleType.GetHashCode()) * 23 +
                  this.Attached.GetHashCode()) * 23 +
                  this.OutOfService.GetHashCode()) * 23 +
                  this.RequiresEmptying.GetHashCode()) * 23 + this.Full.GetHashCode()) * 23 +
-                 this.ValueCountryCode.GetHashCode()) * 23 + this.Stored.GetHashCode();
+                 (this.ValueCountryCode?.GetHashCode() ?? 0)) * 23 + this.Stored.GetHashCode();
         }
 
         public virtual object Clone()

@@ -329,6 +329,17 @@ namespace MELMELIN
                             commaNeeded = true;
                         }
                     }
+                    // As in ToString, unknown notes left in the tray are reported here.
+                    if (UnknownNotesToTray > 0)
+                    {
+                        if (commaNeeded)
+                        {
+                            dataString += ", ";    // Only separate entries by comma
+                        }
+
+                        dataString += UnknownNotesToTray.ToString() + " x unknown";
+                        commaNeeded = true;
+                    }
                 }
                 dataString += "]";
 

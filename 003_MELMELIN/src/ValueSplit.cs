@@ -167,9 +167,9 @@ namespace MELMELIN
                                 }
                             }
 
-                            // If no back-off inside the limit works, the search ends at or past
-                            // the limit and the split is left unchanged.
-                            if (RemainderToSplitAmount < maxDenomLimit && RemainderToSplitAmount <= currAssign[i].Split)
+                            // If no back-off inside the limit works, the search ends past the
+                            // limit or the split, and the split is left unchanged.
+                            if (RemainderToSplitAmount <= maxDenomLimit && RemainderToSplitAmount <= currAssign[i].Split)
                             {
                                 currAssign[i].Split -= RemainderToSplitAmount;
                             }
@@ -198,7 +198,7 @@ namespace MELMELIN
             for (; loopCounter < currAssign.Length - 1; loopCounter++)
             {
                 //if the denomination is one we are dealing with
-                if ((String.Compare(currAssign[loopCounter].CountryCode, countryCode) == 0) && (String.Compare(currAssign[loopCounter + 1].CountryCode, countryCode) != 0))
+                if ((String.Compare(currAssign[loopCounter].CountryCode, countryCode) == 0) && (String.Compare(currAssign[loopCounter + 1].CountryCode, countryCode) == 0))
                 {
                     uint recValPreviousDenom = currAssign[(int)loopCounter + 1].Value;
                     uint recValDenom = currAssign[(int)loopCounter].Value;

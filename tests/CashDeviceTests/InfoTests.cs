@@ -163,7 +163,7 @@ namespace CashDeviceTests
             }
         }
 
-        private static string ReadShared(string path)
+        internal static string ReadShared(string path)
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             return new StreamReader(stream).ReadToEnd();

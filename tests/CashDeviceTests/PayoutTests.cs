@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -170,9 +171,14 @@ namespace CashDeviceTests
                 Assert.Equal(new[] { 2, 5, 1, 1 }, Read(unit, () => unit.Channels.Select(c => (int)c.Cashbox).ToArray()));
             }
 
-            using (var device = await Device.Open(18, new { EnableAcceptor = true, EnablePayout = true }))
+            string log = Path.Combine(Path.GetTempPath(), $"ssp-log-{Guid.NewGuid():N}.log");
+            using (var device = await Device.Open(18, new { EnableAcceptor = true, EnablePayout = true, LogFilePath = log }))
             {
                 var unit = device.StandIn.Device;
+                // Modules that did not change, the main unit without a denomination among them,
+                // are not reported as changed
+                Assert.Equal(200, (await device.Get("GetModulesInfo")).Status);
+                Assert.DoesNotContain("module(s) state changed", InfoTests.ReadShared(log));
                 await Route(device, 1000, 2);
                 await Route(device, 2000, 3);
                 Assert.Equal((200, "RC_MODE_REPLENISH"), await device.Get("GetRCMode"));
@@ -203,6 +209,7 @@ namespace CashDeviceTests
                 await Route(device, 5000, 6);
                 Assert.Equal((200, "RC_MODE_PAYOUT"), await device.Get("GetRCMode"));
             }
+            File.Delete(log);
         }
 
         [Fact]
