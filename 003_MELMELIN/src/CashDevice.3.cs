@@ -190,6 +190,8 @@ namespace MELMELIN
                             else
                             { /* NV10 USB */
                                 gotAllUnitInfo = true;
+                                terminateSystemThread = true;
+                                deviceState = DeviceState.CONNECTED;
                             }
                         }
                     }
@@ -391,6 +393,27 @@ namespace MELMELIN
                     break;
 
                     #endregion OTHER_ERROR
+
+                    #region COMMAND_FAILED
+
+                    case SystemSMstate.COMMAND_FAILED:
+                    {
+                        lock (lockHost)
+                        {
+                            if (hostSetDenominationRouteRequest)
+                            {
+                                setDenominationRouteResult(false);
+                            }
+                            deviceError = DeviceError.COMMAND_FAILED;
+                            deviceState = DeviceState.ERROR;
+                        }
+                        // As in the system thread, a failed setup command is reported and the
+                        // loop goes back to SYNC to run the setup again.
+                        newSystemSMstate = SystemSMstate.SYNC;
+                    }
+                    break;
+
+                    #endregion COMMAND_FAILED
 
                     default:
                         break;

@@ -571,22 +571,29 @@ namespace MELMELIN
 
                                     case (byte)sspPoll.SSP_POLL_RC_NOTE_STORED:
 
-                                        // No -1 check is made here, so this event depends on a
-                                        // CREDIT earlier in the same transaction having set a
-                                        // valid index.
-                                        currAssign[currentDenominationIndexStacking].Stored++;
-
-                                        if (fraudAttempt == false)
+                                        // As with STACKED, a note whose CREDIT named no known
+                                        // denomination is reported with value 0 and an empty
+                                        // country.
+                                        if (currentDenominationIndexStacking == -1)
                                         {
-                                            SendCashEvent(MELMELIN.CashEvent.STORED,
-                                                          currAssign[currentDenominationIndexStacking].Value,
-                                                          currAssign[currentDenominationIndexStacking].CountryCode);
+                                            SendCashEvent(fraudAttempt ? MELMELIN.CashEvent.STORED_FRAUD_ATTEMPT : MELMELIN.CashEvent.STORED, 0, ""); // unknown denomination
                                         }
                                         else
                                         {
-                                            SendCashEvent(MELMELIN.CashEvent.STORED_FRAUD_ATTEMPT,
-                                                          currAssign[currentDenominationIndexStacking].Value,
-                                                          currAssign[currentDenominationIndexStacking].CountryCode);
+                                            currAssign[currentDenominationIndexStacking].Stored++;
+
+                                            if (fraudAttempt == false)
+                                            {
+                                                SendCashEvent(MELMELIN.CashEvent.STORED,
+                                                              currAssign[currentDenominationIndexStacking].Value,
+                                                              currAssign[currentDenominationIndexStacking].CountryCode);
+                                            }
+                                            else
+                                            {
+                                                SendCashEvent(MELMELIN.CashEvent.STORED_FRAUD_ATTEMPT,
+                                                              currAssign[currentDenominationIndexStacking].Value,
+                                                              currAssign[currentDenominationIndexStacking].CountryCode);
+                                            }
                                         }
 
                                         // Once reported, the note no longer belongs to a stacking
@@ -1370,11 +1377,12 @@ namespace MELMELIN
                                         if (sspDev.ResponseDataLength == 3)
                                         {
                                             // SMART Hopper NV200
+                                            eventValue = sspDev.ResponseData[parameterCounter + 1];
                                             if ((eventValue != calibration_Failed_Value_CountryCode.Calibration_Failed_Value)
                                               && (eventValue >= 0))
                                             {
                                                 calibration_Failed_Value_CountryCode.Calibration_Failed_Value = eventValue;
-                                                eventValue = sspDev.ResponseData[parameterCounter + 1];
+                                                denominationValue = Convert.ToUInt32(eventValue);
                                                 SendCashEvent(MELMELIN.CashEvent.CALIBRATION_FAILED, denominationValue, "");
                                             }
                                         }
@@ -1623,7 +1631,7 @@ namespace MELMELIN
                                         deviceState = DeviceState.LIFTER_EVENT;
 
                                         // Prevent a response to the last 3 data bytes of the lifter event packet..
-                                        parameterCounter += 4;
+                                        parameterCounter += 3;
 
                                         break;
 

@@ -581,6 +581,7 @@ namespace MELMELIN
                     unit_info_retrieved = true;
 
                     isMultiCurrency = true;
+                    dispenserTransactionData.IsMultiCurrency = isMultiCurrency;
                     return true;
                 }
 

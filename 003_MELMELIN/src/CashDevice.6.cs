@@ -704,10 +704,8 @@ namespace MELMELIN
                                         if (string.Format("{0}", bitObject).ToLower() != "false")
                                         {
                                             serviceRequired = true;
-                                            // serviceLevelValue advances only on set bits. The
-                                            // label therefore counts set bits rather than bit
-                                            // positions: with bits 0 and 3 set, the second is
-                                            // reported as level 2.
+                                            // serviceLevelValue is the bit position, so bit 3 alone
+                                            // is reported as level 4.
                                             bld.Append("Service Level: " + (serviceLevelValue + 1) + "\r\n  ");
                                             switch (serviceLevelValue)
                                             {
@@ -731,9 +729,9 @@ namespace MELMELIN
                                                     break;
                                             }
                                             bld.Append("Service Type Required: " + serviceTypeRequired + " \r\n");
-
-                                            ++serviceLevelValue;
                                         }
+
+                                        ++serviceLevelValue;
                                     }
 
                                     if (!serviceRequired)
@@ -772,9 +770,9 @@ namespace MELMELIN
                                                     break;
                                             }
                                             bld.Append("Service Type Required: " + serviceTypeRequired + " \r\n");
-
-                                            ++serviceLevelValue;
                                         }
+
+                                        ++serviceLevelValue;
                                     }
 
                                     if (!serviceRequired)
@@ -800,9 +798,9 @@ namespace MELMELIN
                                                 serviceTypeRequired = "N/A";
                                             }
                                             bld.Append("Service Type Required: " + serviceTypeRequired + " \r\n");
-
-                                            ++serviceLevelValue;
                                         }
+
+                                        ++serviceLevelValue;
                                     }
 
                                     if (!serviceRequired)

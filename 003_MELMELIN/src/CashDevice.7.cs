@@ -1058,16 +1058,16 @@ namespace MELMELIN
                         bld = new StringBuilder();
                         bld.Append($"{dataset.DatasetCode} ");
 
-                        // i is the running index across all enabled datasets, and that same index
-                        // is passed to the dataset's Denom accessors.
+                        // i is the running index across all enabled datasets; the dataset's Denom
+                        // accessors take the index within the dataset, i - index.
                         for (int i = index; i < index + dataset.DenomCount; i++)
                         {
                             currAssign[i] = new Denomination();
                             currAssign[i].Index = (byte)i;
                             currAssign[i].Type = DenominationType.BANKNOTE;
-                            currAssign[i].ValueCountryCode.CountryCode = dataset.DenomCountry(i);
-                            currAssign[i].ValueCountryCode.Value = dataset.DenomValue(i);
-                            currAssign[i].IsInhibited = dataset.DenomIsInhibited(i);
+                            currAssign[i].ValueCountryCode.CountryCode = dataset.DenomCountry(i - index);
+                            currAssign[i].ValueCountryCode.Value = dataset.DenomValue(i - index);
+                            currAssign[i].IsInhibited = dataset.DenomIsInhibited(i - index);
                             currAssign[i].IsRecyclable = false;
                             // Every banknote channel starts unrecyclable, routed to the cashbox,
                             // with zero stored. Later steps may change this.

@@ -35,6 +35,10 @@ namespace CashDeviceStandIn
         // Smart currency system: the country of the active dataset (1A)
         public string ActiveDatasetCountry { get; set; } = "";
 
+        // Smart currency system: the number of datasets (5E) the channel set is split into, in
+        // channel order
+        public int Datasets { get; set; } = 1;
+
         [Handlers]
         private void RegisterStartup()
         {
@@ -86,7 +90,7 @@ namespace CashDeviceStandIn
             if (IsSmartCurrency)
             {
                 // Number of datasets, then the protocol version
-                PutUInt16(r, 1);
+                PutUInt16(r, (uint)Datasets);
                 r.Add(ProtocolVersion);
             }
             else if (IsCoinType)
@@ -407,14 +411,14 @@ namespace CashDeviceStandIn
             return Ok();
         }
 
-        // Smart currency system: 5E ii, dataset ii built from the channel set (one dataset)
+        // Smart currency system: 5E ii, dataset ii built from its part of the channel set
         private byte[] CountryData(byte[] c)
         {
             if (!IsSmartCurrency)
             {
                 return new[] { RESPONSE_COMMAND_NOT_KNOWN };
             }
-            if (c.Length != 2 || c[1] != 0)
+            if (c.Length != 2 || c[1] >= Datasets)
             {
                 return new[] { RESPONSE_PARAMETER_OUT_OF_RANGE };
             }
@@ -422,8 +426,9 @@ namespace CashDeviceStandIn
             var r = new List<byte> { RESPONSE_OK, c[1], (byte)(ActiveDatasetCountry == country ? 0 : 1) };
             PutCountry(r, country);
             r.AddRange(Encoding.ASCII.GetBytes(Dataset.PadRight(8)[..8]));
-            r.Add((byte)Channels.Count);
-            foreach (Channel ch in Channels)
+            int from = c[1] * Channels.Count / Datasets, to = (c[1] + 1) * Channels.Count / Datasets;
+            r.Add((byte)(to - from));
+            foreach (Channel ch in Channels.GetRange(from, to - from))
             {
                 PutCountry(r, ch.Country);
                 PutUInt32(r, ch.Value);

@@ -47,6 +47,11 @@ namespace CashDeviceTests
             await device.WaitForStatus("STORED", "1000");
             Assert.Equal(1, Read(unit, () => unit.Channels[1].Stored));
 
+            // Stored after a credit the host cannot resolve, it is reported as unknown
+            unit.AddEvent(0xEE, 0x00);
+            unit.AddEvent(0xDB);
+            await device.WaitForStatus("STORED", "\"value\":0");
+
             // Handed back, nothing is counted
             unit.InsertNote(3);
             await device.WaitForStatus("ESCROW", "2000");

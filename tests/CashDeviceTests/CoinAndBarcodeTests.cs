@@ -57,6 +57,13 @@ namespace CashDeviceTests
             Assert.Contains("CoinsPayoutRequest = 3, CoinsSeenAtExitSensor = 5", (await device.Get("GetCoinsExit")).Body);
             Assert.Contains("LifterConnected = True, LifterOptoClear = True, LifterJammed = True", (await device.Get("GetLifterStatus")).Body);
 
+            // The event after a lifter event is read; a lone calibration failure gives its code
+            unit.AddEvent(0x9B, 0x10, 0x18, 0x04);
+            unit.AddEvent(0xE3);
+            await device.WaitForStatus("CASHBOX_REMOVED");
+            unit.AddEvent(0x83, 0x02);
+            await device.WaitForStatus("CALIBRATION_FAILED", "\"value\":2");
+
             Assert.Equal(200, (await device.Post("EnableCoinMechOrFeeder", false)).Status);
             Assert.False(unit.InsertCoin(2));
             Assert.Equal(200, (await device.Post("EnableCoinMechOrFeeder", true)).Status);

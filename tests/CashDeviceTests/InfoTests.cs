@@ -79,6 +79,11 @@ namespace CashDeviceTests
             Assert.Contains("Notes Since Maintenance Reset: 3\n", (await device.GetWithBody("GetServiceInformation", 1)).Body);
             Assert.Contains("Total cycles: 3\r\n", (await device.GetWithBody("GetServiceInformationForModule", new { Module = 5, SubCommand = 0 })).Body);
             Assert.Contains("Service Level 1 is required. : 49997\r\n", (await device.GetWithBody("GetServiceInformationForModule", new { Module = 0, SubCommand = 1 })).Body);
+            lock (unit.Sync)
+            {
+                unit.ServiceLevelCycles[1] = 3;
+            }
+            Assert.Contains("Service Level: 2\r\n  Service Type Required: Replace disk", (await device.GetWithBody("GetServiceInformationForModule", new { Module = 0, SubCommand = 0 })).Body);
 
             Assert.Equal(200, (await device.Post("SetServiceInformationMaintenanceReset", MaintenanceReset("2625"))).Status);
             string notes = (await device.GetWithBody("GetServiceInformation", 1)).Body;

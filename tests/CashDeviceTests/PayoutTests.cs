@@ -144,6 +144,17 @@ namespace CashDeviceTests
             await Fill(device, (500, 3), (1000, 2));
             Completed(await Pay(device, "DispenseValue", new { Value = 1500, CountryCode = "EUR" }));
             Assert.Equal(new[] { 2, 1, 0, 0 }, await Stored(device));
+
+            // Opened again on a unit with two datasets, the table holds both
+            lock (device.StandIn.Device.Sync)
+            {
+                device.StandIn.Device.Datasets = 2;
+            }
+            Assert.Equal(200, (await device.Post("CloseDevice")).Status);
+            Assert.Equal(200, (await device.Post("OpenConnection", new { ComPort = device.Port, EnableAcceptor = true, EnablePayout = true })).Status);
+            await Fill(device, (2000, 1), (5000, 1));
+            Completed(await Pay(device, "DispenseValue", new { Value = 7000, CountryCode = "EUR" }));
+            Assert.Equal(new[] { 2, 1, 0, 0 }, await Stored(device));
         }
 
         [Fact]
