@@ -1865,7 +1865,7 @@ namespace MELMELIN
                                         // requested value and the check below passes.
                                         if (incompletePayoutSeen == false)
                                         {
-                                            dispensedValue = dispenseRequestValue;
+                                            dispensedValue = (ValueCountryCode)dispenseRequestValue.Clone();
                                         }
 
                                         if (dispenseRequestValue.Equals(dispensedValue))
