@@ -184,6 +184,20 @@ namespace CashDeviceTests
             Assert.False((await Snapshot(device)).GetProperty("isOpen").GetBoolean());
         }
 
+        // A started device whose client stops polling is let go two minutes after the last poll
+        [Fact]
+        public async Task AStartedDeviceNoLongerPolledIsRemoved()
+        {
+            using var device = await Device.Open(6);
+            Assert.Equal(200, (await device.Post("StartDevice")).Status);
+            await device.Get("GetDeviceStatus");
+            for (int i = 0; i < 150 && (await device.Get("GetCompleteCashDevice")).Status != 404; i++)
+            {
+                await Task.Delay(1000);
+            }
+            Assert.Equal(404, (await device.Get("GetCompleteCashDevice")).Status);
+        }
+
         [Fact]
         public async Task AMissingPortOrAnUnknownDeviceIsRefused()
         {

@@ -94,8 +94,12 @@ namespace CashDeviceTests
             Completed(await Pay(device, "DispenseValueSingleCurrency", 1000u));
             Assert.Equal(new[] { 1, 2, 1, 0 }, await Stored(device));
 
-            // By denomination
-            Completed(await Pay(device, "PayoutByDenomination", new { Value = 2000, CountryCode = "EUR", NumNotes = 1 }));
+            // By denomination; a poll while it runs takes the events of the payout before, and it
+            // still ends
+            Task<(int Status, string Body)> polled = Pay(device, "PayoutByDenomination", new { Value = 2000, CountryCode = "EUR", NumNotes = 1 });
+            await Until(unit, () => unit.OperationRunning, "the payout");
+            await device.Get("GetDeviceStatus");
+            Completed(await polled);
             Completed(await Pay(device, "PayoutMultipleDenominations", new uint[] { 1, 1 }));
             Assert.Equal(new[] { 0, 1, 0, 0 }, await Stored(device));
 

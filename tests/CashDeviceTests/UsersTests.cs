@@ -1,7 +1,14 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
 namespace CashDeviceTests
@@ -9,6 +16,8 @@ namespace CashDeviceTests
     // Jobs 1 to 3: sign in, change credentials, list users
     public class UsersTests
     {
+        private static readonly string UsersFile = Path.Combine(AppContext.BaseDirectory, "users.json");
+
         private static async Task<(HttpStatusCode Status, JsonElement Body)> Authenticate(string username, string password)
         {
             var reply = await Server.Client.PostAsJsonAsync("/api/Users/Authenticate", new { username, password });
@@ -40,6 +49,11 @@ namespace CashDeviceTests
                 Assert.Equal(HttpStatusCode.OK, (await Authenticate("operator", "secret")).Status);
                 Assert.Equal(HttpStatusCode.BadRequest, (await Authenticate("admin", "password")).Status);
 
+                // The file keeps no hash that one HMAC pass over the password gives again
+                var stored = JsonNode.Parse(File.ReadAllText(UsersFile))!.AsArray().Single(u => (string?)u!["Username"] == "operator")!;
+                using var hmac = new HMACSHA512(Convert.FromBase64String((string)stored["PasswordSalt"]!));
+                Assert.NotEqual(Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("secret"))), (string?)stored["PasswordHash"]);
+
                 reply = await Server.Client.PostAsJsonAsync("/api/Users/UpdateCredentials",
                     new { currentUsername = "operator", currentPassword = "wrong", newUsername = "x", newPassword = "y" });
                 Assert.Equal(HttpStatusCode.BadRequest, reply.StatusCode);
@@ -49,6 +63,32 @@ namespace CashDeviceTests
                 reply = await Server.Client.PostAsJsonAsync("/api/Users/UpdateCredentials",
                     new { currentUsername = "operator", currentPassword = "secret", newUsername = "admin", newPassword = "password" });
                 Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task ANameAnotherUserHasIsNotTaken()
+        {
+            // A server started on a file that holds a second user, clerk
+            _ = Server.Client;
+            string saved = File.ReadAllText(UsersFile);
+            var users = JsonNode.Parse(saved)!.AsArray();
+            users.Add(new JsonObject { ["Username"] = "clerk", ["PasswordHash"] = "", ["PasswordSalt"] = "" });
+            File.WriteAllText(UsersFile, users.ToJsonString());
+            using var factory = new WebApplicationFactory<Program>();
+            try
+            {
+                var http = factory.CreateClient();
+                http.DefaultRequestHeaders.Authorization = Server.Client.DefaultRequestHeaders.Authorization;
+                var reply = await http.PostAsJsonAsync("/api/Users/UpdateCredentials",
+                    new { currentUsername = "admin", currentPassword = "password", newUsername = "clerk", newPassword = "password" });
+                Assert.Equal(HttpStatusCode.BadRequest, reply.StatusCode);
+                reply = await http.PostAsJsonAsync("/api/Users/Authenticate", new { username = "admin", password = "password" });
+                Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+            }
+            finally
+            {
+                File.WriteAllText(UsersFile, saved);
             }
         }
 

@@ -9,8 +9,9 @@ namespace CSharp_RestAPI
     public class CashDeviceService : ICashDeviceService
     {
         private readonly IDeviceStatusQueueService _statusQueue;
-        private readonly Dictionary<string, CashDevice> cashDevices = new();
-        private readonly Dictionary<string, Dictionary<string, Delegate>> eventHandlers = new();
+        // The device threads look devices up while requests add and remove them
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, CashDevice> cashDevices = new();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Dictionary<string, Delegate>> eventHandlers = new();
         private readonly Dictionary<string, bool> autoAcceptSettings = new Dictionary<string, bool>();
 
         public CashDeviceService(IDeviceStatusQueueService statusQueue)
@@ -68,10 +69,10 @@ namespace CSharp_RestAPI
                 cashDevice.SetDenominationRouteFinishedEvent -= (SetDenominationRouteFinishedEventHandler)eventHandlers[deviceId]["RouteFinished"];
 
                 // Cleanup event handlers for the device
-                eventHandlers.Remove(deviceId);
+                eventHandlers.TryRemove(deviceId, out _);
 
                 _statusQueue.ClearQueue(deviceId);
-                cashDevices.Remove(deviceId);
+                cashDevices.TryRemove(deviceId, out _);
             }
             else
             {

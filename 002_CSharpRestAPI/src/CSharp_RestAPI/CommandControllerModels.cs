@@ -500,7 +500,7 @@ namespace CSharp_RestAPI
                 value.StartsWith("x", StringComparison.OrdinalIgnoreCase))
             {
                 // Convert hex (with or without '0x' prefix)
-                return Convert.ToByte(value.Replace("0x", "").Replace("x", ""), 16);
+                return Convert.ToByte(value.Replace("0x", "", StringComparison.OrdinalIgnoreCase).Replace("x", "", StringComparison.OrdinalIgnoreCase), 16);
             }
             else
             {

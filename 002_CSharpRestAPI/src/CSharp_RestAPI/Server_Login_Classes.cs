@@ -24,9 +24,10 @@ namespace CSharp_RestAPI
     public class UserService : IUserService
     {
         private readonly string UsersFilePath;
+        private const int HashIterations = 210000;
         private List<User>? _users;
 
-        public UserService()
+        public UserService(IConfiguration config)
         {
             // The file sits beside the executable, so each deployment keeps its own account list.
             UsersFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.json");
@@ -35,12 +36,12 @@ namespace CSharp_RestAPI
             if (_users == null || !_users.Any())
             {
                 string passwordHash, passwordSalt;
-                // Seeds a default admin account whenever the file is missing, empty or
-                // deserializes to an empty list, and writes it straight back to disk.
-                CreatePasswordHash("password", out passwordHash, out passwordSalt);
+                // Seeds the default account the settings name (DefaultUser) whenever the file is
+                // missing, empty or deserializes to an empty list, and writes it straight back to disk.
+                CreatePasswordHash(config["DefaultUser:Password"]!, out passwordHash, out passwordSalt);
                 _users = new List<User>
                 {
-                   new User { Username = "admin", PasswordHash = passwordHash, PasswordSalt = passwordSalt }
+                   new User { Username = config["DefaultUser:Username"], PasswordHash = passwordHash, PasswordSalt = passwordSalt }
                 };
                 SaveUsers();
             }
@@ -71,11 +72,15 @@ namespace CSharp_RestAPI
                 return false;
             }
 
+            // A name another user has is refused, so each name stays unique and lookups by it work
+            if (_users!.Any(x => x != user && x.Username == newUsername))
+            {
+                throw new ApplicationException("Username is already taken");
+            }
+
             // Update user credentials
 
             CreatePasswordHash(newPassword!, out string passwordHash, out string passwordSalt);
-            // The new username is not checked against other users, so a duplicate here makes later
-            // lookups throw.
             user.Username = newUsername;
             user.PasswordHash = passwordHash;
             user.PasswordSalt = passwordSalt;
@@ -116,22 +121,24 @@ namespace CSharp_RestAPI
 
         private static void CreatePasswordHash(string password, out string passwordHash, out string passwordSalt)
         {
-            // A parameterless HMACSHA512 generates a random key, which serves as the per-user
-            // salt.
-            using (var hmac = new System.Security.Cryptography.HMACSHA512())
-            {
-                passwordSalt = Convert.ToBase64String(hmac.Key);
-                passwordHash = Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password)));
-            }
+            // A random 16-byte salt and PBKDF2 with many iterations, so each guess against a leaked
+            // file costs as much as a sign-in.
+            byte[] salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);
+            passwordSalt = Convert.ToBase64String(salt);
+            passwordHash = Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
+                password, salt, HashIterations, System.Security.Cryptography.HashAlgorithmName.SHA512, 64));
         }
 
         private static bool VerifyPasswordHash(string password, string storedHash, string storedSalt)
         {
-            // The stored salt is reused as the HMAC key, so the same password reproduces the
-            // stored hash.
-            using (var hmac = new System.Security.Cryptography.HMACSHA512(Convert.FromBase64String(storedSalt)))
+            // A 16-byte salt is a PBKDF2 one; any other is the 128-byte HMAC key of a file written
+            // before, reused as the key, so those users still sign in.
+            byte[] salt = Convert.FromBase64String(storedSalt);
+            using (var hmac = new System.Security.Cryptography.HMACSHA512(salt))
             {
-                var computedHash = hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password));
+                var computedHash = salt.Length == 16
+                    ? System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, System.Security.Cryptography.HashAlgorithmName.SHA512, 64)
+                    : hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password));
                 // Compares the Base64 text of both hashes in fixed time, so comparison time does
                 // not reveal how many leading bytes match.
                 return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(

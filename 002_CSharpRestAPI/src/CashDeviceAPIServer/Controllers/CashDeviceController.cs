@@ -54,8 +54,9 @@ namespace CashDeviceAPIServer.Controllers
 
         private readonly ICashDeviceService cashDeviceService;
         private readonly IDeviceStatusQueueService statusQueue;
-        private readonly Dictionary<string, DateTime> deviceLastPollTimes = new Dictionary<string, DateTime>();
-        private readonly System.Timers.Timer deviceTimeoutTimer;
+        // A controller lasts one request, so the poll times and their one timer are shared by all
+        private static readonly ConcurrentDictionary<string, DateTime> deviceLastPollTimes = new ConcurrentDictionary<string, DateTime>();
+        private static System.Timers.Timer deviceTimeoutTimer;
         private readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
         {
             Formatting = Formatting.Indented,
@@ -71,9 +72,16 @@ namespace CashDeviceAPIServer.Controllers
         {
             this.cashDeviceService = cashDeviceService;
             this.statusQueue = statusQueue;
-            this.deviceTimeoutTimer = new System.Timers.Timer(5000); // Using fully qualified names here
-            this.deviceTimeoutTimer.Elapsed += CheckDeviceTimeouts;
-            this.deviceTimeoutTimer.AutoReset = true;
+            lock (deviceLastPollTimes)
+            {
+                // The first controller's check serves every request; the services it uses are singletons
+                if (deviceTimeoutTimer == null)
+                {
+                    deviceTimeoutTimer = new System.Timers.Timer(5000); // Using fully qualified names here
+                    deviceTimeoutTimer.Elapsed += CheckDeviceTimeouts;
+                    deviceTimeoutTimer.AutoReset = true;
+                }
+            }
         }
 
         /// <summary>
@@ -155,8 +163,12 @@ namespace CashDeviceAPIServer.Controllers
             {
                 // Remove cash device from cash device service.
                 cashDeviceService.RemoveCashDevice(deviceID);
-                deviceLastPollTimes.Remove(deviceID);
-                deviceTimeoutTimer.Stop();
+                deviceLastPollTimes.TryRemove(deviceID, out _);
+                // Stops once no polled device is left to watch
+                if (deviceLastPollTimes.IsEmpty)
+                {
+                    deviceTimeoutTimer.Stop();
+                }
             }
         }
 
@@ -177,11 +189,15 @@ namespace CashDeviceAPIServer.Controllers
             {
                 deviceLastPollTimes[deviceID] = DateTime.UtcNow;
 
-                var status = statusQueue.GetAllItems(deviceID).ToList();
+                // Takes the items one by one, so an event queued meanwhile waits for the next poll
+                var status = new List<IEventResponse>();
+                while (statusQueue.TryDequeue(deviceID, out var item))
+                {
+                    status.Add(item);
+                }
 
                 if (status.Any())
                 {
-                    statusQueue.ClearQueue(deviceID);
                     LogHttpResponse(200, "\n" + JsonConvert.SerializeObject(status, JsonSettings));
                     return Ok(status);
                 }
@@ -607,7 +623,7 @@ namespace CashDeviceAPIServer.Controllers
 
             try
             {
-                var initialQueueLength = statusQueue.GetAllItems(deviceID).OfType<DispenserTransactionEventResponse>().Count();
+                var initialQueue = statusQueue.GetAllItems(deviceID).OfType<DispenserTransactionEventResponse>().ToList();
                 var result = payoutOperation();
 
                 if (result != DispenseTransactionRequestResult.OK)
@@ -616,7 +632,7 @@ namespace CashDeviceAPIServer.Controllers
                     return BadRequest(new { Error = "ERROR", Reason = result.ToString() });
                 }
 
-                var transactionResult = WaitForNewDispenserTransaction(deviceID, initialQueueLength, TimeSpan.FromSeconds(120));
+                var transactionResult = WaitForNewDispenserTransaction(deviceID, initialQueue, TimeSpan.FromSeconds(120));
 
                 if (transactionResult.transactionFinalState == DispenserTransactionState.COMPLETED)
                 {
@@ -643,20 +659,21 @@ namespace CashDeviceAPIServer.Controllers
 
         /// <summary>
         /// <para>WaitForNewDispenserTransaction Summary: Waits for a new dispenser transaction to occur, either PAYOUT or FLOAT, or until the specified timeout expires.</para>
-        /// <para>Parameters: deviceID - the unique identifier of the cash device, initialQueueLength - the initial length of the status queue,
+        /// <para>Parameters: deviceID - the unique identifier of the cash device, initialQueue - the transaction events queued before the operation,
         /// timeout - the maximum amount of time to way for a transaction to complete where it eventually compares the time each loop,</para>
         /// <para>Returns: a tuple containing the final dispenser transaction state and the dispenser transaction data.</para>
         /// <para>Outputs: none</para>
         /// </summary>
-        private (DispenserTransactionState transactionFinalState, DispenserTransactionData transactionData) WaitForNewDispenserTransaction(string deviceID, int initialQueueLength, TimeSpan timeout)
+        private (DispenserTransactionState transactionFinalState, DispenserTransactionData transactionData) WaitForNewDispenserTransaction(string deviceID, List<DispenserTransactionEventResponse> initialQueue, TimeSpan timeout)
         {
             var startTime = DateTime.UtcNow;
             DispenserTransactionData transactionData = null;
 
             while (DateTime.UtcNow - startTime < timeout)
             {
-                var currentQueue = statusQueue.GetAllItems(deviceID).OfType<DispenserTransactionEventResponse>().ToList();
-                if (currentQueue.Count > initialQueueLength)
+                // Only events queued since the start count; a poll may have taken the earlier ones
+                var currentQueue = statusQueue.GetAllItems(deviceID).OfType<DispenserTransactionEventResponse>().Except(initialQueue).ToList();
+                if (currentQueue.Count > 0)
                 {
                     var newItem = currentQueue.Last();
                     transactionData = newItem.Data;
@@ -806,6 +823,15 @@ namespace CashDeviceAPIServer.Controllers
             catch (Exception ex)
             {
                 string errorMessage = "Error opening cash device: " + ex.Message;
+                // A device that failed part way lets go of its port and threads, and of its place in the service
+                if (deviceID != string.Empty)
+                {
+                    cashDeviceService.RemoveCashDevice(deviceID);
+                }
+                else
+                {
+                    cashDevice.Close();
+                }
                 LogHttpResponse(500, ex.Message);
                 return StatusCode(500, new { errorMessage });
             }
@@ -1350,7 +1376,7 @@ namespace CashDeviceAPIServer.Controllers
             try
             {
                 device.startRunning();
-                this.deviceTimeoutTimer.Start();
+                deviceTimeoutTimer.Start();
                 LogHttpResponse(200, "Device started successfully.");
                 return Ok($"{deviceID}: " + "Device started successfully.");
             }
