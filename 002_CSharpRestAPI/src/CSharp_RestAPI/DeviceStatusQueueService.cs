@@ -5,14 +5,15 @@ namespace CSharp_RestAPI
 {
     public class DeviceStatusQueueService : IDeviceStatusQueueService
     {
-        private readonly Dictionary<string, CashDeviceController.DeviceStatusQueue> queues = new();
+        // Device threads enqueue while requests read, so the map of queues is a concurrent one
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, CashDeviceController.DeviceStatusQueue> queues = new();
 
         private CashDeviceController.DeviceStatusQueue GetOrCreateQueue(string deviceId)
         {
             if (!queues.TryGetValue(deviceId, out var queue))
             {
                 queue = new CashDeviceController.DeviceStatusQueue();
-                queues[deviceId] = queue;
+                queue = queues.GetOrAdd(deviceId, queue);
             }
 
             return queue;
