@@ -636,7 +636,7 @@ namespace CashDeviceAPIServer.Controllers
 
                 if (transactionResult.transactionFinalState == DispenserTransactionState.COMPLETED)
                 {
-                    LogHttpResponse(200, $"{dispenseType}" + " completed successfully.");
+                    LogHttpResponse(200, $"{dispenseType} completed successfully.");
                     return Ok(new { Status = "COMPLETED" });
                 }
                 else if (transactionResult.transactionFinalState == DispenserTransactionState.ERROR)
@@ -646,7 +646,7 @@ namespace CashDeviceAPIServer.Controllers
                 }
                 else
                 {
-                    LogHttpResponse(408, $"{dispenseType}" + " operation timed out.");
+                    LogHttpResponse(408, $"{dispenseType} operation timed out.");
                     return StatusCode(408, new { Error = "TIME OUT", Reason = transactionResult.transactionData?.ErrorReason.ToString() });
                 }
             }
@@ -2100,7 +2100,7 @@ namespace CashDeviceAPIServer.Controllers
                 return HandlePayoutOperation(deviceID, () =>
                 {
                     return device.SmartEmpty(request.ModuleNumber, isNV4000);
-                }, endpoint, $"{"SMART EMPTY"} {result}");
+                }, endpoint, $"SMART EMPTY {result}");
             }
             else
                 return HandlePayoutOperation(deviceID, () =>
