@@ -876,7 +876,7 @@ namespace CashDeviceAPIServer.Controllers
                 var rcModule = cashDevice.cashDeviceModules?[REPLENISHMENT_CASSETE];
                 if (rcModule?.ValueCountryCode != null)
                 {
-                    response.NV4000Fields.CurrentRC_PayoutValue = (uint)rcModule.ValueCountryCode.Value;
+                    response.NV4000Fields.CurrentRC_PayoutValue = rcModule.ValueCountryCode.Value;
                     response.NV4000Fields.RCNoteCount = rcModule.Stored;
                 }
             }
