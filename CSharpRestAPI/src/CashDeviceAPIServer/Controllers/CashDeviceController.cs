@@ -2093,7 +2093,7 @@ namespace CashDeviceAPIServer.Controllers
                     2 => "RECYCLER 2",
                     3 => "RECYCLER 3",
                     4 => "RECYCLER 4",
-                    6 => "REPLENISHMENT CASSETTE",
+                    REPLENISHMENT_CASSETE => "REPLENISHMENT CASSETTE",
                     _ => "UNKNOWN"
                 };
 
