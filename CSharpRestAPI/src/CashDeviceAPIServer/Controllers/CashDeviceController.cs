@@ -801,8 +801,8 @@ namespace CashDeviceAPIServer.Controllers
                     });
                 }
 
-                // Set initial cashbox levels
-                SetInitialCashBoxLevels(cashDevice, request, response);
+                // Set initial cashbox payout limit
+                SetInitialCashBoxPayoutLimit(cashDevice, request, response);
 
                 // Configure the bill acceptor settings based on the request
                 ConfigureAcceptorAndPayout(cashDevice, request, response, deviceID);
@@ -1157,10 +1157,10 @@ namespace CashDeviceAPIServer.Controllers
             }
         }
 
-        // Method to set initial cashbox levels
-        private static void SetInitialCashBoxLevels(CashDevice cashDevice, OpenConnectionRequest request, OpenConnectionResult response)
+        // Method to set initial cashbox payout limit
+        private static void SetInitialCashBoxPayoutLimit(CashDevice cashDevice, OpenConnectionRequest request, OpenConnectionResult response)
         {
-            // Set initial cash box levels
+            // Set initial cash box payout limit
             if (request.SetCashBoxPayoutLimit != null)
             {
                 var setCashBoxPayoutLimitResultBuilder = new StringBuilder();
