@@ -1220,9 +1220,9 @@ namespace CashDeviceAPIServer.Controllers
             if (request.SetFeederRoutes != null)
             {
                 var setFeederRoutesResult = new StringBuilder();
-                foreach (var denomination in request.SetFeederRoutes)
+                foreach (var feederRoute in request.SetFeederRoutes)
                 {
-                    var routeResultMessage = await ProcessFeederRoute(cashDevice, denomination);
+                    var routeResultMessage = await ProcessFeederRoute(cashDevice, feederRoute);
                     setFeederRoutesResult.AppendLine(routeResultMessage);
                 }
                 response.FeederRoutes = setFeederRoutesResult.ToString();
@@ -1230,36 +1230,36 @@ namespace CashDeviceAPIServer.Controllers
         }
 
         // Helper method to process each feeder route
-        private static async Task<string> ProcessFeederRoute(CashDevice cashDevice, FeederRouteRequest denomination)
+        private static async Task<string> ProcessFeederRoute(CashDevice cashDevice, FeederRouteRequest feederRoute)
         {
-            var parts = denomination.Denomination.Split(' ');
+            var parts = feederRoute.Denomination.Split(' ');
             if (parts.Length != 2)
             {
-                return $"FAILED: Invalid denomination format for {denomination.Denomination}.";
+                return $"FAILED: Invalid denomination format for {feederRoute.Denomination}.";
             }
 
             if (!uint.TryParse(parts[0], out uint value))
             {
-                return $"FAILED: Invalid value for denomination {denomination.Denomination}.";
+                return $"FAILED: Invalid value for denomination {feederRoute.Denomination}.";
             }
 
             string countryCode = parts[1];
             var valueCountryCode = new ValueCountryCode { Value = value, CountryCode = countryCode };
-            string routeToString = denomination.Route switch
+            string routeToString = feederRoute.Route switch
             {
                 0 => "MASTER ROUTE",
                 1 => "SLAVE ROUTE",
                 _ => "UNKNOWN ROUTE"
             };
 
-            SetSorterRouteRequestResult commandResponse = cashDevice.SetSorterRoute(valueCountryCode, denomination.Route);
+            SetSorterRouteRequestResult commandResponse = cashDevice.SetSorterRoute(valueCountryCode, feederRoute.Route);
 
             // Delay 500ms to give device chance to respond
             await Task.Delay(500);
 
             return commandResponse == SetSorterRouteRequestResult.OK
-                ? $"SUCCESS: Set feeder route for {denomination.Denomination} to {routeToString}."
-                : $"FAILED: Set feeder route for {denomination.Denomination} to {routeToString}.";
+                ? $"SUCCESS: Set feeder route for {feederRoute.Denomination} to {routeToString}."
+                : $"FAILED: Set feeder route for {feederRoute.Denomination} to {routeToString}.";
         }
 
         private static bool SetCoinMechInhibit(CashDevice cashDevice, ValueCountryCode coinDenom, bool inhibit = true)
