@@ -1282,8 +1282,7 @@ namespace CashDeviceAPIServer.Controllers
             // Send Packet
             byte[] data_buf = new byte[255];
             Array.Copy(packet, data_buf, packet.Length);
-            var result = cashDevice.SendCustomCommand(data_buf, (byte)packet.Length);
-            return result;
+            return cashDevice.SendCustomCommand(data_buf, (byte)packet.Length);
         }
 
         /// <summary>

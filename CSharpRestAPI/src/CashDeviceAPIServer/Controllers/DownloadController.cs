@@ -145,15 +145,13 @@ namespace CashDeviceAPIServer.Controllers
         // Get status
         public DownloadProgress GetStatus()
         {
-            var progress = new DownloadProgress
+            return new DownloadProgress
             {
                 State = state.ToString(),
                 CurrentDownloadBlock = currentDownloadBlock,
                 TotalDownloadBlock = totalDownloadBlocks,
                 Success = state == DownloadState.COMPLETE
             };
-
-            return progress;
         }
     }
     // ====================================================
