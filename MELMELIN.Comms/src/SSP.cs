@@ -1071,7 +1071,7 @@ namespace MELMELIN.Comms
 			sspDev.encPktCount++;
 		}
 
-		private string convertCommandByteToSring(byte commandByte)
+		private string convertCommandByteToString(byte commandByte)
 		{
 			switch (commandByte)
 			{
@@ -1382,7 +1382,7 @@ namespace MELMELIN.Comms
 			}
 		}
 
-		private string convertCommandResponseToSring(byte responseByte)
+		private string convertCommandResponseToString(byte responseByte)
 		{
 			switch (responseByte)
 			{
@@ -1411,7 +1411,7 @@ namespace MELMELIN.Comms
 			}
 		}
 
-		private string convertReponseDataToString(byte[] packetData, ushort packetDataLength)
+		private string convertResponseDataToString(byte[] packetData, ushort packetDataLength)
 		{
 			if (pollRequest == false)
 			{
@@ -1967,12 +1967,12 @@ namespace MELMELIN.Comms
 
 			if (dirTx)
 			{
-				str = convertCommandByteToSring(packetData[0]);
+				str = convertCommandByteToString(packetData[0]);
 			}
 			else
 			{
-				str = convertCommandResponseToSring(packetData[0]);
-				str += " | " + convertReponseDataToString(packetData, packetDataLength);
+				str = convertCommandResponseToString(packetData[0]);
+				str += " | " + convertResponseDataToString(packetData, packetDataLength);
 			}
 
 			packetLog += " |  " + str;
@@ -2011,12 +2011,12 @@ namespace MELMELIN.Comms
 
 			if (dirTx)
 			{
-				str = convertCommandByteToSring(packetData[0]);
+				str = convertCommandByteToString(packetData[0]);
 			}
 			else
 			{
-				str = convertCommandResponseToSring(packetData[0]);
-				str += " | " + convertReponseDataToString(packetData, packetDataLength);
+				str = convertCommandResponseToString(packetData[0]);
+				str += " | " + convertResponseDataToString(packetData, packetDataLength);
 			}
 
 			packetLog += str + "\n";
