@@ -68,10 +68,10 @@ namespace MELMELIN.Comms
 		private readonly byte[] packetCopyTx_Raw = new byte[512];
 		private readonly byte[] packetCopyRx_Raw = new byte[512];
 
-		private readonly byte[] unenryptedPacketCopyTx_Raw = new byte[512];
-		private readonly byte[] unenryptedPacketCopyRx_Raw = new byte[512];
+		private readonly byte[] unencryptedPacketCopyTx_Raw = new byte[512];
+		private readonly byte[] unencryptedPacketCopyRx_Raw = new byte[512];
 
-		private byte[] unenryptedPacketCopyTx_Raw_Backup = new byte[255];
+		private byte[] unencryptedPacketCopyTx_Raw_Backup = new byte[255];
 		private readonly byte[] packetCopyRx = new byte[512];
 
 		private UInt16 packetCopyLengthTx;
@@ -407,7 +407,7 @@ namespace MELMELIN.Comms
 
 				unencryptedPacketCopyLengthTx_Raw = ssp_data.txBufferLength;
 
-				Buffer.BlockCopy(ssp_data.txData, 0, unenryptedPacketCopyTx_Raw, 0, unencryptedPacketCopyLengthTx_Raw);
+				Buffer.BlockCopy(ssp_data.txData, 0, unencryptedPacketCopyTx_Raw, 0, unencryptedPacketCopyLengthTx_Raw);
 
 				packetCopyLengthTx = sspDev.CommandDataLength;
 
@@ -447,11 +447,11 @@ namespace MELMELIN.Comms
 					(sspDev.CommandData[0] != SSP_CMD_SET_MODULUS) &&
 					(sspDev.CommandData[0] != SSP_CMD_REQUEST_KEY_EXCHANGE))
 				{
-					unenryptedPacketCopyTx_Raw_Backup = new byte[sspDev.CommandDataLength];
+					unencryptedPacketCopyTx_Raw_Backup = new byte[sspDev.CommandDataLength];
 					unencryptedPacketCopyLengthTx_Raw_Backup = sspDev.CommandDataLength;
 					try
 					{
-						Buffer.BlockCopy(sspDev.CommandData, 0, unenryptedPacketCopyTx_Raw_Backup, 0, (int)sspDev.CommandDataLength);
+						Buffer.BlockCopy(sspDev.CommandData, 0, unencryptedPacketCopyTx_Raw_Backup, 0, (int)sspDev.CommandDataLength);
 					}
 					catch
 					{
@@ -525,7 +525,7 @@ namespace MELMELIN.Comms
 															 packetCopyTx_Raw, packetCopyLengthTx_Raw, 
 														     sspDev.EncryptionStatus,
 															 retry,
-															 unenryptedPacketCopyTx_Raw, unencryptedPacketCopyLengthTx_Raw);
+															 unencryptedPacketCopyTx_Raw, unencryptedPacketCopyLengthTx_Raw);
 
 					if (aDeviceCommand)
 					{
@@ -547,7 +547,7 @@ namespace MELMELIN.Comms
 						// restore cmd
 						sspDev.ResponseStatus = SendCommandResult.PORT_ERROR;
 						sspDev.CommandDataLength = (byte)unencryptedPacketCopyLengthTx_Raw_Backup;
-						Buffer.BlockCopy(unenryptedPacketCopyTx_Raw_Backup, 0, sspDev.CommandData, 0, unenryptedPacketCopyTx_Raw_Backup.Length);
+						Buffer.BlockCopy(unencryptedPacketCopyTx_Raw_Backup, 0, sspDev.CommandData, 0, unencryptedPacketCopyTx_Raw_Backup.Length);
 						return sspDev.ResponseStatus;
 					}
 
@@ -595,7 +595,7 @@ namespace MELMELIN.Comms
 
 				#region Record ssp_data.rxData SSP Packet (Unencrypted)
 				unencryptedPacketCopyLengthRx_Raw = ssp_data.rxBufferLength;
-				Buffer.BlockCopy(ssp_data.rxData, 0, unenryptedPacketCopyRx_Raw, 0, unencryptedPacketCopyLengthRx_Raw);
+				Buffer.BlockCopy(ssp_data.rxData, 0, unencryptedPacketCopyRx_Raw, 0, unencryptedPacketCopyLengthRx_Raw);
 				#endregion
 
 				#endregion
@@ -615,7 +615,7 @@ namespace MELMELIN.Comms
 													packetCopyRx_Raw, packetCopyLengthRx_Raw,
 													sspDev.EncryptionStatus,
 													retry,
-													unenryptedPacketCopyRx_Raw, unencryptedPacketCopyLengthRx_Raw);
+													unencryptedPacketCopyRx_Raw, unencryptedPacketCopyLengthRx_Raw);
 				if (aDeviceCommand)
 				{
 					aDeviceCommandLog += bPacket + "\r\n";
@@ -642,7 +642,7 @@ namespace MELMELIN.Comms
 
 			Array.Clear(sspDev.CommandData, 0, sspDev.CommandDataLength);
 			sspDev.CommandDataLength = (byte)unencryptedPacketCopyLengthTx_Raw_Backup;
-			Buffer.BlockCopy(unenryptedPacketCopyTx_Raw_Backup, 0, sspDev.CommandData, 0, unenryptedPacketCopyTx_Raw_Backup.Length);
+			Buffer.BlockCopy(unencryptedPacketCopyTx_Raw_Backup, 0, sspDev.CommandData, 0, unencryptedPacketCopyTx_Raw_Backup.Length);
 
 			int i;
 			byte retry = 0;
@@ -693,7 +693,7 @@ namespace MELMELIN.Comms
 
 				unencryptedPacketCopyLengthTx_Raw = ssp_data.txBufferLength;
 
-				Buffer.BlockCopy(ssp_data.txData, 0, unenryptedPacketCopyTx_Raw, 0, unencryptedPacketCopyLengthTx_Raw);
+				Buffer.BlockCopy(ssp_data.txData, 0, unencryptedPacketCopyTx_Raw, 0, unencryptedPacketCopyLengthTx_Raw);
 
 				packetCopyLengthTx = sspDev.CommandDataLength;
 
@@ -790,7 +790,7 @@ namespace MELMELIN.Comms
 														 packetCopyTx_Raw, packetCopyLengthTx_Raw, 
 													     sspDev.EncryptionStatus,
 														 retry,
-														 unenryptedPacketCopyTx_Raw, unencryptedPacketCopyLengthTx_Raw);
+														 unencryptedPacketCopyTx_Raw, unencryptedPacketCopyLengthTx_Raw);
 
 					if (aDeviceCommand)
 					{
@@ -857,7 +857,7 @@ namespace MELMELIN.Comms
 
 				#region Record ssp_data.rxData SSP Packet (Unencrypted)
 				unencryptedPacketCopyLengthRx_Raw = ssp_data.rxBufferLength;
-				Buffer.BlockCopy(ssp_data.rxData, 0, unenryptedPacketCopyRx_Raw, 0, unencryptedPacketCopyLengthRx_Raw);
+				Buffer.BlockCopy(ssp_data.rxData, 0, unencryptedPacketCopyRx_Raw, 0, unencryptedPacketCopyLengthRx_Raw);
 				#endregion
 
 				#endregion
@@ -877,7 +877,7 @@ namespace MELMELIN.Comms
 													packetCopyRx_Raw, packetCopyLengthRx_Raw,
 													sspDev.EncryptionStatus,
 													retry,
-													unenryptedPacketCopyRx_Raw, unencryptedPacketCopyLengthRx_Raw);
+													unencryptedPacketCopyRx_Raw, unencryptedPacketCopyLengthRx_Raw);
 				if (aDeviceCommand)
 				{
 					aDeviceCommandLog += bPacket + "\r\n";
