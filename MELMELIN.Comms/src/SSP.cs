@@ -360,8 +360,8 @@ namespace MELMELIN.Comms
 		{
 			int i;
 			byte retry = 0;
-			bool aDeviceCommand = ((sspDev.CommandData[0] == 0x74) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
-			string aDeviceCommandLog = "";
+			bool downloadDataPacket = ((sspDev.CommandData[0] == 0x74) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
+			string downloadDataPacketLog = "";
 
 			lock (lockSSP)
 			{
@@ -520,21 +520,21 @@ namespace MELMELIN.Comms
 					Array.Clear(ssp_data.rxData, 0, ssp_data.rxData.Length);
 					ssp_data.rxBufferLength = 0;
 
-					string aPacket = CreatePacketLog(DateTime.Now, true, 
+					string txPacketLog = CreatePacketLog(DateTime.Now, true, 
 						 								     packetCopyTx, packetCopyLengthTx,
 															 packetCopyTx_Raw, packetCopyLengthTx_Raw, 
 														     sspDev.EncryptionStatus,
 															 retry,
 															 unencryptedPacketCopyTx_Raw, unencryptedPacketCopyLengthTx_Raw);
 
-					if (aDeviceCommand)
+					if (downloadDataPacket)
 					{
-						aDeviceCommandLog += aPacket + "\r\n";
+						downloadDataPacketLog += txPacketLog + "\r\n";
 
 					}
 					else
 					{
-						AddToLogFileNoTimeStamp(aPacket);
+						AddToLogFileNoTimeStamp(txPacketLog);
 					}
 					
 					receivingReply = true;
@@ -543,7 +543,7 @@ namespace MELMELIN.Comms
 					if (!WritePort())
 					{
 						receivingReply = false;
-						AddToLogFile(((aDeviceCommand) ? aDeviceCommandLog : "") + "SendCommand Failed - write to port failed");
+						AddToLogFile(((downloadDataPacket) ? downloadDataPacketLog : "") + "SendCommand Failed - write to port failed");
 						// restore cmd
 						sspDev.ResponseStatus = SendCommandResult.PORT_ERROR;
 						sspDev.CommandDataLength = (byte)unencryptedPacketCopyLengthTx_Raw_Backup;
@@ -558,7 +558,7 @@ namespace MELMELIN.Comms
 					}
 					else
 					{
-						AddToLogFile(((aDeviceCommand) ? aDeviceCommandLog : "") + "<- Timeout");
+						AddToLogFile(((downloadDataPacket) ? downloadDataPacketLog : "") + "<- Timeout");
 						sspDev.ResponseStatus = SendCommandResult.TIMEOUT;
 					}
 				}
@@ -610,24 +610,24 @@ namespace MELMELIN.Comms
 					sspDev.sspSeq = SSP_SYNC_BIT;
 				}
 	
-				string bPacket = CreatePacketLog(DateTime.Now, false, 
+				string rxPacketLog = CreatePacketLog(DateTime.Now, false, 
 												    sspDev.ResponseData, (ushort)sspDev.ResponseDataLength,
 													packetCopyRx_Raw, packetCopyLengthRx_Raw,
 													sspDev.EncryptionStatus,
 													retry,
 													unencryptedPacketCopyRx_Raw, unencryptedPacketCopyLengthRx_Raw);
-				if (aDeviceCommand)
+				if (downloadDataPacket)
 				{
-					aDeviceCommandLog += bPacket + "\r\n";
+					downloadDataPacketLog += rxPacketLog + "\r\n";
 				}
 				else
 				{
-					AddToLogFileNoTimeStamp(bPacket);
+					AddToLogFileNoTimeStamp(rxPacketLog);
 				}
 
-				if (aDeviceCommand && (sspDev.ResponseData[0] != 0xF0))
+				if (downloadDataPacket && (sspDev.ResponseData[0] != 0xF0))
 				{
-					AddToLogFile(aDeviceCommandLog);
+					AddToLogFile(downloadDataPacketLog);
 				}
 
 				sspDev.ResponseStatus = SendCommandResult.REPLY_OK;
@@ -646,8 +646,8 @@ namespace MELMELIN.Comms
 
 			int i;
 			byte retry = 0;
-			bool aDeviceCommand = ((sspDev.CommandData[0] == 0x74) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
-			string aDeviceCommandLog = "";
+			bool downloadDataPacket = ((sspDev.CommandData[0] == 0x74) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
+			string downloadDataPacketLog = "";
 
 			lock (lockSSP)
 			{
@@ -785,21 +785,21 @@ namespace MELMELIN.Comms
 					Array.Clear(ssp_data.rxData, 0, ssp_data.rxData.Length);
 					ssp_data.rxBufferLength = 0;
 
-					string aPacket = CreatePacketLog(DateTime.Now, true, 
+					string txPacketLog = CreatePacketLog(DateTime.Now, true, 
 													     packetCopyTx, packetCopyLengthTx,
 														 packetCopyTx_Raw, packetCopyLengthTx_Raw, 
 													     sspDev.EncryptionStatus,
 														 retry,
 														 unencryptedPacketCopyTx_Raw, unencryptedPacketCopyLengthTx_Raw);
 
-					if (aDeviceCommand)
+					if (downloadDataPacket)
 					{
-						aDeviceCommandLog += aPacket + "\r\n";
+						downloadDataPacketLog += txPacketLog + "\r\n";
 
 					}
 					else
 					{
-						AddToLogFileNoTimeStamp(aPacket);
+						AddToLogFileNoTimeStamp(txPacketLog);
 					}
 					
 					receivingReply = true;
@@ -808,7 +808,7 @@ namespace MELMELIN.Comms
 					if (!WritePort())
 					{
 						receivingReply = false;
-						AddToLogFile(((aDeviceCommand) ? aDeviceCommandLog : "") + "SendCommand Failed - write to port failed");
+						AddToLogFile(((downloadDataPacket) ? downloadDataPacketLog : "") + "SendCommand Failed - write to port failed");
 						sspDev.ResponseStatus = SendCommandResult.PORT_ERROR;
 						return sspDev.ResponseStatus;
 					}
@@ -820,7 +820,7 @@ namespace MELMELIN.Comms
 					}
 					else
 					{
-						AddToLogFile(((aDeviceCommand) ? aDeviceCommandLog : "") + "<- Timeout");
+						AddToLogFile(((downloadDataPacket) ? downloadDataPacketLog : "") + "<- Timeout");
 						sspDev.ResponseStatus = SendCommandResult.TIMEOUT;
 					}
 				}
@@ -872,24 +872,24 @@ namespace MELMELIN.Comms
 					sspDev.sspSeq = SSP_SYNC_BIT;
 				}
 	
-				string bPacket = CreatePacketLog(DateTime.Now, false, 
+				string rxPacketLog = CreatePacketLog(DateTime.Now, false, 
 												    sspDev.ResponseData, (ushort)sspDev.ResponseDataLength,
 													packetCopyRx_Raw, packetCopyLengthRx_Raw,
 													sspDev.EncryptionStatus,
 													retry,
 													unencryptedPacketCopyRx_Raw, unencryptedPacketCopyLengthRx_Raw);
-				if (aDeviceCommand)
+				if (downloadDataPacket)
 				{
-					aDeviceCommandLog += bPacket + "\r\n";
+					downloadDataPacketLog += rxPacketLog + "\r\n";
 				}
 				else
 				{
-					AddToLogFileNoTimeStamp(bPacket);
+					AddToLogFileNoTimeStamp(rxPacketLog);
 				}
 
-				if (aDeviceCommand && (sspDev.ResponseData[0] != 0xF0))
+				if (downloadDataPacket && (sspDev.ResponseData[0] != 0xF0))
 				{
-					AddToLogFile(aDeviceCommandLog);
+					AddToLogFile(downloadDataPacketLog);
 				}
 
 				sspDev.ResponseStatus = SendCommandResult.REPLY_OK;
