@@ -1428,7 +1428,7 @@ namespace MELMELIN.Comms
 
 			string payinPayout = "";
 			string type = "";
-			string escrow_descriptor_str = "";
+			string eventName = "";
 
 			for (byte j = 0; ((j < packetDataLength - 1) && (!unhandledResult)); j++)
 			{
@@ -1479,20 +1479,20 @@ namespace MELMELIN.Comms
 					case 0xEC: // NOTE_REJECTED
 					case 0xED: // NOTE_REJECTING
 					case 0xF1: // RESET
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 						break;
 
 					case 0x6F: // SMART_CURRENCY_STATUS
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 						stringBuilder.Append($" - {packetData[startLoop + j + 1]}");
 						j++;
 						break;
 
 					case 0x72: // REPLENISH_STORED
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 						try
 						{
 							j++;
@@ -1501,7 +1501,7 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 						break;
 
@@ -1519,8 +1519,8 @@ namespace MELMELIN.Comms
 					case 0xDA: // DISPENSING
 					case 0xDE: // CASHBOX_PAID
 					case 0xE6: // FRAUD_ATTEMPT
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 						try
 						{
 							j++;
@@ -1542,13 +1542,13 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 						break;
 
 					case 0x9B: // LIFTER_EVENT
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 						j++;
 
 						stringBuilder.Append($" Type: "); 
@@ -1616,8 +1616,8 @@ namespace MELMELIN.Comms
 
 					case 0xB1: // ERROR_DURING_PAYOUT
 					{
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 						try
 						{
 							j++;
@@ -1644,15 +1644,15 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 
 					}break;
 
 					case 0xC0: // MAINTENANCE_REQUIRED
 					{
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 
 						try
 						{
@@ -1699,7 +1699,7 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 
 						break;
@@ -1709,8 +1709,8 @@ namespace MELMELIN.Comms
 					case 0xCA: // NOTE_TRANSFERED_TO_STACKER_AT_POWER_UP
 					case 0xCB: // NOTE_PAID_INTO_STORE_AT_POWER_UP
 					{
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 
 						try
 						{
@@ -1758,7 +1758,7 @@ namespace MELMELIN.Comms
 							}
 							catch (Exception e)
 							{
-								stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+								stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 							}
 						}
 					}
@@ -1766,8 +1766,8 @@ namespace MELMELIN.Comms
 
 					case 0xCE: // NOTE_HELD_IN_BEZEL
 					case 0xDF: // COIN_CREDIT
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 
 						try
 						{
@@ -1785,14 +1785,14 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 						break;
 
 					case 0xDC: // INCOMPLETE_PAYOUT
 					case 0xDD: // INCOMPLETE_FLOAT
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 
 						try
 						{
@@ -1832,15 +1832,15 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 						break;
 
 					case 0xE1: // NOTE_CLEARED_FROM_FRONT
 					case 0xE2: // NOTE_CLEARED_TO_CASHBOX
 					case 0xEE: // CREDIT_NOTE
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 
 						try
 						{
@@ -1868,14 +1868,14 @@ namespace MELMELIN.Comms
 						}
 						catch (Exception e)
 						{
-							stringBuilder.Append($" {escrow_descriptor_str} Error: {e.ToString()}");
+							stringBuilder.Append($" {eventName} Error: {e.ToString()}");
 						}
 						break;
 
 					case 0xEF: // READ_NOTE
 					{
-						escrow_descriptor_str = $"{(EventName)responseByte}";
-						stringBuilder.Append(escrow_descriptor_str);
+						eventName = $"{(EventName)responseByte}";
+						stringBuilder.Append(eventName);
 
 						try
 						{
