@@ -1421,7 +1421,7 @@ namespace MELMELIN.Comms
 			byte responseByte = 0x00;
 			byte startLoop = 1;
 			bool unhandledResult = false;
-			int noOfDevices = 0;
+			int noOfCurrencies = 0;
 			int c = 0;
 			string currency = "";
 			StringBuilder stringBuilder = new StringBuilder();
@@ -1524,8 +1524,8 @@ namespace MELMELIN.Comms
 						try
 						{
 							j++;
-							noOfDevices = packetData[startLoop + j];
-							for (c = 0; c < noOfDevices; c++)
+							noOfCurrencies = packetData[startLoop + j];
+							for (c = 0; c < noOfCurrencies; c++)
 							{
 								j++;
 								int value = packetData[startLoop + j];
@@ -1621,8 +1621,8 @@ namespace MELMELIN.Comms
 						try
 						{
 							j++;
-							noOfDevices = packetData[startLoop + j];
-							for (c = 0; c < noOfDevices; c++)
+							noOfCurrencies = packetData[startLoop + j];
+							for (c = 0; c < noOfCurrencies; c++)
 							{
 								j++;
 								int value = packetData[startLoop + j];
@@ -1740,8 +1740,8 @@ namespace MELMELIN.Comms
 							try
 							{
 								j++;
-								noOfDevices = packetData[startLoop + j];
-								for (c = 0; c < noOfDevices; c++)
+								noOfCurrencies = packetData[startLoop + j];
+								for (c = 0; c < noOfCurrencies; c++)
 								{
 									j++;
 									int channel = packetData[startLoop + j];
@@ -1797,7 +1797,7 @@ namespace MELMELIN.Comms
 						try
 						{
 							j++;
-							noOfDevices = packetData[startLoop + j];
+							noOfCurrencies = packetData[startLoop + j];
 							c = 0;
 							if (responseByte == 0xDC) // INCOMPLETE_PAYOUT
 							{
@@ -1809,7 +1809,7 @@ namespace MELMELIN.Comms
 								payinPayout = "value floated:";
 								type = "value requested to remain in validator:";
 							}
-							for (; c < noOfDevices; c++)
+							for (; c < noOfCurrencies; c++)
 							{
 								j++;
 								int actual_value = packetData[startLoop + j];
