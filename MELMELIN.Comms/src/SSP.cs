@@ -2402,8 +2402,8 @@ namespace MELMELIN.Comms
 			byte[] file;
 			uint downloadLength;
 			uint RAMfileLength;
-			UInt16 RAMblocksize;
 			UInt16 downloadBlocksize;
+			UInt16 RAMblocksize;
 
 
 			lock (lockSSP)
@@ -2468,11 +2468,11 @@ namespace MELMELIN.Comms
 				// decode length and block sizes
 				RAMfileLength = 0;
 				downloadLength = 0;
-				RAMblocksize = (UInt16)((file[62] << 8) + file[63]);
-				downloadBlocksize = 4096;
-				if (RAMblocksize == 0)
+				downloadBlocksize = (UInt16)((file[62] << 8) + file[63]);
+				RAMblocksize = 4096;
+				if (downloadBlocksize == 0)
 				{
-					RAMblocksize = 4096; // default
+					downloadBlocksize = 4096; // default
 				}
 
 				int i;
@@ -2492,14 +2492,14 @@ namespace MELMELIN.Comms
 					return false;
 				}
 
-				sspDev.DownloadStatus.TotalRamBlocks = RAMfileLength / downloadBlocksize;
-				if ((RAMfileLength % downloadBlocksize) > 0)
+				sspDev.DownloadStatus.TotalRamBlocks = RAMfileLength / RAMblocksize;
+				if ((RAMfileLength % RAMblocksize) > 0)
 				{
 					sspDev.DownloadStatus.TotalRamBlocks += 1;
 				}
 
-				sspDev.DownloadStatus.TotalDownloadBlocks = downloadLength / RAMblocksize;
-				if ((downloadLength % RAMblocksize) > 0)
+				sspDev.DownloadStatus.TotalDownloadBlocks = downloadLength / downloadBlocksize;
+				if ((downloadLength % downloadBlocksize) > 0)
 				{
 					AddToLogFile($"Fail: not a valid MELMELIN file");
 					sspDev.DownloadStatus.State = DownloadState.NOT_MELMELIN_FILE;
