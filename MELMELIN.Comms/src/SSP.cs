@@ -360,7 +360,7 @@ namespace MELMELIN.Comms
 		{
 			int i;
 			byte retry = 0;
-			bool downloadDataPacket = ((sspDev.CommandData[0] == 0x74) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
+			bool downloadDataPacket = ((sspDev.CommandData[0] == SSP_CMD_TRANSMIT_UPDATE_DATA) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
 			string downloadDataPacketLog = "";
 
 			lock (lockSSP)
@@ -625,7 +625,7 @@ namespace MELMELIN.Comms
 					AddToLogFileNoTimeStamp(rxPacketLog);
 				}
 
-				if (downloadDataPacket && (sspDev.ResponseData[0] != 0xF0))
+				if (downloadDataPacket && (sspDev.ResponseData[0] != SSP_RESPONSE_OK))
 				{
 					AddToLogFile(downloadDataPacketLog);
 				}
@@ -646,7 +646,7 @@ namespace MELMELIN.Comms
 
 			int i;
 			byte retry = 0;
-			bool downloadDataPacket = ((sspDev.CommandData[0] == 0x74) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
+			bool downloadDataPacket = ((sspDev.CommandData[0] == SSP_CMD_TRANSMIT_UPDATE_DATA) && ((sspDev.CommandData[1] != 0xFF) || (sspDev.CommandData[2] != 0xFF) || (sspDev.CommandData[3] != 0xFF) || (sspDev.CommandData[4] != 0xFF)));
 			string downloadDataPacketLog = "";
 
 			lock (lockSSP)
@@ -887,7 +887,7 @@ namespace MELMELIN.Comms
 					AddToLogFileNoTimeStamp(rxPacketLog);
 				}
 
-				if (downloadDataPacket && (sspDev.ResponseData[0] != 0xF0))
+				if (downloadDataPacket && (sspDev.ResponseData[0] != SSP_RESPONSE_OK))
 				{
 					AddToLogFile(downloadDataPacketLog);
 				}
@@ -2053,7 +2053,7 @@ namespace MELMELIN.Comms
 			sspDev.CommandData[0] = SSP_CMD_SYNC;
 			sspDev.CommandDataLength = 1;
 			sspDev.EncryptionStatus = false;
-			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != 0xF0))
+			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != SSP_RESPONSE_OK))
 			{
 				return false;
 			}
@@ -2065,7 +2065,7 @@ namespace MELMELIN.Comms
 			sspDev.CommandData[0] = SSP_CMD_SET_GENERATOR;
 			sspDev.CommandDataLength = 9;
 			BitConverter.GetBytes(sspDev.Keys.Generator).CopyTo(sspDev.CommandData, 1);
-			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != 0xF0))
+			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != SSP_RESPONSE_OK))
 			{
 				return false;
 			}
@@ -2074,7 +2074,7 @@ namespace MELMELIN.Comms
 			sspDev.CommandData[0] = SSP_CMD_SET_MODULUS;
 			sspDev.CommandDataLength = 9;
 			BitConverter.GetBytes(sspDev.Keys.Modulus).CopyTo(sspDev.CommandData, 1);
-			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != 0xF0))
+			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != SSP_RESPONSE_OK))
 			{
 				return false;
 			}
@@ -2083,7 +2083,7 @@ namespace MELMELIN.Comms
 			sspDev.CommandData[0] = SSP_CMD_REQUEST_KEY_EXCHANGE;
 			sspDev.CommandDataLength = 9;
 			BitConverter.GetBytes(sspDev.Keys.HostInter).CopyTo(sspDev.CommandData, 1);
-			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != 0xF0))
+			if ((sspDev.SendCommand(false) != SendCommandResult.REPLY_OK) || (sspDev.ResponseData[0] != SSP_RESPONSE_OK))
 			{
 				return false;
 			}
@@ -2136,7 +2136,7 @@ namespace MELMELIN.Comms
 		private ushort CalculateCrc16(uint length, uint offset, ref byte[] data)
 		{
 			uint i, j;
-			ushort uCrc = 0xffff;
+			ushort uCrc = CRC_SSP_SEED;
 
 			for (i = 0; i < length; i++)
 			{
@@ -2145,7 +2145,7 @@ namespace MELMELIN.Comms
 				{
 					if ((uCrc & 0x8000) != 0)
 					{
-						uCrc = (ushort)((uCrc << 1) ^ 0x8005);
+						uCrc = (ushort)((uCrc << 1) ^ CRC_SSP_POLY);
 					}
 					else
 					{
