@@ -156,7 +156,7 @@ namespace MELMELIN.Comms
 			Buffer.BlockCopy(data, offset, sspDev.CommandData, 6, length);		//data to go in the line
 			sspDev.CommandDataLength = (byte) (length + 6);						//data plus 6 bytes in front (cmd+block+line)
 
-			if ((SendCommand(sspDev) == true) && (sspDev.ResponseData[0] == 0xf0)) {
+			if ((SendCommand(sspDev) == true) && (sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)) {
 				return true;
 			}
 			return false;
@@ -170,7 +170,7 @@ namespace MELMELIN.Comms
 			sspDev.CommandData[1] = PROG_RAM_PACKET;
 			sspDev.CommandDataLength = 2;
 
-			if ((SendCommand(sspDev) == true) && (sspDev.ResponseData[0] == 0xf0)) {
+			if ((SendCommand(sspDev) == true) && (sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)) {
 				// Block 0xffffffff marks the 128-byte file header rather than a data line, so the
 				// device receives the header right after accepting packet mode.
 				return SendPacketUpdateData(0xffffffff, 0, downloadFileArray, 0, 128);
@@ -190,7 +190,7 @@ namespace MELMELIN.Comms
 			sspDev.CommandData[2] = 0x39;	// COM_COMMAND
 			sspDev.CommandDataLength = 3;
 
-			if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != 0xf0) {
+			if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
 				return false;							// Error - could be a prop SSP device
 			}
 
@@ -209,7 +209,7 @@ namespace MELMELIN.Comms
 			}
 
 			// For SSP compliant devices
-			if (sspDev.ResponseData[0] == 0xf0) {
+			if (sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK) {
 				// Any dataset version other than 0 or 2 is treated as a twin unit, which later
 				// adds a 25 s wait for RAM checksums.
 				if (sspDev.ResponseData[1] != 0 && sspDev.ResponseData[1] != 2) {	// Check for TWIN SCS or TWIN SCRS
@@ -288,7 +288,7 @@ namespace MELMELIN.Comms
 				sspDev.EncryptionStatus = false;
 
 				ssp.LogWrite("START DOWNLOAD - SENDING SYNC COMMAND");
-				if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != 0xf0) {
+				if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
 					sspDev.DownloadStatus.State = DownloadState.COMS_FAIL;
 					DownloadExit();
 					return;
@@ -377,7 +377,7 @@ namespace MELMELIN.Comms
 					// Always begin in plaintext
 					sspDev.EncryptionStatus = false;
 
-					if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != 0xf0) {
+					if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
 						sspDev.DownloadStatus.State = DownloadState.COMS_FAIL;
 						DownloadExit();
 						return;
@@ -428,7 +428,7 @@ namespace MELMELIN.Comms
 
 				// A failed reset reply is reported as a section checksum failure, as the device
 				// checks the written firmware at this point.
-				if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != 0xf0) {
+				if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
 					sspDev.DownloadStatus.State = DownloadState.UPDATE_SECTION_CHECKSUM_FAIL;
 					DownloadExit();
 					return;
@@ -457,7 +457,7 @@ namespace MELMELIN.Comms
 				sspDev.CommandData[1] = PROG_RAM;
 				sspDev.CommandDataLength = 2;
 				
-				if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != 0xf0) {
+				if (SendCommand(sspDev) == false || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
 					sspDev.DownloadStatus.State = DownloadState.PROGRAM_COMMAND_FAIL;
 					DownloadExit();
 					return;
@@ -479,7 +479,7 @@ namespace MELMELIN.Comms
 					DownloadExit();
 					return;
 				}
-				if (sspDev.ResponseData[0] != 0xf0) {
+				if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK) {
 					ssp.headerData = false;
 					sspDev.DownloadStatus.State = DownloadState.HEADER_FAIL;
 					DownloadExit();
