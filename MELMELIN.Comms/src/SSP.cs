@@ -451,7 +451,7 @@ namespace MELMELIN.Comms
 					unencryptedPacketCopyLengthTx_Raw_Backup = sspDev.CommandDataLength;
 					try
 					{
-						Buffer.BlockCopy(sspDev.CommandData, 0, unencryptedPacketCopyTx_Raw_Backup, 0, (int)sspDev.CommandDataLength);
+						Buffer.BlockCopy(sspDev.CommandData, 0, unencryptedPacketCopyTx_Raw_Backup, 0, sspDev.CommandDataLength);
 					}
 					catch
 					{
@@ -500,9 +500,9 @@ namespace MELMELIN.Comms
 				for (i = 1; i < ssp_data.txBufferLength; i++)
 				{
 					tempBuffer[tempStuffedPacketLength] = ssp_data.txData[i];
-					if (ssp_data.txData[i] == (byte)SSP_STX)
+					if (ssp_data.txData[i] == SSP_STX)
 					{
-						tempBuffer[++tempStuffedPacketLength] = (byte)SSP_STX;
+						tempBuffer[++tempStuffedPacketLength] = SSP_STX;
 					}
 					tempStuffedPacketLength++;
 				}
@@ -611,7 +611,7 @@ namespace MELMELIN.Comms
 				}
 	
 				string rxPacketLog = CreatePacketLog(DateTime.Now, false, 
-												    sspDev.ResponseData, (ushort)sspDev.ResponseDataLength,
+												    sspDev.ResponseData, sspDev.ResponseDataLength,
 													packetCopyRx_Raw, packetCopyLengthRx_Raw,
 													sspDev.EncryptionStatus,
 													retry,
@@ -765,9 +765,9 @@ namespace MELMELIN.Comms
 				for (i = 1; i < ssp_data.txBufferLength; i++)
 				{
 					tempBuffer[tempStuffedPacketLength] = ssp_data.txData[i];
-					if (ssp_data.txData[i] == (byte)SSP_STX)
+					if (ssp_data.txData[i] == SSP_STX)
 					{
-						tempBuffer[++tempStuffedPacketLength] = (byte)SSP_STX;
+						tempBuffer[++tempStuffedPacketLength] = SSP_STX;
 					}
 					tempStuffedPacketLength++;
 				}
@@ -873,7 +873,7 @@ namespace MELMELIN.Comms
 				}
 	
 				string rxPacketLog = CreatePacketLog(DateTime.Now, false, 
-												    sspDev.ResponseData, (ushort)sspDev.ResponseDataLength,
+												    sspDev.ResponseData, sspDev.ResponseDataLength,
 													packetCopyRx_Raw, packetCopyLengthRx_Raw,
 													sspDev.EncryptionStatus,
 													retry,
@@ -914,9 +914,9 @@ namespace MELMELIN.Comms
 			for (i = 1; i < ssp_data.txBufferLength; i++)
 			{
 				tempBuffer[tempStuffedPacketLength] = ssp_data.txData[i];
-				if (ssp_data.txData[i] == (byte)SSP_STX)
+				if (ssp_data.txData[i] == SSP_STX)
 				{
-					tempBuffer[++tempStuffedPacketLength] = (byte)SSP_STX;
+					tempBuffer[++tempStuffedPacketLength] = SSP_STX;
 				}
 				tempStuffedPacketLength++;
 			}
