@@ -931,7 +931,7 @@ namespace MELMELIN.Comms
 		{
 			int i = 0;
 			UInt16 crc = 0;
-			UInt32 tempUIntResponse = 0;
+			UInt32 receivedPacketCount = 0;
 
 			// Mark the packet as decrypted for logging purposes
 			sspDev.PacketDecrypted = true;
@@ -960,14 +960,14 @@ namespace MELMELIN.Comms
 			}
 
 			// Check packet count
-			tempUIntResponse = 0;
+			receivedPacketCount = 0;
 			for (int j = 0; j < 4; j++)
 			{
-				tempUIntResponse += (uint)ssp_data.rxData[5 + j] << (j * 8);
+				receivedPacketCount += (uint)ssp_data.rxData[5 + j] << (j * 8);
 			}
 
 			// check PKT
-			if (tempUIntResponse != sspDev.encPktCount)
+			if (receivedPacketCount != sspDev.encPktCount)
 			{
 				IdenticalPacketsLogLast();
 				AddToLogFile("<- Packet error - encrypted packet count mismatch");
