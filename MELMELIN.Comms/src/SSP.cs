@@ -128,8 +128,8 @@ namespace MELMELIN.Comms
 			DateTime dateTime = DateTime.Now;
 			if (string.IsNullOrEmpty(logFilePath))
 			{
-				string logFile = Path.GetTempPath() + @"MELMELIN_SSP_logs";
-				logFilePath = $@"{logFile}\MELMELIN_SSP_{dateTime.Year.ToString("0000")}_{dateTime.Month.ToString("00")}_{dateTime.Day.ToString("00")}.log";
+				string logFolder = Path.GetTempPath() + @"MELMELIN_SSP_logs";
+				logFilePath = $@"{logFolder}\MELMELIN_SSP_{dateTime.Year.ToString("0000")}_{dateTime.Month.ToString("00")}_{dateTime.Day.ToString("00")}.log";
 				log = new Log(logFilePath);
 			}
 			else
