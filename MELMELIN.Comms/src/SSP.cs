@@ -149,15 +149,12 @@ namespace MELMELIN.Comms
 
 		private void CleanupLogs(string logFolder)
 		{
-			DateTime dateNow = DateTime.Now;
-
 			try
 			{
 				foreach (string folder in Directory.GetDirectories(logFolder))
 				{
 					DateTime folderDate = DateTime.ParseExact(folder.Substring(folder.Length - 10), "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
-					double difference = (dateNow - folderDate).TotalDays;
-					if ((DateTime.Now - DateTime.ParseExact(folder.Substring(folder.Length - 10), "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture)).TotalDays > 31)
+					if ((DateTime.Now - folderDate).TotalDays > 31)
 					{
 						Directory.Delete(folder, true);
 					}
