@@ -1949,7 +1949,7 @@ namespace MELMELIN.Comms
 
 		private string CreatePacketLog(DateTime timeStamp, bool dirTx, byte[] packetData, UInt16 packetDataLength, bool encrypted, byte retry)
 		{
-			string str = "";
+			string packetDescription = "";
 
 			string packetLog = "\n" + log.GetTimeStamp(timeStamp);
 			packetLog += " Port:" + comPort?.PortName + " ";
@@ -1964,15 +1964,15 @@ namespace MELMELIN.Comms
 
 			if (dirTx)
 			{
-				str = convertCommandByteToString(packetData[0]);
+				packetDescription = convertCommandByteToString(packetData[0]);
 			}
 			else
 			{
-				str = convertCommandResponseToString(packetData[0]);
-				str += " | " + convertResponseDataToString(packetData, packetDataLength);
+				packetDescription = convertCommandResponseToString(packetData[0]);
+				packetDescription += " | " + convertResponseDataToString(packetData, packetDataLength);
 			}
 
-			packetLog += " |  " + str;
+			packetLog += " |  " + packetDescription;
 
 			if (retry > 0)
 			{
@@ -1985,7 +1985,7 @@ namespace MELMELIN.Comms
 		// Adds raw and unencrypted packet info
 		private string CreatePacketLog(DateTime timeStamp, bool dirTx, byte[] packetData, UInt16 packetDataLength, byte[] rawData, UInt16 rawDataLength, bool encrypted, byte retry, byte[] unencryptedRawData, UInt16 unencryptedRawDataLength)
 		{
-			string str = "";
+			string packetDescription = "";
 
 			if (!SSPlogRawPackets)
 			{
@@ -2008,15 +2008,15 @@ namespace MELMELIN.Comms
 
 			if (dirTx)
 			{
-				str = convertCommandByteToString(packetData[0]);
+				packetDescription = convertCommandByteToString(packetData[0]);
 			}
 			else
 			{
-				str = convertCommandResponseToString(packetData[0]);
-				str += " | " + convertResponseDataToString(packetData, packetDataLength);
+				packetDescription = convertCommandResponseToString(packetData[0]);
+				packetDescription += " | " + convertResponseDataToString(packetData, packetDataLength);
 			}
 
-			packetLog += str + "\n";
+			packetLog += packetDescription + "\n";
 
 			// unencrypted
 			packetLog += aDateTimeStr;
@@ -2028,7 +2028,7 @@ namespace MELMELIN.Comms
 
 			packetLog += " | Unencrypted | ";
 
-			packetLog += str;
+			packetLog += packetDescription;
 
 			if (retry > 0)
 			{
