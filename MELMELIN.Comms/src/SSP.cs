@@ -2527,11 +2527,11 @@ namespace MELMELIN.Comms
 			return true;
 		}
 
-		private static bool ByteArrayCompare(byte[] a1, byte[] a2, ushort length)
+		private static bool ByteArrayCompare(byte[] first, byte[] second, ushort length)
 		{
 			for (int i = 0; i < length; i++)
 			{
-				if (a1[i] != a2[i])
+				if (first[i] != second[i])
 				{
 					return false;
 				}
