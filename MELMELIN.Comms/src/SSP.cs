@@ -2399,8 +2399,8 @@ namespace MELMELIN.Comms
 			byte[] file;
 			uint downloadLength;
 			uint RAMfileLength;
-			UInt16 downloadBlocksize;
 			UInt16 RAMblocksize;
+			UInt16 downloadBlocksize;
 
 
 			lock (lockSSP)
