@@ -107,7 +107,7 @@ namespace MELMELIN
                         lock (lockHost)
                         {
                             // ...and sent the host protocol version
-                            if (SSPCmd.HostProtocolVersion(sspDev!, 7))
+                            if (SSPCmd.HostProtocolVersion(sspDev!, SSP_PROTOCOL_VERSION))
                             {
                                 newSystemSMstate = SystemSMstate.GET_INFO;
                             }

@@ -225,7 +225,7 @@ namespace MELMELIN
 
                 // Protocol version 7 is requested before GetSetup. A refusal aborts the whole
                 // read.
-                v = SSPCmd.HostProtocolVersion(sspDev, 7);
+                v = SSPCmd.HostProtocolVersion(sspDev, SSP_PROTOCOL_VERSION);
                 if (!v || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;

@@ -617,7 +617,7 @@ namespace MELMELIN
                         {
                             // Protocol version 7 is requested. A refusal counts as a command
                             // failure, which sends the machine back through SYNC.
-                            if (SSPCmd.HostProtocolVersion(this.sspDev, 0x07)) {
+                            if (SSPCmd.HostProtocolVersion(this.sspDev, SSP_PROTOCOL_VERSION)) {
                                 state = SystemSMstate.GET_INFO;
                             }
                             else {
