@@ -227,7 +227,7 @@ namespace MELMELIN
                                     // returned false, a first response byte of 245 leaves the
                                     // state at GET_MODULES_INFO, so the request repeats on the
                                     // next loop pass. Any other byte is treated as an error.
-                                    if (sspDev.ResponseData[0] != 245)
+                                    if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_COMMAND_NOT_PROCESSED)
                                     {
                                         otherErrorString = "Get modules info failed";
                                         newSystemSMstate = SystemSMstate.OTHER_ERROR;

@@ -30,7 +30,7 @@ namespace MELMELIN
                             return false;
                         }
 
-                        if (sspDev.ResponseData[0] != 0xF0)
+                        if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                         {
                             return false;
                         }
@@ -58,7 +58,7 @@ namespace MELMELIN
                     0x00
                 ];
 
-                if (SSPCmd.SendCustomCommand(sspDev, commandPacket, (byte)commandPacket.Length) && sspDev.ResponseData[0] == 0xF0)
+                if (SSPCmd.SendCustomCommand(sspDev, commandPacket, (byte)commandPacket.Length) && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     return true;
                 }
@@ -88,7 +88,7 @@ namespace MELMELIN
 
                         // A dataset whose request fails is skipped silently, so the returned list
                         // can be shorter than numDatasets.
-                        if (SSPCmd.SendCustomCommand(sspDev, commandPacket, (byte)commandPacket.Length) && sspDev.ResponseData[0] == 0xF0)
+                        if (SSPCmd.SendCustomCommand(sspDev, commandPacket, (byte)commandPacket.Length) && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             SCcurrencyData.Add(new SmartCurrency.SmartCurrencyDataset(sspDev.ResponseData, 0, dataset));
                         }
@@ -119,7 +119,7 @@ namespace MELMELIN
                         return false;
                     }
 
-                    if (sspDev.ResponseData[0] != 0xF0)
+                    if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                     {
                         return false; // error detected
                     }
@@ -196,7 +196,7 @@ namespace MELMELIN
                 return false;
             }
 
-            if (sspDev.ResponseData[0] != 0xF0)
+            if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
             {
                 return false;
             }
@@ -234,7 +234,7 @@ namespace MELMELIN
                     return false;
                 }
 
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 }
@@ -268,7 +268,7 @@ namespace MELMELIN
                     return false;
                 }
 
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 }
@@ -430,7 +430,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -464,7 +464,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -523,7 +523,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 }
@@ -550,7 +550,7 @@ namespace MELMELIN
                     {
                         return false;
                     }
-                    if (sspDev.ResponseData[0] != 0xF0)
+                    if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                     {
                         return false;
                     } // error detected
@@ -639,7 +639,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 } // error detected
@@ -928,7 +928,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -953,7 +953,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -974,7 +974,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -997,7 +997,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1019,7 +1019,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1042,7 +1042,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1062,7 +1062,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1091,7 +1091,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1174,7 +1174,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1194,7 +1194,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1211,7 +1211,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1234,7 +1234,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1251,7 +1251,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1304,7 +1304,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1321,7 +1321,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
@@ -1340,7 +1340,7 @@ namespace MELMELIN
                 {
                     return false;
                 }
-                if (sspDev.ResponseData[0] != 0xF0)
+                if (sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false; // error detected
                 }
