@@ -299,7 +299,7 @@ namespace MELMELIN
                 switch (deviceModel)
                 {
                     case DeviceModel.NV4000:
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x11);
+                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_1);
                         if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler1SerialNumber = ParseSerialNumber();
@@ -316,7 +316,7 @@ namespace MELMELIN
                             
                         }
 
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x12);
+                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_2);
                         if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler2SerialNumber = ParseSerialNumber();
@@ -330,7 +330,7 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Recycler2 Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x13);
+                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_3);
                         if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler3SerialNumber = ParseSerialNumber();
@@ -344,7 +344,7 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Recycler3 Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x14);
+                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_4);
                         if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler4SerialNumber = ParseSerialNumber();
@@ -358,7 +358,7 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Recycler4 Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x15);
+                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_INTERFACE);
                         if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             interfaceSerialNumber = ParseSerialNumber();
@@ -400,7 +400,7 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Replenishment Cassette Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x10);
+                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_CONVEYOR);
                         if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             conveyorSerialNumber = ParseSerialNumber();
@@ -932,7 +932,7 @@ namespace MELMELIN
             lock (lockHost)
             {
                 bool v;
-                v = SSPCmd.ModuleInformation(sspDev, 0x10);
+                v = SSPCmd.ModuleInformation(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_CONVEYOR);
                 if (!v)
                 {
                     return false;
@@ -1118,7 +1118,7 @@ namespace MELMELIN
                 {
                     // Module 0x16 is the replenishment cassette address, matching index 6 in
                     // GetModulesInfo.
-                    if (!SSPCmd.ModuleInformation(sspDev, 0x16))
+                    if (!SSPCmd.ModuleInformation(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_REPLENISHMENT_CASSETTE))
                     {
                         return false;
                     }
