@@ -671,7 +671,7 @@ namespace MELMELIN
                 currAssign[c].ValueCountryCode.CountryCode = Encoding.UTF8.GetString(sspDev.ResponseData, 17 + (number_of_channels * 2) + (c * 3), 3);
                 // The reported value is multiplied by 100, so a channel reporting 5 is stored as
                 // 500.
-                currAssign[c].ValueCountryCode.Value = (((uint)(BitConverter.ToUInt32(sspDev.ResponseData, 17 + (number_of_channels * 5) + (c * 4)))) * 100);
+                currAssign[c].ValueCountryCode.Value = BitConverter.ToUInt32(sspDev.ResponseData, 17 + (number_of_channels * 5) + (c * 4)) * 100;
                 currAssign[c].IsInhibited = false;
                 // Only spectral and NV4000 note devices are marked recyclable, and notes default
                 // to the cashbox route.
@@ -1014,9 +1014,9 @@ namespace MELMELIN
                         // 10). The interface module (5) has none.
                         if (i == 1 || i == 2 || i == 3 || i == 4 || i == 6)
                         {
-                            m[i].ValueCountryCode = new ValueCountryCode((uint)BitConverter.ToUInt32(sspDev.ResponseData, 3), Encoding.UTF8.GetString(sspDev.ResponseData, 7, 3));
+                            m[i].ValueCountryCode = new ValueCountryCode(BitConverter.ToUInt32(sspDev.ResponseData, 3), Encoding.UTF8.GetString(sspDev.ResponseData, 7, 3));
 
-                            m[i].Stored = (uint)BitConverter.ToUInt16(sspDev.ResponseData, 10);
+                            m[i].Stored = BitConverter.ToUInt16(sspDev.ResponseData, 10);
 
                             if (i == 6)
                             {

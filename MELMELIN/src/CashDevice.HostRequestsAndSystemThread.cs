@@ -866,7 +866,7 @@ namespace MELMELIN
                                                 {
                                                     if (currAssign[i].Stored < this.preTransactionLevels[i].Stored)
                                                     {
-                                                        this.dispenserTransactionData.denominationsToCashbox[i] = (UInt32)(this.preTransactionLevels[i].Stored - currAssign[i].Stored);
+                                                        this.dispenserTransactionData.denominationsToCashbox[i] = this.preTransactionLevels[i].Stored - currAssign[i].Stored;
                                                     }
                                                 }
                                             }

@@ -363,7 +363,7 @@ namespace MELMELIN
                     {
                         // Each product is computed in uint, so large totals wrap silently rather
                         // than throw.
-                        retVal += complex.Value * (uint)complex.Stored;
+                        retVal += complex.Value * complex.Stored;
                     }
                 }
 
@@ -371,7 +371,7 @@ namespace MELMELIN
                 // This is not filtered by countryCode.
                 if (RC_CurrentMode == ReplenishmentCassetteMode.RC_MODE_PAYOUT)
                 {
-                    retVal += (uint)(cashDeviceModules[6].Stored * cashDeviceModules[6].ValueCountryCode.Value);
+                    retVal += cashDeviceModules[6].Stored * cashDeviceModules[6].ValueCountryCode.Value;
                 }
 
                 return retVal;

@@ -1220,7 +1220,7 @@ namespace MELMELIN
                                             }
                                             catch (Exception e)
                                             {
-                                                ssp.LogWrite((string)$"SSP_POLL_INCOMPLETE_PAYOUT Error: valueDispensed:{valueDispensed}; valueRequested: {valueRequested};   Exception: {e}");
+                                                ssp.LogWrite($"SSP_POLL_INCOMPLETE_PAYOUT Error: valueDispensed:{valueDispensed}; valueRequested: {valueRequested};   Exception: {e}");
                                             }
 
                                             stackerItemDataLoopCounter += 11;
@@ -1261,7 +1261,7 @@ namespace MELMELIN
                                             }
                                             catch (Exception e)
                                             {
-                                                ssp.LogWrite((string)$"SSP_POLL_INCOMPLETE_FLOAT Error: valueDispensed:{valueDispensed}; valueRequested: {valueRequested};   Exception: {e}");
+                                                ssp.LogWrite($"SSP_POLL_INCOMPLETE_FLOAT Error: valueDispensed:{valueDispensed}; valueRequested: {valueRequested};   Exception: {e}");
                                             }
 
                                             stackerItemDataLoopCounter += 11;
@@ -2117,22 +2117,22 @@ namespace MELMELIN
                                             {
                                                 if (payoutMultipleDenominations == true)
                                                 {
-                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, payoutNoteCounts, currAssign, (byte)0x58);
+                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, payoutNoteCounts, currAssign, 0x58);
                                                 }
                                                 else
                                                 {
-                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, dispenseRequestValue.Value, dispenseRequestValue.CountryCode, numNotesToPayout, (byte)0x58);
+                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, dispenseRequestValue.Value, dispenseRequestValue.CountryCode, numNotesToPayout, 0x58);
                                                 }
                                             }
                                             else
                                             {
                                                 if (payoutMultipleDenominations == true)
                                                 {
-                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, payoutNoteCounts, currAssign, (byte)0x69);
+                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, payoutNoteCounts, currAssign, 0x69);
                                                 }
                                                 else
                                                 {
-                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, dispenseRequestValue.Value, dispenseRequestValue.CountryCode, numNotesToPayout, (byte)0x69);
+                                                    payoutCommandSent = SSPCmd.PayoutByDenomination(sspDev, dispenseRequestValue.Value, dispenseRequestValue.CountryCode, numNotesToPayout, 0x69);
                                                 }
                                             }
 
