@@ -248,8 +248,7 @@ namespace MELMELIN
 
                         lock (lockHost)
                         {
-                            bool setRoutesResult;
-                            if ((setRoutesResult = SetInitialRoutes(true)) == true)
+                            if (SetInitialRoutes(true))
                             {
                                 newSystemSMstate = SystemSMstate.GET_LEVELS;
                             }

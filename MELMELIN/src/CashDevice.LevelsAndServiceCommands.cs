@@ -905,8 +905,6 @@ namespace MELMELIN
                     }
                 }
                 service_information_string = bld.ToString();
-
-                service_information_string = bld.ToString();
                 return true;
             }
         }

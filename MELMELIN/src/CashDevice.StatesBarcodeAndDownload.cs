@@ -1100,8 +1100,7 @@ namespace MELMELIN
             }
             else if (enabledDatasetResult == 1)
             {
-                string stringChar = bld.ToString();
-                DS_result = "Enabled Dataset " + stringChar + " detected";
+                DS_result = "Enabled Dataset " + bld.ToString() + " detected";
             }
 
             ssp.LogWrite(DS_result);

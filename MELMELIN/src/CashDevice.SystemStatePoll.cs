@@ -1822,8 +1822,6 @@ namespace MELMELIN
 
                                     if (smartCurrencyStatus == 6)
                                     {
-                                        SmartCurrencyData = new List<SmartCurrency.SmartCurrencyDataset>();
-
                                         SmartCurrencyData = UpdateSmartCurrencyData();
                                         UpdateChannelInfo_SmartCurrencySystem();
 

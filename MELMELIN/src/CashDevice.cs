@@ -689,7 +689,7 @@ namespace MELMELIN
 
                 messageError = bld.ToString();
                 messageCommand = bld2.ToString();
-                ssp.LogWrite("Host - " + (inhibit ? "Inhihbit " : "Uninhibit ") + messageCommand + (validCommand ? "" : messageError) + " - " + (validCommand ? validCommand.ToString() : validCommand.ToString()));
+                ssp.LogWrite("Host - " + (inhibit ? "Inhihbit " : "Uninhibit ") + messageCommand + (validCommand ? "" : messageError) + " - " + validCommand.ToString());
 
                 // Nothing is applied unless every entry passed validation. A list with one bad
                 // denomination leaves all inhibits unchanged.
@@ -751,7 +751,7 @@ namespace MELMELIN
                     validCommand = false;
                 }
 
-                ssp.LogWrite("Host - " + (inhibit ? "Inhihbit " : "Uninhibit ") + (validCommand == true ? currAssign[index].ToString() : messageError) + " - " + (validCommand ? validCommand.ToString() : validCommand.ToString()));
+                ssp.LogWrite("Host - " + (inhibit ? "Inhihbit " : "Uninhibit ") + (validCommand == true ? currAssign[index].ToString() : messageError) + " - " + validCommand.ToString());
 
                 if (validCommand)
                 {
@@ -787,15 +787,13 @@ namespace MELMELIN
         // Float threshold set up method
         public bool SetDenominationLevel(ushort levelToSet = 0)
         {
-            bool validCommand = true;
-
             lock (lockHost)
             {
                 this.sendDenominationLevel = true;
                 this.denominationLevel = levelToSet;
                 sendCommandToDevice_Event.Set();
             }
-            return validCommand;
+            return true;
         }
 
         /****************************
