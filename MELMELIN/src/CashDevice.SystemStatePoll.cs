@@ -24,9 +24,9 @@ namespace MELMELIN
             lock (lockHost)
             {
 
-                // Despite its name, this flag means "an inhibit update is pending in this cycle".
+                // This flag means "an inhibit update is pending in this cycle".
                 // It is set only when a new inhibit mask has to go out.
-                bool inhibitsSendingFailed = false;
+                bool inhibitsUpdatePending = false;
                 uint inhibitsSnapshot = 0;
 
                 if (inhibitsChanged == true)
@@ -37,12 +37,12 @@ namespace MELMELIN
                     // The mask is copied under the lock, so the value sent cannot change between
                     // the check and the send.
                     inhibitsSnapshot = inhibits;
-                    inhibitsSendingFailed = true;
+                    inhibitsUpdatePending = true;
                 }
 
                 // Only when an update is pending does the && send Set Inhibits. When nothing
                 // changed, no command goes out.
-                if ((inhibitsSendingFailed == true) && (SSPCmd.SetInhibits(sspDev, inhibitsSnapshot) == false))
+                if ((inhibitsUpdatePending == true) && (SSPCmd.SetInhibits(sspDev, inhibitsSnapshot) == false))
                 {
                     inhibitsChanged = true;
                     commandFailedDetailsString = "Set Inhibits failed";
@@ -74,7 +74,7 @@ namespace MELMELIN
 
                 if (hostSetDenominationRouteRequest == true)
                 {
-                    bool send_Error_Reponse_To_Host = false;
+                    bool send_Error_Response_To_Host = false;
                     bool is_Command_Busy = false;
                     bool setDenominationRouteOK = false;
 
@@ -86,7 +86,7 @@ namespace MELMELIN
                         // COMMAND_FAILED.
                         if (sspDev.ResponseStatus != Comms.SendCommandResult.REPLY_OK)
                         {
-                            send_Error_Reponse_To_Host = true;
+                            send_Error_Response_To_Host = true;
                         }
                         else
                             if (IsResponseBusy() == true)
@@ -115,7 +115,7 @@ namespace MELMELIN
                     {
                         setDenominationRouteResult(setDenominationRouteOK);
 
-                        if (send_Error_Reponse_To_Host == true)
+                        if (send_Error_Response_To_Host == true)
                         {
                             commandFailedDetailsString = "Set Denomination Route failed";
                             return SystemSMstate.COMMAND_FAILED;
