@@ -716,7 +716,7 @@ namespace MELMELIN
                                 if (SSPCmd.GetBuildRevision(sspDev, 0x00)
                                             && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                 {
-                                    mainBuildRevisionString = ParseBuilRevision();
+                                    mainBuildRevisionString = ParseBuildRevision();
                                 }
                                 else
                                 {
@@ -731,7 +731,7 @@ namespace MELMELIN
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x03)
                                                     && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
-                                        coinLifterBuildRevisionString = ParseBuilRevision();
+                                        coinLifterBuildRevisionString = ParseBuildRevision();
                                         ssp.LogWrite("Lifter Revision: " + coinLifterBuildRevisionString);
                                     }
                                     else
@@ -746,7 +746,7 @@ namespace MELMELIN
                                 if (SSPCmd.GetBuildRevision(sspDev, 0x00)
                                             && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                 {
-                                    mainBuildRevisionString = ParseBuilRevision();
+                                    mainBuildRevisionString = ParseBuildRevision();
                                 }
                                 else
                                 {
@@ -757,7 +757,7 @@ namespace MELMELIN
                                 if (SSPCmd.GetBuildRevision(sspDev, 0x01)
                                             && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                 {
-                                    coinFeederBuildRevisionString = ParseBuilRevision();
+                                    coinFeederBuildRevisionString = ParseBuildRevision();
                                     ssp.LogWrite("Coin Feeder Build Revision: " + coinFeederBuildRevisionString);
                                 }
                                 else
@@ -771,7 +771,7 @@ namespace MELMELIN
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x02)
                                                     && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
-                                        seondaryHopperBuildRevisionString = ParseBuilRevision();
+                                        seondaryHopperBuildRevisionString = ParseBuildRevision();
                                         ssp.LogWrite("Secondary Hopper Build Revision: " + seondaryHopperBuildRevisionString);
                                     }
                                     else
@@ -786,7 +786,7 @@ namespace MELMELIN
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x03)
                                                     && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
-                                        coinLifterBuildRevisionString = ParseBuilRevision();
+                                        coinLifterBuildRevisionString = ParseBuildRevision();
                                         ssp.LogWrite("Lifter Revision: " + coinLifterBuildRevisionString);
                                     }
                                     else
@@ -807,9 +807,9 @@ namespace MELMELIN
                             // Each entry is three bytes, a module id followed by a little-endian
                             // 16-bit revision, so index advances by 3. Example: bytes 06 2C 01
                             // give 300, which is stored as the payout module revision "3.00".
-                            for (int commaCount = 0, index = 1; index < sspDev.ResponseDataLength; index += 2, index++)
+                            for (int moduleId = 0, index = 1; index < sspDev.ResponseDataLength; index += 2, index++)
                             {
-                                commaCount = sspDev.ResponseData[index];
+                                moduleId = sspDev.ResponseData[index];
                                 // The low byte comes first. Values below 100 are taken as the
                                 // major part with minor 00, so 45 becomes "45.00", while 1234
                                 // becomes "12.34".
@@ -817,7 +817,7 @@ namespace MELMELIN
                                 majorBuildRevision = initialMainBuildRevision < 100 ? initialMainBuildRevision : initialMainBuildRevision / 100;
                                 minorBuildRevision = initialMainBuildRevision < 100 ? 0 : initialMainBuildRevision % 100;
                                 buildRevisionString = majorBuildRevision.ToString() + "." + minorBuildRevision.ToString("00");
-                                switch (commaCount)
+                                switch (moduleId)
                                 {
                                     case 0:
                                         mainBuildRevisionString = buildRevisionString;
@@ -846,7 +846,7 @@ namespace MELMELIN
             }
         }
 
-        private string ParseBuilRevision()
+        private string ParseBuildRevision()
         {
             try
             {
@@ -943,7 +943,7 @@ namespace MELMELIN
                 }
                 if (setup)
                 {
-                    // On setup, this allocation is replaced by m further down, and no change event
+                    // On setup, this allocation is replaced by modules further down, and no change event
                     // is raised on the setup pass.
                     cashDeviceModules = new CashDeviceModule[7];
                 }
@@ -951,19 +951,19 @@ namespace MELMELIN
                 // The array index is the module address minus 0x10: 0 is the main unit, 1 to 4 are
                 // recyclers, 5 is the interface and 6 is the replenishment cassette.
                 // ModuleInformation is queried with 0x10 + i to match.
-                CashDeviceModule[] m = new CashDeviceModule[7];
+                CashDeviceModule[] modules = new CashDeviceModule[7];
                 for (int i = 0; i < 7; i++)
                 {
-                    m[i] = new CashDeviceModule();
-                    m[i].moduleType = (CashDeviceModuleType)i;
+                    modules[i] = new CashDeviceModule();
+                    modules[i].moduleType = (CashDeviceModuleType)i;
                 }
                 // The main unit is always treated as attached. Bits 0 to 3 of byte 2 are the
                 // out-of-service, incompatible-currency, requires-emptying and full flags.
-                m[0].Attached = true;
-                m[0].OutOfService = ((sspDev.ResponseData[2] & 0x01) == 0x01);
-                m[0].IncompatibleCurrency = ((sspDev.ResponseData[2] & 0x02) == 0x02);
-                m[0].RequiresEmptying = ((sspDev.ResponseData[2] & 0x04) == 0x04);
-                m[0].Full = ((sspDev.ResponseData[2] & 0x08) == 0x08);
+                modules[0].Attached = true;
+                modules[0].OutOfService = ((sspDev.ResponseData[2] & 0x01) == 0x01);
+                modules[0].IncompatibleCurrency = ((sspDev.ResponseData[2] & 0x02) == 0x02);
+                modules[0].RequiresEmptying = ((sspDev.ResponseData[2] & 0x04) == 0x04);
+                modules[0].Full = ((sspDev.ResponseData[2] & 0x08) == 0x08);
 
                 // Byte 3 holds the number of attached-module addresses listed from byte 4 onward.
                 // Addresses not named in the switch are ignored.
@@ -972,29 +972,29 @@ namespace MELMELIN
                     switch ((NV4000_ModuleAddress)sspDev.ResponseData[4 + i])
                     {
                         case NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_1:
-                            m[1].Attached = true;
+                            modules[1].Attached = true;
                             break;
                         case NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_2:
-                            m[2].Attached = true;
+                            modules[2].Attached = true;
                             break;
                         case NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_3:
-                            m[3].Attached = true;
+                            modules[3].Attached = true;
                             break;
                         case NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_4:
-                            m[4].Attached = true;
+                            modules[4].Attached = true;
                             break;
                         case NV4000_ModuleAddress.NV4000_MODULE_INTERFACE:
-                            m[5].Attached = true;
+                            modules[5].Attached = true;
                             break;
                         case NV4000_ModuleAddress.NV4000_MODULE_REPLENISHMENT_CASSETTE:
-                            m[6].Attached = true;
+                            modules[6].Attached = true;
                             break;
                     }
                 }
 
                 for (byte i = 1; i < 7; i++)
                 {
-                    if (m[i].Attached)
+                    if (modules[i].Attached)
                     {
                         v = SSPCmd.ModuleInformation(sspDev, (byte)(0x10 + i));
                         if (!v)
@@ -1005,18 +1005,18 @@ namespace MELMELIN
                         {
                             return false;
                         }
-                        m[i].OutOfService = (sspDev.ResponseData[2] & 0x01) == 0x01;
-                        m[i].IncompatibleCurrency = ((sspDev.ResponseData[2] & 0x02) == 0x02);
-                        m[i].RequiresEmptying = ((sspDev.ResponseData[2] & 0x04) == 0x04);
-                        m[i].Full = ((sspDev.ResponseData[2] & 0x08) == 0x08);
+                        modules[i].OutOfService = (sspDev.ResponseData[2] & 0x01) == 0x01;
+                        modules[i].IncompatibleCurrency = ((sspDev.ResponseData[2] & 0x02) == 0x02);
+                        modules[i].RequiresEmptying = ((sspDev.ResponseData[2] & 0x04) == 0x04);
+                        modules[i].Full = ((sspDev.ResponseData[2] & 0x08) == 0x08);
                         // Only modules that hold notes carry a value (4 bytes at offset 3), a
                         // country code (3 bytes at offset 7) and a 16-bit stored count (at offset
                         // 10). The interface module (5) has none.
                         if (i == 1 || i == 2 || i == 3 || i == 4 || i == 6)
                         {
-                            m[i].ValueCountryCode = new ValueCountryCode(BitConverter.ToUInt32(sspDev.ResponseData, 3), Encoding.UTF8.GetString(sspDev.ResponseData, 7, 3));
+                            modules[i].ValueCountryCode = new ValueCountryCode(BitConverter.ToUInt32(sspDev.ResponseData, 3), Encoding.UTF8.GetString(sspDev.ResponseData, 7, 3));
 
-                            m[i].Stored = BitConverter.ToUInt16(sspDev.ResponseData, 10);
+                            modules[i].Stored = BitConverter.ToUInt16(sspDev.ResponseData, 10);
 
                             if (i == 6)
                             {
@@ -1027,7 +1027,7 @@ namespace MELMELIN
                                 int currencyIndex = -1;
                                 for (int c = 0; c < currencyAssignment.Length; c++)
                                 {
-                                    if (currencyAssignment[c].ValueCountryCode.Equals(m[i].ValueCountryCode))
+                                    if (currencyAssignment[c].ValueCountryCode.Equals(modules[i].ValueCountryCode))
                                     {
                                         currencyIndex = c;
                                         break;
@@ -1036,7 +1036,7 @@ namespace MELMELIN
                                 if (currencyIndex != -1)
                                 {
                                     RC_DenominationForPayout = (Denomination)currencyAssignment[currencyIndex].Clone();
-                                    RC_DenominationForPayout.Stored = m[i].Stored;
+                                    RC_DenominationForPayout.Stored = modules[i].Stored;
                                 }
                                 else
                                 {
@@ -1059,7 +1059,7 @@ namespace MELMELIN
                     {
                         try
                         {
-                            if (!cashDeviceModules[i].Equals(m[i]))
+                            if (!cashDeviceModules[i].Equals(modules[i]))
                             {
                                 deviceModuleChanged = true;
                                 break;
@@ -1073,7 +1073,7 @@ namespace MELMELIN
                 }
                 // The new snapshot replaces the old one whether or not a change was detected. An
                 // early return above leaves the previous array in place.
-                cashDeviceModules = m;
+                cashDeviceModules = modules;
                 if (deviceModuleChanged)
                 {
                     ssp.LogWrite("Device module(s) state changed event");
