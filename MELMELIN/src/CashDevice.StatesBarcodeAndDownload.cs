@@ -297,11 +297,11 @@ namespace MELMELIN
         /// Gets the extended firmware version.
         /// </summary>
 
-        public bool ExtendeDGetFirmwareVersionn()
+        public bool ExtendedGetFirmwareVersion()
         {
             lock (lockHost)
             {
-                if (!SSPCmd.ExtendeDGetFirmwareVersionn(sspDev) ||
+                if (!SSPCmd.ExtendedGetFirmwareVersion(sspDev) ||
                     sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;

@@ -135,7 +135,7 @@ namespace MELMELIN.Commands
 
         public static bool GetDatasetVersion(SSPDevice sspDev) => Send(sspDev, SSP_CMD_GET_DATASET_VERSION);
 
-        public static bool ExtendeDGetFirmwareVersionn(SSPDevice sspDev) => Send(sspDev, SSP_CMD_EXTENDED_GET_FIRMWARE_VERSION);
+        public static bool ExtendedGetFirmwareVersion(SSPDevice sspDev) => Send(sspDev, SSP_CMD_EXTENDED_GET_FIRMWARE_VERSION);
 
         public static bool ExtendedGetDatasetVersion(SSPDevice sspDev) => Send(sspDev, SSP_CMD_EXTENDED_GET_DATASET_VERSION);
 

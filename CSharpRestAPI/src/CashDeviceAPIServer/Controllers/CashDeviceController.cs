@@ -3759,7 +3759,7 @@ namespace CashDeviceAPIServer.Controllers
 
             try
             {
-                bool result = device.ExtendeDGetFirmwareVersionn();
+                bool result = device.ExtendedGetFirmwareVersion();
                 if (result)
                 {
                     var responseBody = new { ExtendedFirmware = device.extendedFirmware };
