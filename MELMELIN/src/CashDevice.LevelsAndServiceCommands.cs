@@ -1224,11 +1224,11 @@ namespace MELMELIN
         }
 
         /// <returns>True if the command sent and Response received</returns>
-        public bool SetRealTimeClock(byte byte1, byte byte2, byte byte3, byte byte4, byte byte5, byte byte6)
+        public bool SetRealTimeClock(byte day, byte month, byte year, byte hour, byte minute, byte second)
         {
             lock (lockHost)
             {
-                if (!SSPCmd.SetRealTimeClock(sspDev, byte1, byte2, byte3, byte4, byte5, byte6))
+                if (!SSPCmd.SetRealTimeClock(sspDev, day, month, year, hour, minute, second))
                 {
                     return false;
                 }

@@ -298,8 +298,8 @@ namespace MELMELIN.Commands
         /// <summary>
         /// Day, month, two-digit year, hour, minute, second.
         /// </summary>
-        public static bool SetRealTimeClock(SSPDevice sspDev, byte byte1, byte byte2, byte byte3, byte byte4, byte byte5, byte byte6) =>
-            Send(sspDev, SSP_CMD_SET_REAL_TIME_CLOCK, byte1, byte2, byte3, byte4, byte5, byte6);
+        public static bool SetRealTimeClock(SSPDevice sspDev, byte day, byte month, byte year, byte hour, byte minute, byte second) =>
+            Send(sspDev, SSP_CMD_SET_REAL_TIME_CLOCK, day, month, year, hour, minute, second);
 
         public static bool GetRealTimeClock(SSPDevice sspDev) => Send(sspDev, SSP_CMD_GET_REAL_TIME_CLOCK);
 
