@@ -402,8 +402,8 @@ namespace MELMELIN
         /// Note that denominations can be added or removed for many host devices, but this option is only
         /// supported by nv4000s as things stand
         /// </summary>
-        /// <param name="NumberToReplinish">Number of notes to replenish</param>
-        public DispenseTransactionRequestResult Replenish(UInt32 NumberToReplinish)
+        /// <param name="numberToReplenish">Number of notes to replenish</param>
+        public DispenseTransactionRequestResult Replenish(UInt32 numberToReplenish)
         {
             String statusString = "Host - Replenish ";
 
@@ -431,7 +431,7 @@ namespace MELMELIN
                 // signalled, so the thread never sees a request with a stale state.
                 dispenseStatePrivate = DispenseStatePrivate.REQUESTED;
                 dispenseState = DispenserTransactionState.IN_PROGRESS;
-                replenishNumNotes = NumberToReplinish;
+                replenishNumNotes = numberToReplenish;
                 this.sendCommandToDevice_Event.Set();
             }
 
