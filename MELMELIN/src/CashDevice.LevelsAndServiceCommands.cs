@@ -556,7 +556,7 @@ namespace MELMELIN
                     } // error detected
                     bld = new StringBuilder();
                     service_information_string = "";
-                    int infotmationToBeDisplayed;
+                    int informationToBeDisplayed;
                     // Unknown sub-commands produce an empty string but still return true.
                     switch (subCommand)
                     {
@@ -573,34 +573,34 @@ namespace MELMELIN
                             bld.Append(" (Note Information) \r\n");
                             // Counters are read as little-endian 32-bit values at 1, 5, 9 and 13.
                             // A short response throws and is logged by the catch below.
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 1);
-                            bld.Append("Notes Since Maintenance Reset: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 5);
-                            bld.Append("Notes Since Last Download: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 9);
-                            bld.Append("Notes Since Power On: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 13);
-                            bld.Append("Notes Since Last Jam: " + infotmationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 1);
+                            bld.Append("Notes Since Maintenance Reset: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 5);
+                            bld.Append("Notes Since Last Download: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 9);
+                            bld.Append("Notes Since Power On: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 13);
+                            bld.Append("Notes Since Last Jam: " + informationToBeDisplayed + "\n");
                             break;
 
                         case 0x02:
                             bld.Append(" (Accept Note Information) \r\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 1);
-                            bld.Append("Accepted Notes Since Maintenance Reset: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 5);
-                            bld.Append("Accepted Notes Since Last Download: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 9);
-                            bld.Append("Accepted Notes Since Power On: " + infotmationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 1);
+                            bld.Append("Accepted Notes Since Maintenance Reset: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 5);
+                            bld.Append("Accepted Notes Since Last Download: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 9);
+                            bld.Append("Accepted Notes Since Power On: " + informationToBeDisplayed + "\n");
                             break;
 
                         case 0x03:
                             bld.Append(" (Jam Information) \r\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 1);
-                            bld.Append("Number of jams since Maintenance Reset: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 5);
-                            bld.Append("Number of jams since Last Download: " + infotmationToBeDisplayed + "\n");
-                            infotmationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 9);
-                            bld.Append("Number of jams in last 1000 Notes: " + infotmationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 1);
+                            bld.Append("Number of jams since Maintenance Reset: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 5);
+                            bld.Append("Number of jams since Last Download: " + informationToBeDisplayed + "\n");
+                            informationToBeDisplayed = BitConverter.ToInt32(sspDev.ResponseData, 9);
+                            bld.Append("Number of jams in last 1000 Notes: " + informationToBeDisplayed + "\n");
                             break;
 
                         case 0x04:
