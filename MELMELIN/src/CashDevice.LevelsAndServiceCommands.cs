@@ -277,21 +277,21 @@ namespace MELMELIN
                 {
                     // Scratch buffer for one 9-byte record. Its initial contents are overwritten
                     // by BlockCopy before each use.
-                    byte[] bytearr = [0, 1, 2, 3, 4, 5, 6, 7, 8];
+                    byte[] record = [0, 1, 2, 3, 4, 5, 6, 7, 8];
 
                     for (ind = 0; ind < sspDev.ResponseData[1]; ++ind)
                     {
                         // Copying the record to offset 0 puts the count at 0, the value at 2 and
-                        // the country code at 6 within bytearr.
-                        Buffer.BlockCopy(sspDev.ResponseData, ((ind * 9) + 2), bytearr, 0, 9);
-                        uint currValue = BitConverter.ToUInt32(bytearr, 2);
-                        string currCountryCode = System.Text.Encoding.UTF8.GetString(bytearr, 6, 3);
+                        // the country code at 6 within record.
+                        Buffer.BlockCopy(sspDev.ResponseData, ((ind * 9) + 2), record, 0, 9);
+                        uint currValue = BitConverter.ToUInt32(record, 2);
+                        string currCountryCode = System.Text.Encoding.UTF8.GetString(record, 6, 3);
 
                         int currAssignInd = GetIndex(currValue, currCountryCode);
 
                         if (currAssignInd >= 0)
                         {
-                            dispenserTransactionData.denominationsReplenished[currAssignInd] = BitConverter.ToUInt16(bytearr, 0);
+                            dispenserTransactionData.denominationsReplenished[currAssignInd] = BitConverter.ToUInt16(record, 0);
                         }
                         else
                         {
@@ -333,9 +333,9 @@ namespace MELMELIN
 
         private bool IsCountryCodeInDataset(string countryCode)
         {
-            foreach (Denomination complex in currencyAssignment)
+            foreach (Denomination denomination in currencyAssignment)
             {
-                if (string.Compare(complex.CountryCode, countryCode) == 0)
+                if (string.Compare(denomination.CountryCode, countryCode) == 0)
                 {
                     return true;
                 }
@@ -357,13 +357,13 @@ namespace MELMELIN
             {
                 uint retVal = 0;
 
-                foreach (Denomination complex in currencyAssignment)
+                foreach (Denomination denomination in currencyAssignment)
                 {
-                    if (string.Compare(complex.CountryCode, countryCode) == 0)
+                    if (string.Compare(denomination.CountryCode, countryCode) == 0)
                     {
                         // Each product is computed in uint, so large totals wrap silently rather
                         // than throw.
-                        retVal += complex.Value * complex.Stored;
+                        retVal += denomination.Value * denomination.Stored;
                     }
                 }
 
