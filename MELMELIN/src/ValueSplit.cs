@@ -395,7 +395,7 @@ namespace MELMELIN
         /// which reduces the note count. Example: 2x20 plus 1x10 becomes 1x50. The index is held in
         /// place after a merge so the same denomination can merge again.
         /// </summary>
-        private static void SplitRemergificate(Denomination[] currAssign)
+        private static void RemergeSplits(Denomination[] currAssign)
         {
             uint count = (uint)currAssign.Length - 1;
 
