@@ -198,10 +198,10 @@ namespace MELMELIN
                 // Every failure path returns with this flag still false. It becomes true only on
                 // the success returns.
                 unit_info_retrieved = false;
-                var v = SSPCmd.GetFirmwareVersion(sspDev);
+                var commandSent = SSPCmd.GetFirmwareVersion(sspDev);
                 // Each reply must be read before the next command, because every command reuses
                 // ResponseData. Byte 0 is the status and the payload follows it.
-                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     firmware = Encoding.UTF8.GetString(sspDev.ResponseData, 1, sspDev.ResponseDataLength - 1);
                     ssp.LogWrite("Firmware: " + firmware);
@@ -211,8 +211,8 @@ namespace MELMELIN
                     return false;
                 }
 
-                v = SSPCmd.GetDatasetVersion(sspDev);
-                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                commandSent = SSPCmd.GetDatasetVersion(sspDev);
+                if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     dataset = Encoding.UTF8.GetString(sspDev.ResponseData, 1, sspDev.ResponseDataLength - 1);
                     ssp.LogWrite("Dataset: " + dataset);
@@ -225,13 +225,13 @@ namespace MELMELIN
 
                 // Protocol version 7 is requested before GetSetup. A refusal aborts the whole
                 // read.
-                v = SSPCmd.HostProtocolVersion(sspDev, SSP_PROTOCOL_VERSION);
-                if (!v || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
+                commandSent = SSPCmd.HostProtocolVersion(sspDev, SSP_PROTOCOL_VERSION);
+                if (!commandSent || sspDev.ResponseData[0] != SSP.SSP_RESPONSE_OK)
                 {
                     return false;
                 }
-                v = SSPCmd.GetSetup(sspDev);
-                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                commandSent = SSPCmd.GetSetup(sspDev);
+                if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     // Types are reset first so that a failed or unknown setup does not leave an
                     // earlier model in place.
@@ -285,8 +285,8 @@ namespace MELMELIN
                 //Initializes currAssign array with different data for each device type.
                 getChannelInfo();
 
-                v = SSPCmd.GetSerialNumber(sspDev, 0);
-                if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                commandSent = SSPCmd.GetSerialNumber(sspDev, 0);
+                if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                 {
                     mainSerialNumber = ParseSerialNumber();
                     ssp.LogWrite("Main Serial number: " + mainSerialNumber);
@@ -299,8 +299,8 @@ namespace MELMELIN
                 switch (deviceModel)
                 {
                     case DeviceModel.NV4000:
-                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_1);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_1);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler1SerialNumber = ParseSerialNumber();
                             recycler1SerialNumberValid = true;
@@ -316,8 +316,8 @@ namespace MELMELIN
                             
                         }
 
-                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_2);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_2);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler2SerialNumber = ParseSerialNumber();
                             recycler2SerialNumberValid = true;
@@ -330,8 +330,8 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Recycler2 Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_3);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_3);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler3SerialNumber = ParseSerialNumber();
                             recycler3SerialNumberValid = true;
@@ -344,8 +344,8 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Recycler3 Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_4);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_RECYCLER_4);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             recycler4SerialNumber = ParseSerialNumber();
                             recycler4SerialNumberValid = true;
@@ -358,8 +358,8 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Recycler4 Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_INTERFACE);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_INTERFACE);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             interfaceSerialNumber = ParseSerialNumber();
                             interfaceSerialNumberValid = true;
@@ -372,8 +372,8 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Interface Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x16);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, 0x16);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             dockSerialNumber = ParseSerialNumber();
                             dockSerialNumberValid = true;
@@ -386,8 +386,8 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Dock Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, 0x17);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, 0x17);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             replenishmentCassetteSerialNumber = ParseSerialNumber();
                             replenishmentCassetteSerialNumberValid = true;
@@ -400,8 +400,8 @@ namespace MELMELIN
                             ssp.LogWrite("Could not retrieve Replenishment Cassette Serial number");
                             
                         }
-                        v = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_CONVEYOR);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_CONVEYOR);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             conveyorSerialNumber = ParseSerialNumber();
                             conveyorSerialNumberValid = true;
@@ -417,8 +417,8 @@ namespace MELMELIN
                         break;
                     case DeviceModel.SMART_COIN_SYSTEM:
                     case DeviceModel.TWIN_SMART_COIN_SYSTEM:
-                        v = SSPCmd.GetSerialNumber(sspDev, 1);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, 1);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             coinFeederSerialNumber = ParseSerialNumber();
                             coinFeederSerialNumberValid = true;
@@ -433,8 +433,8 @@ namespace MELMELIN
 
                         if (deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM)
                         {
-                            v = SSPCmd.GetSerialNumber(sspDev, 2);
-                            if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                            commandSent = SSPCmd.GetSerialNumber(sspDev, 2);
+                            if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                             {
                                 secondaryHopperSerialNumber = ParseSerialNumber();
                                 secondaryHopperSerialNumberValid = true;
@@ -455,8 +455,8 @@ namespace MELMELIN
                         {
                             Get_Lifter_Status();
 
-                            v = SSPCmd.GetSerialNumber(sspDev, 3);
-                            if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                            commandSent = SSPCmd.GetSerialNumber(sspDev, 3);
+                            if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                             {
                                 coinLifterSerialNumber = ParseSerialNumber();
                                 coinLifterSerialNumberValid = true;
@@ -476,8 +476,8 @@ namespace MELMELIN
                         if (lifterConnected)
                         {
                             Get_Lifter_Status();
-                            v = SSPCmd.GetSerialNumber(sspDev, 3);
-                            if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                            commandSent = SSPCmd.GetSerialNumber(sspDev, 3);
+                            if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                             {
                                 coinLifterSerialNumber = ParseSerialNumber();
                                 coinLifterSerialNumberValid = true;
@@ -493,8 +493,8 @@ namespace MELMELIN
                         }
                         break;
                     case DeviceModel.SPECTRAL_DEVICE:
-                        v = SSPCmd.GetSerialNumber(sspDev, 1);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetSerialNumber(sspDev, 1);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             payoutModuleSerialNumber = ParseSerialNumber();
                             payoutModuleSerialNumberValid = true;
@@ -508,8 +508,8 @@ namespace MELMELIN
                             
                         }
 
-                        v = SSPCmd.GetHeaderCode(sspDev);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetHeaderCode(sspDev);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             // Only the first header byte is compared. A failed query counts as
                             // false.
@@ -529,8 +529,8 @@ namespace MELMELIN
 
                         break;
                     case DeviceModel.NOTE_VALIDATOR:
-                        v = SSPCmd.GetHeaderCode(sspDev);
-                        if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                        commandSent = SSPCmd.GetHeaderCode(sspDev);
+                        if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                         {
                             if (sspDev.ResponseData[1] == 40 || sspDev.ResponseData[1] == 60)
                             {
@@ -891,11 +891,11 @@ namespace MELMELIN
         {
             lock (lockHost)
             {
-                bool v;
+                bool commandSent;
                 try
                 {
-                    v = SSPCmd.GetAsciiType(sspDev);
-                    if (v && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
+                    commandSent = SSPCmd.GetAsciiType(sspDev);
+                    if (commandSent && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                     {
                         primaryHopperAsciiTypeString = Encoding.UTF8.GetString(sspDev.ResponseData, 1, 1);
                         // The coin feeder type is read only when the reply has a second type byte.
@@ -931,9 +931,9 @@ namespace MELMELIN
         {
             lock (lockHost)
             {
-                bool v;
-                v = SSPCmd.ModuleInformation(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_CONVEYOR);
-                if (!v)
+                bool commandSent;
+                commandSent = SSPCmd.ModuleInformation(sspDev, (byte)NV4000_ModuleAddress.NV4000_MODULE_CONVEYOR);
+                if (!commandSent)
                 {
                     return false;
                 }
@@ -996,8 +996,8 @@ namespace MELMELIN
                 {
                     if (modules[i].Attached)
                     {
-                        v = SSPCmd.ModuleInformation(sspDev, (byte)(0x10 + i));
-                        if (!v)
+                        commandSent = SSPCmd.ModuleInformation(sspDev, (byte)(0x10 + i));
+                        if (!commandSent)
                         {
                             return false;
                         }
