@@ -288,7 +288,7 @@ namespace MELMELIN
         /// text from an earlier call never leaks into the log line.
         /// </summary>
         StringBuilder bld = new StringBuilder();  // string builder used for formatting
-        StringBuilder bld2 = new StringBuilder();  // string builder used for formatting
+        StringBuilder commandBuilder = new StringBuilder();  // string builder used for formatting
 
         /// <summary>
         /// This is written by the dispense and payout requests from their dispenseToDefault
@@ -645,7 +645,7 @@ namespace MELMELIN
             {
                 // always initialise string builder
                 bld = new StringBuilder();
-                bld2 = new StringBuilder();
+                commandBuilder = new StringBuilder();
 
                 // general checks first
                 if (currAssign == null)
@@ -667,7 +667,7 @@ namespace MELMELIN
                         if (valueCountryCode == null)
                         {
                             validCommand = false;
-                            bld2.Append("Null ValueCountryCode, ");
+                            commandBuilder.Append("Null ValueCountryCode, ");
                             continue;
                         }
 
@@ -682,13 +682,13 @@ namespace MELMELIN
                         }
                         else
                         {
-                            bld2.Append((valueCountryCode.ToString()) + ", ");
+                            commandBuilder.Append(valueCountryCode.ToString() + ", ");
                         }
                     }
                 }
 
                 messageError = bld.ToString();
-                messageCommand = bld2.ToString();
+                messageCommand = commandBuilder.ToString();
                 ssp.LogWrite("Host - " + (inhibit ? "Inhihbit " : "Uninhibit ") + messageCommand + (validCommand ? "" : messageError) + " - " + validCommand.ToString());
 
                 // Nothing is applied unless every entry passed validation. A list with one bad
