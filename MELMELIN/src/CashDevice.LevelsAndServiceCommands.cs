@@ -480,7 +480,7 @@ namespace MELMELIN
             int newIndexStacking = -1;
             for (int newLoopIndexStacking = 0; newLoopIndexStacking < currAssign.Length; ++newLoopIndexStacking)
             {
-                if (currAssign[newLoopIndexStacking].CountryCode.ToString().ToLower() == currency.ToLower() && currAssign[newLoopIndexStacking].Value == value)
+                if (currAssign[newLoopIndexStacking].CountryCode.ToLower() == currency.ToLower() && currAssign[newLoopIndexStacking].Value == value)
                 {
                     newIndexStacking = newLoopIndexStacking;
                     break;

@@ -200,17 +200,17 @@ namespace MELMELIN
                 //if the denomination is one we are dealing with
                 if ((String.Compare(currAssign[loopCounter].CountryCode, countryCode) == 0) && (String.Compare(currAssign[loopCounter + 1].CountryCode, countryCode) == 0))
                 {
-                    uint recValPreviousDenom = currAssign[(int)loopCounter + 1].Value;
-                    uint recValDenom = currAssign[(int)loopCounter].Value;
+                    uint recValPreviousDenom = currAssign[loopCounter + 1].Value;
+                    uint recValDenom = currAssign[loopCounter].Value;
                     // Example: value 70 with 20 next to 10: 70 % 20 = 10 and 10 % 10 = 0, so this
                     // takes 1x10 and leaves 60.
                     if (value % recValPreviousDenom % recValDenom == 0)
                     {
                         //Split denomination to the modulus
                         uint spillValue = (value % recValPreviousDenom) / recValDenom;
-                        if (!checkLevel || spillValue <= currAssign[(int)loopCounter].Stored)
+                        if (!checkLevel || spillValue <= currAssign[loopCounter].Stored)
                         {
-                            currAssign[(int)loopCounter].Split = spillValue;
+                            currAssign[loopCounter].Split = spillValue;
                         }
                     }
                     else
@@ -220,9 +220,9 @@ namespace MELMELIN
                         // At most next/gcd notes need trying before the remainder pattern repeats;
                         // the count is also limited by the stock and by value / this value.
                         uint gcdCount = recValPreviousDenom / gcd(recValPreviousDenom, recValDenom);
-                        if (checkLevel && gcdCount > currAssign[(int)loopCounter].Stored)
+                        if (checkLevel && gcdCount > currAssign[loopCounter].Stored)
                         {
-                            gcdCount = currAssign[(int)loopCounter].Stored;
+                            gcdCount = currAssign[loopCounter].Stored;
                         }
                         // Adjust count not to exceed maximum possible stack
                         if (gcdCount > value / recValDenom)
@@ -236,14 +236,14 @@ namespace MELMELIN
                             // clearing), and the amount is passed on unchanged.
                             if ((value - (numDenoms * recValDenom)) % recValPreviousDenom == 0)
                             {
-                                currAssign[(int)loopCounter].Split = numDenoms;
+                                currAssign[loopCounter].Split = numDenoms;
                                 break;
                             }
                         }
                     }
 
                     //Split the largest denomination first
-                    value -= currAssign[(int)loopCounter].Split * currAssign[(int)loopCounter].Value;
+                    value -= currAssign[loopCounter].Split * currAssign[loopCounter].Value;
                 }
             }
 
