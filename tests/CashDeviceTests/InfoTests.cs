@@ -44,8 +44,8 @@ namespace CashDeviceTests
             Assert.Contains("ExtendedDataset = EUR00042.", (await device.Get("ExtendedGetDatasetVersion")).Body);
             Assert.Contains("Reg0 = 07, Reg1 = 02", (await device.Get("GetGlobalErrorCode")).Body);
 
-            // One note stacked, one stored and paid out, one handed back
-            for (int i = 0; i < 50 && !RoutedToStore(unit, 1); i++)
+            // One note stacked, one stored and paid out, one handed back, once the acceptor is enabled
+            for (int i = 0; i < 50 && !(unit.Enabled && RoutedToStore(unit, 1)); i++)
             {
                 await Task.Delay(100);
             }
