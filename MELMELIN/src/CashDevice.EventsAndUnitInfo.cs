@@ -771,12 +771,12 @@ namespace MELMELIN
                                     if (SSPCmd.GetBuildRevision(sspDev, 0x02)
                                                     && sspDev.ResponseData[0] == SSP.SSP_RESPONSE_OK)
                                     {
-                                        secondaryHopperBuildRevisionString = ParseBuildRevision();
-                                        ssp.LogWrite("Secondary Hopper Build Revision: " + secondaryHopperBuildRevisionString);
+                                        seondaryHopperBuildRevisionString = ParseBuildRevision();
+                                        ssp.LogWrite("Secondary Hopper Build Revision: " + seondaryHopperBuildRevisionString);
                                     }
                                     else
                                     {
-                                        secondaryHopperBuildRevisionString = "";
+                                        seondaryHopperBuildRevisionString = "";
                                         ssp.LogWrite("could not retrieve Secondary Hopper Build Revision");
                                         return;
                                     }

@@ -89,7 +89,7 @@ namespace MELMELIN
         public uint initialMainBuildRevision { get; private set; }
         public string mainBuildRevisionString { get; private set; }
         public string coinFeederBuildRevisionString { get; private set; }
-        public string secondaryHopperBuildRevisionString { get; private set; }
+        public string seondaryHopperBuildRevisionString { get; private set; }
         public string coinLifterBuildRevisionString { get; private set; }
         public string payoutModuleRevisionString { get; private set; }
         public string primaryHopperAsciiTypeString { get; private set; }

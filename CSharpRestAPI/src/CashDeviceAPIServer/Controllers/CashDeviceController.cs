@@ -1070,7 +1070,7 @@ namespace CashDeviceAPIServer.Controllers
             // Devices with secondary hoppers
             if (cashDevice.deviceModel == DeviceModel.TWIN_SMART_COIN_SYSTEM)
             {
-                response.SecondaryHopperBuildRevision = cashDevice.secondaryHopperBuildRevisionString;
+                response.SecondaryHopperBuildRevision = cashDevice.seondaryHopperBuildRevisionString;
                 response.SecondaryHopperSerialNumber = cashDevice.secondaryHopperSerialNumber.ToString();
             }
 
